@@ -8,7 +8,6 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
     using System;
     using System.Runtime.Remoting;
     using System.Runtime.Serialization;
-    using MFSystem = CyviRel.System;
 
     /// <summary>
     /// Information about the vault in which the application is operating.

@@ -2,6 +2,7 @@ using System;
 using CyviRel.Extensibility.Authentication;
 using CyviRel.Extensibility.ExternalRepositories;
 using CyviRel.Common.Types;
+using ExtensionAuthenticationSpecialUserType = CyviRel.Common.Types.ExtensionAuthenticationSpecialUserType;
 
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {

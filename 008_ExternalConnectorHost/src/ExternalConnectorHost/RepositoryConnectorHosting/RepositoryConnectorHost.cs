@@ -18,6 +18,7 @@ using System.Drawing;
 using System.IO;
 using Extensibility = CyviRel.Extensibility.ExternalRepositories;
 using Exceptions = CyviRel.Extensibility.ExternalRepositories.Exceptions;
+using PropertyValue = CyviRel.Common.Types.PropertyValue;
 
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {

@@ -10,6 +10,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading.Tasks;
+    using ExtensionAuthenticationSpecialUserType = CyviRel.Common.Types.ExtensionAuthenticationSpecialUserType;
     using Latest = CyviRel.Extensibility.Hosting.ExternalRepositories.Latest;
 
     public static class ExtensionMethods

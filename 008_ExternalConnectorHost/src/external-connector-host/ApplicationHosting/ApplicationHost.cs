@@ -24,7 +24,6 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
     using System.Runtime.Remoting.Lifetime;
     using System.Security.Policy;
     using System.Threading;
-    using MFSystem = CyviRel.System;
 
     /// <summary>
     /// Handles the application lifecycle.

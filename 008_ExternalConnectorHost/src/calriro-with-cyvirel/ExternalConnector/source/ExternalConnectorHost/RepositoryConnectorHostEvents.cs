@@ -89,7 +89,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         private RepositoryConnectorHost host;
         private string ExternalRepositoryName { get; set; }
         private RepositoryConnectorHostEvents owner;
-        public event EventHandler<CyviRel.ExternalConnectorHost.ObjectEventArgs> ObjectsChanged;
+        public event EventHandler<ObjectEventArgs> ObjectsChanged;
 
 		internal void RaiseObjectEvents(RepositoryConnectorContext context, IReadOnlyCollection<VersionVisibilityCheckResponse> affectedObjects)
         {
@@ -226,7 +226,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
                 if (newObjects.Any() || removedObjects.Any() || updatedObjects.Any())
                 {
-                    var ea = new CyviRel.ExternalConnectorHost.ObjectEventArgs(ExternalRepositoryName, newObjects, removedObjects, updatedObjects);
+                    var ea = new ObjectEventArgs(ExternalRepositoryName, newObjects, removedObjects, updatedObjects);
                     handler(this.host, ea);
                 }
             }

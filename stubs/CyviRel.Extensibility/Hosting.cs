@@ -1,0 +1,138 @@
+// Stand-in for the maker's CyviRel.Extensibility SDK assembly (not shipped with these files):
+// the requests the host makes of a connector (namespace Hosting.ExternalRepositories), written from 008's callers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CyviRel.Extensibility.ExternalRepositories;
+
+namespace CyviRel.Extensibility.Hosting.ExternalRepositories
+{
+    /// <summary>Identities of the latest versions.</summary>
+    public static class Latest
+    {
+        public static ObjectVersionIdentity ObjectVersionIdentity(string type, string id) => new ObjectVersionIdentity(type, id, null, null);
+
+        public static ObjectVersionIdentity ObjectVersionIdentity(ObjectIdentity identity) => ObjectVersionIdentity(identity.Type, identity.Id);
+
+        public static FileVersionIdentity FileVersionIdentity(string id) => new FileVersionIdentity(id, null, null);
+    }
+
+    /// <summary>How a part of a request is to be handled.</summary>
+    [Serializable]
+    public class RequestPart
+    {
+        public RequestPartUsage Usage { get; set; } = RequestPartUsage.NotNeeded;
+    }
+
+    /// <summary>What the host asks of a connector about object versions.</summary>
+    [Serializable]
+    public class HostObjectVersionDataRequest
+    {
+        public HostObjectVersionDataRequest(RepositoryConnectorDeclaration declaration, IReadOnlyCollection<string> types, IReadOnlyCollection<string> properties)
+        {
+            Types = types?.ToList() ?? new List<string>();
+            Properties = properties?.ToList() ?? new List<string>();
+        }
+
+        public List<string> Types { get; private set; }
+        public List<string> Properties { get; private set; }
+        public RequestPart ObjectInfo { get; private set; } = new RequestPart();
+        public RequestPart PropertiesPart { get; private set; } = new RequestPart();
+        public RequestPart Permissions { get; private set; } = new RequestPart();
+        public RequestPart Location { get; private set; } = new RequestPart();
+        public RequestPart IndexingInfo { get; private set; } = new RequestPart();
+
+        public HostObjectVersionDataRequest SetObjectInfoRequest(RequestPartUsage usage) { ObjectInfo.Usage = usage; return this; }
+        public HostObjectVersionDataRequest SetPropertiesRequest(RequestPartUsage usage) { PropertiesPart.Usage = usage; return this; }
+        public HostObjectVersionDataRequest SetPermissionsRequest(RequestPartUsage usage) { Permissions.Usage = usage; return this; }
+        public HostObjectVersionDataRequest SetLocationRequest(RequestPartUsage usage) { Location.Usage = usage; return this; }
+        public HostObjectVersionDataRequest SetIndexingInfoRequest(RequestPartUsage usage) { IndexingInfo.Usage = usage; return this; }
+    }
+
+    [Serializable]
+    public class HostFolderDataRequest
+    {
+        public enum ObjectDataRequestCopyBehaviour
+        {
+            CopyOriginal = 0,
+            CopyOriginalOmitData = 1,
+        }
+
+        public HostFolderDataRequest(RepositoryConnectorDeclaration declaration) { }
+
+        public RequestPart FolderInfo { get; private set; } = new RequestPart();
+        public RequestPart Permissions { get; private set; } = new RequestPart();
+        public RequestPart ObjectData { get; private set; } = new RequestPart();
+        public HostObjectVersionDataRequest ObjectDataRequest { get; private set; }
+
+        public HostFolderDataRequest SetFolderInfoRequest(RequestPartUsage usage) { FolderInfo.Usage = usage; return this; }
+        public HostFolderDataRequest SetPermissionsRequest(RequestPartUsage usage) { Permissions.Usage = usage; return this; }
+        public HostFolderDataRequest SetObjectDataRequest(RequestPartUsage usage, HostObjectVersionDataRequest request)
+        {
+            ObjectData.Usage = usage;
+            ObjectDataRequest = request;
+            return this;
+        }
+
+        public static HostFolderDataRequest CreateEmpty(RepositoryConnectorDeclaration declaration) => new HostFolderDataRequest(declaration);
+    }
+
+    [Serializable]
+    public class HostFolderContentsRequest
+    {
+        public HostFolderContentsRequest(RepositoryConnectorDeclaration declaration) { }
+
+        public int? ResultLimit { get; private set; }
+        public HostFolderDataRequest FolderDataRequest { get; set; }
+        public HostObjectVersionDataRequest ObjectDataRequest { get; set; }
+
+        public HostFolderContentsRequest SetResultLimit(int? limit) { ResultLimit = limit; return this; }
+    }
+
+    [Serializable]
+    public class HostUserDataRequest
+    {
+        public RequestPart UserInfo { get; private set; } = new RequestPart();
+        public RequestPart AssociationProperties { get; private set; } = new RequestPart();
+
+        public HostUserDataRequest SetUserInfo(RequestPartUsage usage) { UserInfo.Usage = usage; return this; }
+        public HostUserDataRequest SetAssociationProperties(RequestPartUsage usage) { AssociationProperties.Usage = usage; return this; }
+    }
+
+    [Serializable]
+    public class HostUserGroupDataRequest
+    {
+        public HostUserGroupDataRequest(RepositoryConnectorDeclaration declaration) { }
+
+        public RequestPart AssociationProperties { get; private set; } = new RequestPart();
+        public RequestPart Members { get; private set; } = new RequestPart();
+
+        public HostUserGroupDataRequest SetAssociationProperties(RequestPartUsage usage) { AssociationProperties.Usage = usage; return this; }
+        public HostUserGroupDataRequest SetMembers(RequestPartUsage usage) { Members.Usage = usage; return this; }
+    }
+
+    /// <summary>The vault user behind a session.</summary>
+    [Serializable]
+    public class HostCyviRelUserInfo
+    {
+        public HostCyviRelUserInfo(CyviRel.Common.Types.CyviRelUserType userType, int userId) { UserType = userType; UserId = userId; }
+
+        public CyviRel.Common.Types.CyviRelUserType UserType { get; private set; }
+        public int UserId { get; private set; }
+    }
+
+    [Serializable]
+    public class HostRepositorySessionInformation : CyviRel.Extensibility.Authentication.RepositorySessionInformation
+    {
+        public HostRepositorySessionInformation(CyviRel.Extensibility.Authentication.AuthenticationData authenticationData, AuthenticationReason reason,
+            CyviRel.Extensibility.Authentication.IAuthenticationDataStore store, HostCyviRelUserInfo user)
+        {
+            AuthenticationData = authenticationData;
+            AuthenticationReason = reason;
+            AuthenticationDataStore = store;
+            User = user;
+        }
+
+        public HostCyviRelUserInfo User { get; private set; }
+    }
+}
