@@ -37,22 +37,22 @@ namespace CyviRel.Common.Types
         public FolderCollection Location { get; set; }
     }
 
-    [Flags]
-    public enum FolderDataRequestFlags
+    /// <summary>Which parts of folder data the server asks for.</summary>
+    [Serializable]
+    public class FolderDataRequestFlags
     {
-        None = 0,
-        FolderInfo = 1,
-        Permissions = 2,
-        ObjectData = 4,
+        public bool FolderInfoRequested { get; set; }
+        public bool AclRequested { get; set; }
+        public bool ObjectDataRequested { get; set; }
     }
 
-    [Flags]
-    public enum ObjectDataRequestFlags
+    /// <summary>Which parts of object data the server asks for.</summary>
+    [Serializable]
+    public class ObjectDataRequestFlags
     {
-        None = 0,
-        ObjectInfo = 1,
-        Properties = 2,
-        Permissions = 4,
+        public bool ObjectInfoRequested { get; set; }
+        public bool PropertyValuesRequested { get; set; }
+        public bool AclRequested { get; set; }
     }
 
     public enum RelationshipType
@@ -97,6 +97,6 @@ namespace CyviRel.Common.Types
     [Serializable]
     public class AutomaticMetadataResult
     {
-        public List<PropertyValueSuggestion> PropertyValueSuggestions { get; set; } = new List<PropertyValueSuggestion>();
+        public PropertyValueSuggestionCollection PropertyValueSuggestions { get; set; } = new PropertyValueSuggestionCollection();
     }
 }

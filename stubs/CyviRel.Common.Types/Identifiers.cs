@@ -35,7 +35,7 @@ namespace CyviRel.Common.Types
 
     /// <summary>A folder or view of an external repository.</summary>
     [Serializable]
-    public class ExternalRepositoryID : ItemID
+    public class ExternalRepositoryID : ObjID
     {
         public ExternalRepositoryID() { }
 
@@ -82,11 +82,11 @@ namespace CyviRel.Common.Types
     {
         public ObjVerVersionType VersionSpecifier { get; set; }
         public string RepositoryObjectVersionId { get; set; }
-        public string SortKey { get; set; }
+        public long SortKey { get; set; }
 
         public static ObjVerVersion Latest() => new ObjVerVersion { VersionSpecifier = ObjVerVersionType.Latest };
 
-        public static ObjVerVersion Unmanaged(string repositoryObjectVersionId, string sortKey)
+        public static ObjVerVersion Unmanaged(string repositoryObjectVersionId, long sortKey)
             => new ObjVerVersion { VersionSpecifier = ObjVerVersionType.RepoObjVerId, RepositoryObjectVersionId = repositoryObjectVersionId, SortKey = sortKey };
 
         public override string ToString() => VersionSpecifier == ObjVerVersionType.Latest ? "latest" : RepositoryObjectVersionId;
@@ -147,12 +147,12 @@ namespace CyviRel.Common.Types
         public FileVerType FileVerType { get; set; }
         public FileID FileId { get; set; }
         public string RepositoryFileVersionId { get; set; }
-        public string VersionSortKey { get; set; }
+        public long VersionSortKey { get; set; }
 
         public static FileVer Unmanaged(string repositoryFileId)
             => new FileVer { FileVerType = FileVerType.Latest, FileId = new FileID { RepositoryFileId = repositoryFileId } };
 
-        public static FileVer Unmanaged(string repositoryFileId, string repositoryFileVersionId, string versionSortKey)
+        public static FileVer Unmanaged(string repositoryFileId, string repositoryFileVersionId, long versionSortKey)
             => new FileVer { FileVerType = FileVerType.RepoFileVerId, FileId = new FileID { RepositoryFileId = repositoryFileId }, RepositoryFileVersionId = repositoryFileVersionId, VersionSortKey = versionSortKey };
     }
 

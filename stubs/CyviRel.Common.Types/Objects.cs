@@ -10,6 +10,7 @@ namespace CyviRel.Common.Types
     {
         NotSet = 0,
         Matches = 1,
+        ExtIDStatusValid = Matches,
         ExtIDStatusInvalid = 2,
     }
 
@@ -101,6 +102,8 @@ namespace CyviRel.Common.Types
         public string VersionDisplayName { get; set; }
 
         public ObjVer ObjVer => new ObjVer(ObjectLevelInfo.ObjID, Version);
+        public ObjID ObjID => ObjectLevelInfo?.ObjID;
+        public ExternalRepositoryID ExternalRepositoryID { get; set; }
     }
 
     /// <summary>An object version with its flags and base properties.</summary>
@@ -179,6 +182,7 @@ namespace CyviRel.Common.Types
         public string DisplayName { get; set; }
         public ExternalRepositoryID Id { get; set; }
         public string IconId { get; set; }
+        public string RepositoryName { get; set; }
         public ExternalRepositoryID ParentId { get; set; }
         public ObjectVersionExWithProperties ObjectData { get; set; }
     }
@@ -211,6 +215,8 @@ namespace CyviRel.Common.Types
         Ignored = 0,
         AbsoluteTimestamp = 1,
         QueryId = 2,
+        Baseline = 3,
+        FromBeginning = 4,
     }
 
     [Serializable]
@@ -232,10 +238,17 @@ namespace CyviRel.Common.Types
     {
         public LogicalTimestamp() { }
 
-        public LogicalTimestamp(LogicalTimestampString value, LogicalTimestampType type)
+        public LogicalTimestamp(LogicalTimestampString value, LogicalTimestampType type = LogicalTimestampType.AbsoluteTimestamp)
         {
             Value = new LogicalTimestampValue { String = value };
             TimestampType = type;
+        }
+
+        /// <summary>What to compare when two timestamps are compared.</summary>
+        public enum TimestampComparison
+        {
+            CompareAll = 0,
+            CompareRequestProperities = 1,
         }
 
         public LogicalTimestampType TimestampType { get; set; }
@@ -247,11 +260,12 @@ namespace CyviRel.Common.Types
             => TimestampType == type && (Value?.String?.Timestamp == null);
     }
 
-    [Flags]
-    public enum IndexingRequestFlags
+    /// <summary>What an indexing request accepts: modified objects, removed objects.</summary>
+    [Serializable]
+    public class IndexingRequestFlags
     {
-        None = 0,
-        Full = 1,
+        public bool AcceptModifications { get; set; } = true;
+        public bool AcceptDestructions { get; set; } = true;
     }
 
     [Serializable]
@@ -261,14 +275,30 @@ namespace CyviRel.Common.Types
 
         public IndexingRequest(IndexingRequest request, LogicalTimestamp lastVersion)
         {
-            IndexInfo = request.IndexInfo;
-            Flags = request.Flags;
+            ExternalRepository = request.ExternalRepository;
+            IndexedDataType = request.IndexedDataType;
+            ControlFlags = request.ControlFlags;
             LastVersion = lastVersion;
         }
 
-        public IndexInfo IndexInfo { get; set; }
-        public IndexingRequestFlags Flags { get; set; }
+        public string ExternalRepository { get; set; }
+        public IndexedDataType IndexedDataType { get; set; }
+        public IndexingRequestFlags ControlFlags { get; set; } = new IndexingRequestFlags();
         public LogicalTimestamp LastVersion { get; set; }
+
+        /// <summary>Compares two requests: the request properties only, or also the timestamps.</summary>
+        public bool Equals(IndexingRequest other, LogicalTimestamp.TimestampComparison comparison)
+        {
+            if (other == null)
+                return false;
+            bool same = other.ExternalRepository == ExternalRepository && other.IndexedDataType == IndexedDataType
+                && other.ControlFlags?.AcceptModifications == ControlFlags?.AcceptModifications
+                && other.ControlFlags?.AcceptDestructions == ControlFlags?.AcceptDestructions;
+            if (comparison == LogicalTimestamp.TimestampComparison.CompareRequestProperities)
+                return same;
+            return same && other.LastVersion?.TimestampType == LastVersion?.TimestampType
+                && other.LastVersion?.Value?.String?.Timestamp == LastVersion?.Value?.String?.Timestamp;
+        }
     }
 
     /// <summary>A file to index for its contents.</summary>
@@ -372,7 +402,7 @@ namespace CyviRel.Common.Types
         public string Name { get; set; }
         public string AssemblyName { get; set; }
         public string ConfigurationSource { get; set; }
-        public Dictionary<string, string> Configuration { get; set; } = new Dictionary<string, string>();
+        public NamedValueCollection Configuration { get; set; } = new NamedValueCollection();
         public bool IsDefault { get; set; }
     }
 
@@ -388,7 +418,8 @@ namespace CyviRel.Common.Types
         public string RepositorySubjectId { get; set; }
         public AccessControlEntrySubjectType RepositorySubjectType { get; set; }
         public string RepositorySubjectName { get; set; }
-        public int ResolvedId { get; set; }
+        public AccessControlEntrySubjectType InternalSubjectType { get; set; }
+        public uint InternalSubjectId { get; set; }
     }
 
     [Serializable]

@@ -30,6 +30,28 @@ namespace CyviRel.Common.Types
         MFDatatypeMultiLineText = MultiLineText,
     }
 
+    /// <summary>The external id of an item and its status.</summary>
+    [Serializable]
+    public class ExtIdInfo
+    {
+        public string ExtID { get; set; }
+        public ExtIdStatus ExtIDStatus { get; set; }
+    }
+
+    public enum AutomaticPropertyValueType
+    {
+        None = 0,
+        APV_None = None,
+        CalculatedWithVBScript = 1,
+        AutoNumber = 2,
+    }
+
+    [Serializable]
+    public class ObjectTypeFlags
+    {
+        public bool AllowAdding { get; set; } = true;
+    }
+
     [Serializable]
     public class ItemFlags
     {
@@ -43,12 +65,27 @@ namespace CyviRel.Common.Types
     [Serializable]
     public class Lookup
     {
+        public Lookup() { }
+
+        /// <summary>A reference to a found item (value list item or object), in the given version.</summary>
+        public Lookup(ItemInfo item, ObjVerVersion version)
+        {
+            ObjID = new ObjID { Type = item.ValueList, ID = item.ID };
+            Name = item.Name;
+            ObjVerVersion = version;
+        }
+
+        public ObjVerVersion ObjVerVersion { get; set; }
         public ObjID ObjID { get; set; } = new ObjID();
+        public ExtIdInfo ExtIdInfo { get; set; }
+        public string IconID { get; set; }
         public string Name { get; set; }
         public int Version { get; set; } = -1;
         public ItemFlags ItemFlags { get; set; } = new ItemFlags();
     }
 
+    public partial class TypedValue
+    {
     [Serializable]
     public class ValueData
     {
@@ -58,13 +95,14 @@ namespace CyviRel.Common.Types
         public bool? Boolean { get; set; }
         public DateTime? DateTime { get; set; }
         public Lookup Lookup { get; set; }
-        public List<Lookup> Lookups { get; set; }
+        public Lookup[] Lookups { get; set; }
         public bool IsNull => Text == null && Integer == null && Floating == null && Boolean == null && DateTime == null && Lookup == null && Lookups == null;
+    }
     }
 
     /// <summary>A value with its data type.</summary>
     [Serializable]
-    public class TypedValue
+    public partial class TypedValue
     {
         public TypedValue() { Value = new ValueData(); }
 
@@ -81,7 +119,7 @@ namespace CyviRel.Common.Types
                 case double d: Value.Floating = d; break;
                 case DateTime t: Value.DateTime = t; break;
                 case Lookup lookup: Value.Lookup = lookup; break;
-                case IEnumerable<Lookup> lookups: Value.Lookups = lookups.ToList(); break;
+                case IEnumerable<Lookup> lookups: Value.Lookups = lookups.ToArray(); break;
                 default: throw new ArgumentException("Unsupported value: " + value.GetType());
             }
         }
@@ -101,7 +139,7 @@ namespace CyviRel.Common.Types
             switch (DataType)
             {
                 case DataType.Lookup: return Value.Lookup?.Name ?? "";
-                case DataType.MultiSelectLookup: return string.Join("; ", (Value.Lookups ?? new List<Lookup>()).Select(l => l.Name));
+                case DataType.MultiSelectLookup: return string.Join("; ", (Value.Lookups ?? new Lookup[0]).Select(l => l.Name));
                 case DataType.Boolean: return Value.Boolean == true ? "Yes" : "No";
                 case DataType.Integer: case DataType.Integer64: return Value.Integer.ToString();
                 case DataType.Floating: return Value.Floating.ToString();
@@ -161,25 +199,35 @@ namespace CyviRel.Common.Types
     {
         public PropertyValueSuggestion() { }
 
-        public PropertyValueSuggestion(string displayValue, PropertyValue propertyValue, float confidence, bool isTrustedByDefault, bool isNewValue = false)
+        public PropertyValueSuggestion(string displayValue, PropertyValue propertyValue, float quality, bool isTrustedByDefault)
         {
             DisplayValue = displayValue;
             PropertyDef = propertyValue.PropertyDef;
             Value = propertyValue.Value;
-            Confidence = confidence;
+            Quality = quality;
             IsTrustedByDefault = isTrustedByDefault;
-            IsNewValue = isNewValue;
         }
 
-        public PropertyValueSuggestion(int propertyDef, string newValueName, float confidence, bool isTrustedByDefault, bool isNewValue)
-            : this(newValueName, new PropertyValue(propertyDef, new TypedValue(DataType.Text, newValueName)), confidence, isTrustedByDefault, isNewValue) { }
+        /// <summary>A suggestion of a new value list item (or text) that does not exist yet.</summary>
+        public PropertyValueSuggestion(int propertyDef, string newValueName, float quality, bool isTrustedByDefault, bool createsNewValue)
+            : this(newValueName, new PropertyValue(propertyDef, new TypedValue(DataType.Text, newValueName)), quality, isTrustedByDefault)
+        {
+            CreatesNewValue = createsNewValue;
+        }
 
         public string DisplayValue { get; set; }
         public int PropertyDef { get; set; }
         public TypedValue Value { get; set; }
-        public float Confidence { get; set; }
+        public float Quality { get; set; }
         public bool IsTrustedByDefault { get; set; }
-        public bool IsNewValue { get; set; }
+        public bool CreatesNewValue { get; set; }
+    }
+
+    [Serializable]
+    public class PropertyValueSuggestionCollection : List<PropertyValueSuggestion>
+    {
+        public PropertyValueSuggestionCollection() { }
+        public PropertyValueSuggestionCollection(IEnumerable<PropertyValueSuggestion> items) : base(items) { }
     }
 
     /// <summary>A property definition of the vault.</summary>
@@ -192,8 +240,9 @@ namespace CyviRel.Common.Types
         public int ValueList { get; set; }
         public bool AllowForAllObjectTypes { get; set; }
         public int AllowedObjectType { get; set; }
-        public int AutomaticPropertyValueType { get; set; }
+        public AutomaticPropertyValueType AutomaticPropertyValueType { get; set; }
         public bool IsOwnerPropertyDef { get; set; }
+        public bool IsBasedOnValueList => Datatype == DataType.Lookup || Datatype == DataType.MultiSelectLookup;
         public AccessControlList Acl { get; set; } = new AccessControlList();
     }
 
@@ -214,6 +263,8 @@ namespace CyviRel.Common.Types
         public string NameSingular { get; set; }
         public string NamePlural { get; set; }
         public bool External { get; set; }
+        public ObjectTypeFlags ObjectTypeFlags { get; set; } = new ObjectTypeFlags();
+        public AccessControlList AccessControlList { get; set; } = new AccessControlList();
     }
 
     /// <summary>An item of a value list or an object, as found by a search.</summary>
@@ -222,5 +273,6 @@ namespace CyviRel.Common.Types
     {
         public int ID { get; set; }
         public string Name { get; set; }
+        public int ValueList { get; set; }
     }
 }

@@ -33,32 +33,59 @@ namespace CyviRel.Extensibility.ExternalRepositories
     {
         public NamedAclUsage NamedAclUsage { get; set; }
         public int? NamedAclId { get; set; }
+        public bool EnforceAcls { get; set; }
+        public bool EnforceAclsForFolderContents { get; set; }
     }
 
     public class DebugOptionsDeclaration : MarshalByRefObject
     {
         public bool FastFolderCrawlerRefresh { get; set; }
+        public bool ReportMissingPermissionsWhenRetrievingFolderContents { get; set; }
+        public bool ShowErrorsInsteadOfIncompleteMetadata { get; set; }
+        public bool TrackFiles { get; set; }
     }
 
     public class FolderCrawlerOptions : MarshalByRefObject
     {
         public int RefreshPeriodInHours { get; set; } = 23;
         public int NewObjectCheckPeriodInHours { get; set; } = 23;
+        public bool IndexObjectDataAssociatedWithFolders { get; set; }
+    }
+
+    [Serializable]
+    public class IndexingOptions
+    {
+        public bool Enabled { get; set; }
+        public bool NotifyServerAboutChangesDuringIndexing { get; set; }
+        public bool UseFolderCrawler { get; set; }
+        public FolderCrawlerOptions FolderCrawlerOptions { get; set; } = new FolderCrawlerOptions();
     }
 
     [Serializable]
     public class SearchIndexOptions
     {
-        public bool IndexMetadata { get; set; }
-        public bool IndexFileData { get; set; }
-        public FolderCrawlerOptions FolderCrawlerOptions { get; set; }
+        public IndexingOptions MetadataIndexingOptions { get; set; } = new IndexingOptions();
+        public IndexingOptions FiledataIndexingOptions { get; set; } = new IndexingOptions();
+        public bool IndexAccessControlLists { get; set; }
+        public bool EnforceVersionVisibilityToUserInSearches { get; set; }
+        public bool ReactToChangesInObjects { get; set; } = true;
+        public int ErrorLimitInOneBatch { get; set; } = 10;
+    }
+
+    [Serializable]
+    public class AssociationMethod
+    {
+        public string Name { get; set; }
+        public bool Enabled { get; set; }
     }
 
     [Serializable]
     public class AssociationOptions
     {
-        public bool AssociateUsers { get; set; }
-        public bool ReplicateGroups { get; set; }
+        public List<AssociationMethod> AssociationMethods { get; set; } = new List<AssociationMethod>();
+        public bool GroupReplication { get; set; }
+        public bool LoginUserAssociation { get; set; }
+        public LoginGroupAssociation LoginGroupAssociation { get; set; }
     }
 
     /// <summary>The configuration of a repository connection: its name, mappings and options.</summary>
@@ -73,6 +100,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
         public DebugOptionsDeclaration DebugOptions { get; set; } = new DebugOptionsDeclaration();
         public SearchIndexOptions SearchIndexOptions { get; set; } = new SearchIndexOptions();
         public AssociationOptions AssociationOptions { get; set; } = new AssociationOptions();
+        public bool RemoveInvalidCredentials { get; set; }
     }
 
     // ---- connection information ----
@@ -82,15 +110,20 @@ namespace CyviRel.Extensibility.ExternalRepositories
     {
         public string IconId { get; set; }
         public string RootFolderId { get; set; }
-        public AccountCapabilities AccountCapabilities { get; set; }
+        public AccountCapabilities AccountCapabilities { get; set; } = new AccountCapabilities();
     }
 
 
+    /// <summary>An icon of the repository, by its id.</summary>
     [Serializable]
-    public class RepositoryIcon
+    public class RepositoryIcon : IDisposable
     {
-        public string Id { get; set; }
-        public byte[] Data { get; set; }
+        public RepositoryIcon(string iconId, System.Drawing.Icon icon) { IconId = iconId; Icon = icon; }
+
+        public string IconId { get; private set; }
+        public System.Drawing.Icon Icon { get; private set; }
+
+        public void Dispose() { Icon?.Dispose(); }
     }
 
     // ---- object data ----
@@ -150,9 +183,10 @@ namespace CyviRel.Extensibility.ExternalRepositories
     public class PropertyValue
     {
         public PropertyValue() { }
-        public PropertyValue(string name) { Name = name; }
+        public PropertyValue(string propertyName) { PropertyName = propertyName; }
 
-        public string Name { get; set; }
+        public string PropertyName { get; set; }
+        public virtual string DisplayValue => null;
     }
 
     [Serializable]
@@ -162,6 +196,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
         public TextPropertyValue(string name, string value) : base(name) { Value = value; }
 
         public string Value { get; set; }
+        public override string DisplayValue => Value;
     }
 
     /// <summary>The content of a file version, as a stream to read.</summary>
@@ -231,6 +266,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
     public class RepositoryPath
     {
         public List<FolderIdentity> Folders { get; set; } = new List<FolderIdentity>();
+        public string DisplayName { get; set; }
     }
 
     [Serializable]
@@ -261,34 +297,85 @@ namespace CyviRel.Extensibility.ExternalRepositories
     {
         public ObjectVersionDataResponse(ObjectVersionIdentity requestedIdentity, ObjectVersionData result) : base(requestedIdentity, result) { }
         public ObjectVersionDataResponse(ObjectVersionIdentity requestedIdentity, ErrorInfo error) : base(requestedIdentity, error) { }
+        public ObjectVersionDataResponse(ObjectVersionIdentity requestedIdentity, ErrorType error) : base(requestedIdentity, new ErrorInfo(error, error.ToString())) { }
     }
 
     [Serializable]
-    public class ObjectVersionDataResponseCollection : List<ObjectVersionDataResponse> { }
+    public class ObjectVersionDataResponseCollection : List<ObjectVersionDataResponse>
+    {
+        public ObjectVersionDataResponseCollection() { }
+        public ObjectVersionDataResponseCollection(IEnumerable<ObjectVersionDataResponse> items) : base(items) { }
+    }
+
+    public enum UnavailabilityReason
+    {
+        None = 0,
+        NotAvailable = 1,
+    }
 
     /// <summary>The answer to a change of an object: the new version data.</summary>
     [Serializable]
-    public class UpdatedObjectVersionDataResponse : Response<ObjectVersionIdentity, ObjectVersionData>
+    public class UpdatedObjectVersionDataResponse : ObjectVersionDataResponse
     {
         public UpdatedObjectVersionDataResponse(ObjectVersionIdentity requestedIdentity, ObjectVersionData result) : base(requestedIdentity, result) { }
         public UpdatedObjectVersionDataResponse(ObjectVersionIdentity requestedIdentity, ErrorInfo error) : base(requestedIdentity, error) { }
+
+        public UnavailabilityReason UnavailabilityReason { get; set; }
     }
 
     [Serializable]
-    public class UpdatedObjectVersionDataResponseCollection : List<UpdatedObjectVersionDataResponse> { }
+    public class UpdatedObjectVersionDataResponseCollection : List<UpdatedObjectVersionDataResponse>
+    {
+        public UpdatedObjectVersionDataResponseCollection() { }
+        public UpdatedObjectVersionDataResponseCollection(IEnumerable<UpdatedObjectVersionDataResponse> items) : base(items) { }
+    }
 
+    /// <summary>The result of a change of several objects.</summary>
     [Serializable]
-    public class VersionVisibilityCheckResponse
+    public class ObjectOperationResult
+    {
+        public ObjectOperationResult(UpdatedObjectVersionDataResponseCollection data, Exception exception = null)
+        {
+            ObjectVersionData = data;
+            Exception = exception;
+        }
+
+        public UpdatedObjectVersionDataResponseCollection ObjectVersionData { get; private set; }
+        public Exception Exception { get; private set; }
+    }
+
+    /// <summary>Whether a user sees a version and which version is the latest that the user sees.</summary>
+    [Serializable]
+    public class VersionVisibilityCheckResponse : IResponse
     {
         public ObjectVersionIdentity RequestedIdentity { get; set; }
         public bool Visible { get; set; }
+        public ObjectVersionIdentity LatestVisibleVersionIdentity { get; set; }
         public ObjectVersionInfo LatestVisibleVersion { get; set; }
+        public ErrorInfo Error { get; set; }
+        public bool Successful => Error == null;
+
+        Identity IResponse.RequestedIdentity => RequestedIdentity;
+        object IResponse.Result => LatestVisibleVersion;
 
         public static VersionVisibilityCheckResponse CreateVisible(ObjectVersionIdentity identity)
-            => new VersionVisibilityCheckResponse { RequestedIdentity = identity, Visible = true };
+            => new VersionVisibilityCheckResponse { RequestedIdentity = identity, Visible = true, LatestVisibleVersionIdentity = identity };
 
         public static VersionVisibilityCheckResponse CreateObjectNotVisible(ObjectVersionIdentity identity)
             => new VersionVisibilityCheckResponse { RequestedIdentity = identity, Visible = false };
+    }
+
+    /// <summary>Whether the user may read a file version.</summary>
+    [Serializable]
+    public class FileReadAccessResponse : IResponse
+    {
+        public ObjectFileVersionIdentity RequestedIdentity { get; set; }
+        public bool ReadAccessAllowed { get; set; }
+        public ErrorInfo Error { get; set; }
+        public bool Successful => Error == null;
+
+        Identity IResponse.RequestedIdentity => RequestedIdentity;
+        object IResponse.Result => ReadAccessAllowed;
     }
 
     // ---- folder data ----
@@ -297,9 +384,12 @@ namespace CyviRel.Extensibility.ExternalRepositories
     public class FolderInfo
     {
         public FolderIdentity Identity { get; set; }
-        public string DisplayName { get; set; }
+        public string Name { get; set; }
         public string IconId { get; set; }
+        public bool IsRoot { get; set; }
         public RepositoryPath Path { get; set; } = new RepositoryPath();
+
+        public bool IsValid() => Identity != null && !string.IsNullOrEmpty(Identity.Id);
     }
 
     [Serializable]
@@ -328,17 +418,83 @@ namespace CyviRel.Extensibility.ExternalRepositories
     {
         public FolderContents() { }
 
-        public FolderContents(IEnumerable<ObjectVersionDataResponse> objects, IEnumerable<FolderDataResponse> folders)
+        public FolderContents(IEnumerable<ObjectVersionData> objects, IEnumerable<FolderData> folders)
         {
             Objects = objects.ToList();
             Folders = folders.ToList();
         }
 
-        public List<ObjectVersionDataResponse> Objects { get; set; } = new List<ObjectVersionDataResponse>();
-        public List<FolderDataResponse> Folders { get; set; } = new List<FolderDataResponse>();
+        public List<ObjectVersionData> Objects { get; set; } = new List<ObjectVersionData>();
+        public List<FolderData> Folders { get; set; } = new List<FolderData>();
     }
 
     // ---- users and groups ----
+
+    [Serializable]
+    public class UserIdentity : Identity
+    {
+        public UserIdentity(string id) : base(id) { }
+    }
+
+    [Serializable]
+    public class UserGroupIdentity : Identity
+    {
+        public UserGroupIdentity(string id) : base(id) { }
+    }
+
+    [Serializable]
+    public class SubjectAssociationProperty
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+    }
+
+    [Serializable]
+    public class SubjectAssociationPropertyCollection : List<SubjectAssociationProperty> { }
+
+    [Serializable]
+    public class UserInfo
+    {
+        public UserIdentity Identity { get; set; }
+        public string UserName { get; set; }
+        public string FullName { get; set; }
+    }
+
+    [Serializable]
+    public class GroupMemberships
+    {
+        public List<UserGroupInfo> UserGroups { get; set; } = new List<UserGroupInfo>();
+    }
+
+    public enum LoginGroupAssociation
+    {
+        No = 0,
+        Yes = 1,
+        IfNotAvailableFromOtherSources = 2,
+    }
+
+    [Serializable]
+    public class UserData
+    {
+        public UserIdentity Identity => UserInfo?.Identity;
+        public UserInfo UserInfo { get; set; }
+        public GroupMemberships Memberships { get; set; }
+        public SubjectAssociationPropertyCollection AssociationProperties { get; set; } = new SubjectAssociationPropertyCollection();
+    }
+
+    [Serializable]
+    public class UserDataResponse : Response<UserIdentity, UserData>
+    {
+        public UserDataResponse(UserIdentity requestedIdentity, UserData result) : base(requestedIdentity, result) { }
+        public UserDataResponse(UserIdentity requestedIdentity, ErrorInfo error) : base(requestedIdentity, error) { }
+    }
+
+    [Serializable]
+    public class UserGroupDataResponse : Response<UserGroupIdentity, UserGroupData>
+    {
+        public UserGroupDataResponse(UserGroupIdentity requestedIdentity, UserGroupData result) : base(requestedIdentity, result) { }
+        public UserGroupDataResponse(UserGroupIdentity requestedIdentity, ErrorInfo error) : base(requestedIdentity, error) { }
+    }
 
     [Serializable]
     public class UserGroupInfo
@@ -359,6 +515,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
     {
         public UserGroupInfo UserGroupInfo { get; set; }
         public GroupMembers Members { get; set; } = new GroupMembers();
+        public SubjectAssociationPropertyCollection AssociationProperties { get; set; } = new SubjectAssociationPropertyCollection();
     }
 
     // ---- crawling ----
@@ -389,7 +546,7 @@ namespace CyviRel.Extensibility.ExternalRepositories
     }
 
     /// <summary>A crawler that walks the repository from a position it can report and return to.</summary>
-    public abstract class CustomCrawler<TPosition> : MarshalByRefObject, ICrawler, IDisposable
+    public abstract class CustomCrawler<TPosition> : MarshalByRefObject, ICrawler, IDisposable, IFullCrawler
     {
         /// <summary>The current position as JSON (data contract of the position type).</summary>
         public string GetCurrentPositionAsString()
@@ -415,7 +572,13 @@ namespace CyviRel.Extensibility.ExternalRepositories
                 return MoveToPosition((TPosition)serializer.ReadObject(stream));
         }
 
-        public virtual void Dispose() { }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing) { }
 
         public abstract bool HasMoreObjects { get; }
         public abstract bool CanReturnRemovedObjects { get; }
@@ -425,9 +588,21 @@ namespace CyviRel.Extensibility.ExternalRepositories
         public abstract bool MoveToPosition(TPosition position);
     }
 
-    public interface IFullCrawler : ICrawler { }
+    /// <summary>A crawler that goes through the whole repository.</summary>
+    public interface IFullCrawler : ICrawler, IDisposable
+    {
+        string GetCurrentPositionAsString();
+        bool MoveToPosition(string position);
+        void MoveToFirstPosition();
+    }
 
-    public interface IDeltaCrawler : ICrawler { }
+    /// <summary>A crawler that follows the changes of the repository.</summary>
+    public interface IDeltaCrawler : ICrawler, IDisposable
+    {
+        string GetCurrentPositionAsString();
+        bool MoveToPosition(string position);
+        void MoveToLatestPosition();
+    }
 
     // ---- connector contract ----
 
@@ -444,36 +619,64 @@ namespace CyviRel.Extensibility.ExternalRepositories
         RepositoryConnectorDeclaration Declaration { get; }
         bool CanOpenSessions { get; }
         ConnectionInfo GetConnectionInfo();
+        RepositoryIcon GetConnectionIcon();
         AuthenticationInfoCollection GetSupportedAuthentications(AuthenticationReason reason);
-        ITerminology GetTerminology();
+        ITerminology GetTerminology(RepositorySessionInformation sessionInformation);
+        IRepositorySession Open(RepositorySessionInformation sessionInformation);
     }
 
     /// <summary>A session of one user with the repository.</summary>
     public interface IRepositorySession
     {
-        ObjectVersionDataResponseCollection GetObjectData(IReadOnlyList<ObjectVersionIdentity> identities, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        UserData GetCurrentUserData(CyviRel.Extensibility.Hosting.ExternalRepositories.HostUserDataRequest request);
+        IEnumerable<ObjectVersionDataResponse> GetObjectData(IReadOnlyList<ObjectVersionIdentity> identities, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        IEnumerable<VersionVisibilityCheckResponse> GetVersionVisibilityToUser(IReadOnlyList<ObjectVersionIdentity> identities);
+        IEnumerable<FileReadAccessResponse> GetFileReadAccessForUser(IReadOnlyList<ObjectFileVersionIdentity> identities);
+        FileContent DownloadFile(ObjectIdentity objectIdentity, FileVersionIdentity fileIdentity, CyviRel.Extensibility.Hosting.ExternalRepositories.RequestPart objectInfoRequest);
     }
 
     public interface IFolderSource
     {
-        FolderContents GetFolderContents(FolderIdentity folder, CyviRel.Extensibility.Hosting.ExternalRepositories.HostFolderContentsRequest request);
+        FolderContents GetFolderContents(FolderIdentity folder, CyviRel.Extensibility.Hosting.ExternalRepositories.HostFolderContentsRequest request,
+            CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest objectRequest, CyviRel.Extensibility.Hosting.ExternalRepositories.HostFolderDataRequest folderRequest);
         IEnumerable<FolderDataResponse> GetFolderData(IReadOnlyList<FolderIdentity> folders, CyviRel.Extensibility.Hosting.ExternalRepositories.HostFolderDataRequest request);
         IEnumerable<Location> GetFoldersAsLocations(IReadOnlyList<FolderIdentity> folders);
     }
 
-    public interface IObjectController { }
+    /// <summary>A session that can change objects.</summary>
+    public interface IObjectController
+    {
+        ObjectOperationResult CheckOut(IReadOnlyList<ObjectVersionIdentity> objects, bool cancellable, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        ObjectOperationResult CheckIn(IReadOnlyList<ObjectVersionIdentity> objects, bool cancellable, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        ObjectOperationResult UndoCheckout(IReadOnlyList<ObjectVersionIdentity> objects, bool force, bool cancellable, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        ObjectOperationResult DeleteObjects(IReadOnlyList<ObjectVersionIdentity> objects, bool cancellable, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        ObjectOperationResult DestroyObjects(IReadOnlyList<ObjectVersionIdentity> objects, bool cancellable, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        ObjectOperationResult UndeleteObjects(IReadOnlyList<ObjectVersionIdentity> objects, bool cancellable, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        ObjectVersionData RenameObject(ObjectVersionIdentity objectVersion, string newName, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        ObjectVersionData RenameFile(ObjectVersionIdentity objectVersion, FileVersionIdentity fileVersion, string newName, string newExtension, CyviRel.Extensibility.Hosting.ExternalRepositories.HostObjectVersionDataRequest request);
+        ObjectVersionIdentity UploadFile(ObjectVersionIdentity objectVersion, FileVersionIdentity fileVersion, Stream content);
+        bool VerifyCheckedOut(IReadOnlyList<ObjectVersionIdentity> objects);
+    }
 
-    public interface IUserDataSource { }
+    /// <summary>A session that knows the repository's users and groups.</summary>
+    public interface IUserDataSource
+    {
+        IEnumerable<UserDataResponse> GetUserData(IEnumerable<UserIdentity> users, CyviRel.Extensibility.Hosting.ExternalRepositories.HostUserDataRequest request);
+        IEnumerable<UserGroupDataResponse> GetUserGroupData(IEnumerable<UserGroupIdentity> groups, CyviRel.Extensibility.Hosting.ExternalRepositories.HostUserGroupDataRequest request);
+        IEnumerable<UserGroupData> GetAllUserGroupData(CyviRel.Extensibility.Hosting.ExternalRepositories.HostUserGroupDataRequest request);
+    }
 
     public interface IIconProvider
     {
         IEnumerable<RepositoryIcon> GetIcons(IEnumerable<string> iconIds);
     }
 
+    /// <summary>A connection that brings its own crawlers.</summary>
     public interface ICustomCrawling
     {
-        IFullCrawler CreateFullCrawler();
-        IDeltaCrawler CreateDeltaCrawler();
+        bool IsCrawlingAllowed(string repositoryName);
+        IFullCrawler CreateFullCrawler(RepositorySessionInformation sessionInformation);
+        IDeltaCrawler CreateDeltaCrawler(RepositorySessionInformation sessionInformation);
     }
 }
 
@@ -522,7 +725,9 @@ namespace CyviRel.Extensibility.Authentication
     public class AuthenticationInfo
     {
         public string Name { get; set; }
-        public string DisplayName { get; set; }
+        public string ProviderName { get; set; }
+        public bool IsDefault { get; set; }
+        public Dictionary<string, string> Configuration { get; set; } = new Dictionary<string, string>();
     }
 
     [Serializable]

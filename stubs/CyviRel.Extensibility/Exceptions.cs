@@ -56,6 +56,35 @@ namespace CyviRel.Extensibility.ExternalRepositories.Exceptions
         protected NotFoundException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
+    /// <summary>Several connector errors at once (e.g. of parallel tasks).</summary>
+    [Serializable]
+    public class AggregateConnectorException : ConnectorException
+    {
+        public AggregateConnectorException(AggregateException exception)
+            : base(ParseErrorType(exception), exception.Message, exception) { }
+
+        protected AggregateConnectorException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+
+        /// <summary>The error type of the first connector error inside; General if there is none.</summary>
+        public static ErrorType ParseErrorType(AggregateException exception)
+        {
+            foreach (var inner in exception.Flatten().InnerExceptions)
+            {
+                if (inner is ConnectorException connectorException)
+                    return connectorException.ErrorType;
+            }
+            return ErrorType.General;
+        }
+    }
+
+    /// <summary>The connection cannot change objects.</summary>
+    [Serializable]
+    public class ReadOnlyException : ConnectorException
+    {
+        public ReadOnlyException() : base(ErrorType.General, "The repository is read-only.") { }
+        protected ReadOnlyException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+    }
+
     [Serializable]
     public class LockOverriddenException : ConnectorException
     {

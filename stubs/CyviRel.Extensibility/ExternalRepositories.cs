@@ -68,14 +68,14 @@ namespace CyviRel.Extensibility.ExternalRepositories
     [Serializable]
     public class ObjectVersionIdentity : ObjectIdentity
     {
-        public ObjectVersionIdentity(string type, string id, string versionId, string sortKey) : base(type, id)
+        public ObjectVersionIdentity(string type, string id, string versionId, long sortKey) : base(type, id)
         {
             VersionId = versionId;
             SortKey = sortKey;
         }
 
         public string VersionId { get; private set; }
-        public string SortKey { get; private set; }
+        public long SortKey { get; private set; }
         public bool IsLatest => VersionId == null;
 
         public override string ToString() => base.ToString() + (IsLatest ? "" : "@" + VersionId);
@@ -85,21 +85,21 @@ namespace CyviRel.Extensibility.ExternalRepositories
     [Serializable]
     public class FileVersionIdentity : Identity
     {
-        public FileVersionIdentity(string id, string fileVersionId, string sortKey) : base(id)
+        public FileVersionIdentity(string id, string fileVersionId, long sortKey) : base(id)
         {
             FileVersionId = fileVersionId;
             SortKey = sortKey;
         }
 
         public string FileVersionId { get; private set; }
-        public string SortKey { get; private set; }
+        public long SortKey { get; private set; }
         public bool IsLatest => FileVersionId == null;
     }
 
     [Serializable]
-    public class ObjectFileVersionIdentity
+    public class ObjectFileVersionIdentity : Identity
     {
-        public ObjectFileVersionIdentity(ObjectIdentity objectIdentity, FileVersionIdentity fileVersionIdentity)
+        public ObjectFileVersionIdentity(ObjectIdentity objectIdentity, FileVersionIdentity fileVersionIdentity) : base(fileVersionIdentity?.Id)
         {
             ObjectIdentity = objectIdentity;
             FileVersionIdentity = fileVersionIdentity;
@@ -212,11 +212,11 @@ namespace CyviRel.Extensibility.ExternalRepositories
         Deny = 2,
     }
 
-    [Flags]
-    public enum AccountCapabilities
+    /// <summary>What the accounts of a connection can do.</summary>
+    [Serializable]
+    public class AccountCapabilities
     {
-        None = 0,
-        AnyAccountCanFetchAllPermissions = 1,
+        public bool AnyAccountCanFetchAllPermissions { get; set; }
     }
 
     // ---- errors and responses ----

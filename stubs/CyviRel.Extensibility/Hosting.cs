@@ -10,11 +10,11 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
     /// <summary>Identities of the latest versions.</summary>
     public static class Latest
     {
-        public static ObjectVersionIdentity ObjectVersionIdentity(string type, string id) => new ObjectVersionIdentity(type, id, null, null);
+        public static ObjectVersionIdentity ObjectVersionIdentity(string type, string id) => new ObjectVersionIdentity(type, id, null, 0);
 
         public static ObjectVersionIdentity ObjectVersionIdentity(ObjectIdentity identity) => ObjectVersionIdentity(identity.Type, identity.Id);
 
-        public static FileVersionIdentity FileVersionIdentity(string id) => new FileVersionIdentity(id, null, null);
+        public static FileVersionIdentity FileVersionIdentity(string id) => new FileVersionIdentity(id, null, 0);
     }
 
     /// <summary>How a part of a request is to be handled.</summary>
@@ -36,14 +36,26 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
 
         public List<string> Types { get; private set; }
         public List<string> Properties { get; private set; }
-        public RequestPart ObjectInfo { get; private set; } = new RequestPart();
+        public RequestPart ObjectVersionInfo { get; private set; } = new RequestPart();
         public RequestPart PropertiesPart { get; private set; } = new RequestPart();
         public RequestPart Permissions { get; private set; } = new RequestPart();
         public RequestPart Location { get; private set; } = new RequestPart();
         public RequestPart IndexingInfo { get; private set; } = new RequestPart();
 
-        public HostObjectVersionDataRequest SetObjectInfoRequest(RequestPartUsage usage) { ObjectInfo.Usage = usage; return this; }
+        public bool PermissionsRequired => Permissions.Usage == RequestPartUsage.Required;
+        public bool HasRequestedData => new[] { ObjectVersionInfo, PropertiesPart, Permissions, Location, IndexingInfo }.Any(part => part.Usage != RequestPartUsage.NotNeeded);
+
+        public HostObjectVersionDataRequest SetObjectInfoRequest(RequestPartUsage usage) { ObjectVersionInfo.Usage = usage; return this; }
         public HostObjectVersionDataRequest SetPropertiesRequest(RequestPartUsage usage) { PropertiesPart.Usage = usage; return this; }
+
+        /// <summary>Asks for the given properties only.</summary>
+        public HostObjectVersionDataRequest SetPropertiesRequest(RequestPartUsage usage, IEnumerable<string> properties)
+        {
+            PropertiesPart.Usage = usage;
+            if (properties != null)
+                Properties = properties.ToList();
+            return this;
+        }
         public HostObjectVersionDataRequest SetPermissionsRequest(RequestPartUsage usage) { Permissions.Usage = usage; return this; }
         public HostObjectVersionDataRequest SetLocationRequest(RequestPartUsage usage) { Location.Usage = usage; return this; }
         public HostObjectVersionDataRequest SetIndexingInfoRequest(RequestPartUsage usage) { IndexingInfo.Usage = usage; return this; }
@@ -65,6 +77,9 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
         public RequestPart ObjectData { get; private set; } = new RequestPart();
         public HostObjectVersionDataRequest ObjectDataRequest { get; private set; }
 
+        public bool PermissionsRequired => Permissions.Usage == RequestPartUsage.Required;
+        public bool HasRequestedData => FolderInfo.Usage != RequestPartUsage.NotNeeded || Permissions.Usage != RequestPartUsage.NotNeeded || ObjectData.Usage != RequestPartUsage.NotNeeded;
+
         public HostFolderDataRequest SetFolderInfoRequest(RequestPartUsage usage) { FolderInfo.Usage = usage; return this; }
         public HostFolderDataRequest SetPermissionsRequest(RequestPartUsage usage) { Permissions.Usage = usage; return this; }
         public HostFolderDataRequest SetObjectDataRequest(RequestPartUsage usage, HostObjectVersionDataRequest request)
@@ -74,7 +89,14 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
             return this;
         }
 
-        public static HostFolderDataRequest CreateEmpty(RepositoryConnectorDeclaration declaration) => new HostFolderDataRequest(declaration);
+        /// <summary>A request with nothing asked; the object data request of the original is copied (with or without its data parts).</summary>
+        public static HostFolderDataRequest CreateEmpty(HostFolderDataRequest original, ObjectDataRequestCopyBehaviour behaviour)
+        {
+            var result = new HostFolderDataRequest(null);
+            if (behaviour == ObjectDataRequestCopyBehaviour.CopyOriginal)
+                result.SetObjectDataRequest(original.ObjectData.Usage, original.ObjectDataRequest);
+            return result;
+        }
     }
 
     [Serializable]
@@ -94,6 +116,9 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
     {
         public RequestPart UserInfo { get; private set; } = new RequestPart();
         public RequestPart AssociationProperties { get; private set; } = new RequestPart();
+        public RequestPart GroupMemberships { get; private set; } = new RequestPart();
+
+        public HostUserDataRequest SetGroupMemberships(RequestPartUsage usage) { GroupMemberships.Usage = usage; return this; }
 
         public HostUserDataRequest SetUserInfo(RequestPartUsage usage) { UserInfo.Usage = usage; return this; }
         public HostUserDataRequest SetAssociationProperties(RequestPartUsage usage) { AssociationProperties.Usage = usage; return this; }
@@ -106,6 +131,10 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
 
         public RequestPart AssociationProperties { get; private set; } = new RequestPart();
         public RequestPart Members { get; private set; } = new RequestPart();
+        public RequestPart UserGroupInfo { get; private set; } = new RequestPart();
+
+        public HostUserGroupDataRequest SetUserGroupInfoRequest(RequestPartUsage usage) { UserGroupInfo.Usage = usage; return this; }
+        public HostUserGroupDataRequest SetUserGroupMembersRequest(RequestPartUsage usage) { Members.Usage = usage; return this; }
 
         public HostUserGroupDataRequest SetAssociationProperties(RequestPartUsage usage) { AssociationProperties.Usage = usage; return this; }
         public HostUserGroupDataRequest SetMembers(RequestPartUsage usage) { Members.Usage = usage; return this; }

@@ -115,9 +115,20 @@ namespace CyviRel.Extensibility.IntelligenceServices
         }
     }
 
+    /// <summary>How suggestions of a term are matched to vault values.</summary>
     public class MetadataSuggestionAdvancedDeclaration : MarshalByRefObject
     {
         public List<string> IgnoredValues { get; set; } = new List<string>();
+        public double MinConfidence { get; set; } = 0.1;
+        public double MinConfidenceForNewValues { get; set; } = 0.5;
+        public int MinLength { get; set; } = 2;
+        public bool AllowTextBasedMatchingAsFallback { get; set; } = true;
+        public bool AllowNewValuesByTextBasedMatchingAsFallback { get; set; }
+        public bool AllowNewValuesByTextBasedMatchingWithoutPremappedValues { get; set; }
+        public int PartialMatchIgnoreThreshold { get; set; } = 10;
+        public double StartsWithPenalty { get; set; } = 0.9;
+        public bool PenaltyOnExtraCharacters { get; set; } = true;
+        public double ExtraWordPenalty { get; set; } = 0.8;
     }
 
     [Serializable]

@@ -8,7 +8,12 @@ namespace CyviRel.Extensibility.Common
 
 namespace CyviRel.Extensibility.Common.Exceptions
 {
-    internal static class CommonExceptionsNamespace { }
+    /// <summary>CyviRel error codes as HRESULTs.</summary>
+    public static class CyviRelException
+    {
+        /// <summary>The HRESULT of a CyviRel error number (facility ITF, customer bit clear).</summary>
+        public static int GetCyviRelErrorCode(uint error) => unchecked((int)(0x80040000u | (error & 0xFFFFu)));
+    }
 }
 
 namespace CyviRel.Extensibility.Intelligence

@@ -48,10 +48,12 @@ namespace CyviRel.ExternalConnectorHost
 
         /// <summary>Asks the server for the user's authentication data for the repository (from the user, if allowed).</summary>
         public ExtensionAuthenticationResponse GetAuthenticationData(string system, string connectorDescription, PluginInfoCollection pluginInfos,
-            ExplicitLogin explicitLogin, out bool denyUserInteraction)
+            ExplicitLogin explicitLogin, out DenyUserInteraction denyUserInteraction)
         {
-            return this.ServerAccess.GetExtensionAuthenticationFromUser(this.CallInformation, system, connectorDescription, pluginInfos,
-                explicitLogin == ExplicitLogin.Yes, out denyUserInteraction);
+            var response = this.ServerAccess.GetExtensionAuthenticationFromUser(this.CallInformation, system, connectorDescription, pluginInfos,
+                explicitLogin == ExplicitLogin.Yes, out bool deny);
+            denyUserInteraction = deny ? DenyUserInteraction.Yes : DenyUserInteraction.No;
+            return response;
         }
 
         public bool AddOrUpdateExtensionAuthentication(int userId, ExtensionAuthenticationSpecialUserType userType, string system,

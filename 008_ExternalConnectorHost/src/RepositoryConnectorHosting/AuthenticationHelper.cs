@@ -8,6 +8,7 @@ using CyviRel.Extensibility.Hosting.ExternalRepositories;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ExtensionAuthenticationSpecialUserType = CyviRel.Common.Types.ExtensionAuthenticationSpecialUserType;
 
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {

@@ -1,6 +1,6 @@
 // Stand-in for the vault server's COM client API (CyviRelAPI, not shipped with these files):
 // what 008 asks of a vault: its name, named value storage, a copy of a session (CloneFrom),
-// typed values, and passing a vault to a vault application's AppDomain (by vault GUID and user).
+// typed values, and passing a vault to a vault application's AppDomain (by reference).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,29 +9,14 @@ using System.Runtime.Serialization;
 
 namespace CyviRelAPI
 {
-    [Serializable]
-    public partial class Vault : ISerializable
+    /// <summary>A vault session; other AppDomains (vault applications) reach it by reference, as they reach the COM object.</summary>
+    public partial class Vault : MarshalByRefObject
     {
         /// <summary>A vault not yet logged in (see <see cref="CloneFrom"/>).</summary>
         protected Vault() { }
 
-        /// <summary>In another AppDomain the vault is the same vault of that domain's server data, for the same user.</summary>
-        protected Vault(SerializationInfo info, StreamingContext context)
-        {
-            string guid = info.GetString("Guid");
-            string userName = info.GetString("User");
-            Application = new CyviRelServerApplication();
-            Data = Application.Data.Vaults.First(v => v.Guid == guid);
-            User = Application.Data.Users.FirstOrDefault(u => u.UserName == userName);
-            Application.LogInAs(User);
-            ObjectPropertyOperations = new VaultObjectPropertyOperations(this);
-        }
-
-        void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)
-        {
-            info.AddValue("Guid", Data?.Guid);
-            info.AddValue("User", User?.UserName);
-        }
+        /// <summary>The vault lives as long as the server keeps it.</summary>
+        public override object InitializeLifetimeService() { return null; }
 
         public string Name { get { return Data.Name; } }
 
@@ -49,17 +34,9 @@ namespace CyviRelAPI
         }
     }
 
-    [Serializable]
     public partial class VaultClass
     {
         public VaultClass() { }
-
-        protected VaultClass(SerializationInfo info, StreamingContext context) : base(info, context) { }
-    }
-
-    public partial class CyviRelServerApplication
-    {
-        internal void LogInAs(UserData user) { Connected(user); }
     }
 
     internal partial class VaultData

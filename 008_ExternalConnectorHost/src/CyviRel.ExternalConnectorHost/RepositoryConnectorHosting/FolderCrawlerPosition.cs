@@ -7,7 +7,7 @@ using CyviRel.Extensibility.ExternalRepositories;
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {
     [DataContract]
-    public class FolderCrawlerPosition
+    public partial class FolderCrawlerPosition
     {
         [DataMember(IsRequired = false, Name = "createdAtUtc")]
         public DateTime CreatedAtUtc { get; set; }

@@ -133,7 +133,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			for (var i = 0; i < responses.Count; i++)
 			{
 				// Extension data verification and translation
-				responses[i].ThrowIfFailed(ignoreExtensionErrors: (missingMappings == MissingMappings.Ignore));
+				responses[i].ThrowIfFailed(canAcceptMissingItems: (missingMappings == MissingMappings.Ignore));
 
 				if (!responses[i].Successful)
 				{

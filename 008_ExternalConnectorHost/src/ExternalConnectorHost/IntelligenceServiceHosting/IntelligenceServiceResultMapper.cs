@@ -6,6 +6,7 @@ using CyviRel.Extensibility.Terminologies;
 using CyviRel.Extensibility.Applications;
 using CyviRel.Extensibility.IntelligenceServices;
 using CyviRel.Common.Types;
+using PropertyValue = CyviRel.Common.Types.PropertyValue;
 
 namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 {

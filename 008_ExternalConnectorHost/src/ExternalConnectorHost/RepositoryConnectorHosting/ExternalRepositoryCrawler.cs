@@ -7,10 +7,11 @@ using CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain;
 using ConnectorCallResult = CyviRel.Extensibility.ExternalRepositories.CallResult<CyviRel.Common.Types.ObjID>;
 using System.Linq;
 using System.Diagnostics;
+using FolderContents = CyviRel.Extensibility.ExternalRepositories.FolderContents;
 
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {
-	public class FolderCrawler : CustomCrawler<FolderCrawlerPosition>
+	public partial class FolderCrawler : CustomCrawler<FolderCrawlerPosition>
 	{
 		private const int MaximumBatchProcessingTimeInMilliseconds = 15000;
 		private const int ModifiedCheckGranularityInMinutes = 3;

@@ -884,7 +884,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                         var successCases = output.ObjectVersionData.TrapErrors(errorTrap);
                         outputCollection = successCases.Select(item =>
                         {
-                            return MappingHelper.ConvertUpdateInfoToExtObjectInfo(ctx, item, context, success: true);
+                            return MappingHelper.ConvertUpdateInfoToExtObjectInfo(ctx, item, context, updateUnsetPermissions: true);
                         }).ToList();
                     }
                     else
@@ -936,7 +936,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                         var successCases = output.ObjectVersionData.TrapErrors(errorTrap);
                         outputCollection = successCases.Select(item =>
                         {
-                            return MappingHelper.ConvertUpdateInfoToExtObjectInfo(ctx, item, context, success: true);
+                            return MappingHelper.ConvertUpdateInfoToExtObjectInfo(ctx, item, context, updateUnsetPermissions: true);
                         }).ToList();
                     }
                     else
@@ -1021,7 +1021,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                 {
                     if (!context.AcquireObjectController().VerifyCheckedOut(ids.ToList()))
                     {
-                        throw new Exceptions.LockOverriddenException();
+                        throw new CyviRel.Extensibility.ExternalRepositories.Exceptions.LockOverriddenException();
                     }
                 });
         }
@@ -1746,7 +1746,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                 .Where(r => !r.Visible)
                 .Select(r => new ObjectVersionDataResponse(
                     r.RequestedIdentity,
-                    new CyviRel.Extensibility.ExternalRepositories.ErrorInfo(ErrorType.ObjectNotFound, new Exceptions.NotFoundException())));
+                    new CyviRel.Extensibility.ExternalRepositories.ErrorInfo(ErrorType.ObjectNotFound, new CyviRel.Extensibility.ExternalRepositories.Exceptions.NotFoundException())));
             var visibleIds = visibility
                 .Where(r => r.Visible)
                 .Select(r => r.RequestedIdentity)
@@ -2381,7 +2381,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             }
             if (!existsInLatestService)
             {
-                throw new Exceptions.NotFoundException(string.Format(ErrorStrings.ConnectionNotFound, connectionId));
+                throw new CyviRel.Extensibility.ExternalRepositories.Exceptions.NotFoundException(string.Format(ErrorStrings.ConnectionNotFound, connectionId));
             }
             else if (result == null || !result.Value.CanOpenSessions)
             {

@@ -43,7 +43,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			}
 		}
 
-		public override void ThrowIfFailed(bool canAcceptMissingItems)
+		public override void ThrowIfFailed(bool canAcceptMissingItems = false)
 		{
 			foreach (var result in this)
 			{

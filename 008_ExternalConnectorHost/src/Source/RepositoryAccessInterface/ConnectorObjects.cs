@@ -318,7 +318,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             UseObjectVersionInfo,
         }
 
-        internal static DateTime GetLastChangeForIndexing(this ObjectVersionData objectData, LastChangeUnavailable unavailableBehavior)
+        internal static DateTime GetLastChangeForIndexing(this ObjectVersionData objectData, LastChangeUnavailable unavailableBehavior = LastChangeUnavailable.UseObjectVersionInfo)
         {
             if (objectData.IndexingInfo != null)
             {
@@ -362,7 +362,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             return connectorType + ObjectTypeSeparator + connectorId;
         }
 
-        internal static ObjectIdentity ToIdentity(this ObjID objId, bool includeVersion)
+        internal static ObjectIdentity ToIdentity(this ObjID objId, bool includeVersion = true)
         {
             var objVer = objId as ObjVer;
             if (includeVersion && null != objVer)
@@ -512,7 +512,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             return false;
         }
 
-        internal static void ThrowIfFailed(this IResponse result, bool canAcceptMissingItems)
+        internal static void ThrowIfFailed(this IResponse result, bool canAcceptMissingItems = false)
         {
             var error = result.Error;
             if (error != null)

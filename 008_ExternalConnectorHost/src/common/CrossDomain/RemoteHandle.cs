@@ -13,7 +13,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain
         /// <param name="reference">The reference to the handle.</param>
         /// <param name="domain">The remote domain that holds the reference.</param>
         /// <returns>A newly created handle.</returns>
-        public static RemoteHandle<TType> Wrap<TType>(TType reference, RemoteDomain domain)
+        public static RemoteHandle<TType> Wrap<TType>(this TType reference, RemoteDomain domain)
             where TType : class
         {
             return new RemoteHandle<TType>(reference, domain);

@@ -469,10 +469,10 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                 {
                     RepositoryConnectorHost.InvalidateConnection(
                         operationContext,
-                        factory: null,
+                        serviceCBN: null,
                         applicationGuid: Guid.Empty,
                         connectionId: removedConnectionId,
-                        recreateConnection: false);
+                        recreate: false);
                 }
             }
         }

@@ -473,7 +473,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// <exception cref="InvalidPropertyValueException">The call failed because of invalid property values in the <paramref name="orderedHandler" /> return value.</exception>
         /// <exception cref="RequiredPropertyMissingException">The call failed because of missing properties in the <paramref name="orderedHandler" /> return value.</exception>
         /// <exception cref="InvalidOperationException">The event raising code did not found an appropriate event handler to raise an event.</exception>
-        public IEnumerable<TMFilesResult> ForObjectIdentifiersBySystem<TMFilesId, TConnectorIdentity, TConnectorResult, TMFilesResult>(CallContext ctx, IEnumerable<TMFilesId> objIDs, ObjectAccess requiredAccess, LocationRequired locationRequired, DenyUserInteraction denyUserInteraction, Func<IReadOnlyCollection<TConnectorIdentity>, RepositoryConnectorContext, IEnumerable<TConnectorResult>> unorderedHandler, Func<IEnumerable<TConnectorResult>, RepositoryConnectorContext, IEnumerable<TMFilesResult>> orderedHandler, Func<IEnumerable<TMFilesId>, IEnumerable<TMFilesResult>> errorHandler) where TMFilesId : ObjID where TConnectorIdentity : ObjectIdentity where TConnectorResult : class, IResponse
+        public IEnumerable<TMFilesResult> ForObjectIdentifiersBySystem<TMFilesId, TConnectorResult, TMFilesResult>(CallContext ctx, IEnumerable<TMFilesId> objIDs, ObjectAccess requiredAccess, LocationRequired locationRequired, DenyUserInteraction denyUserInteraction, Func<IReadOnlyCollection<ObjectVersionIdentity>, RepositoryConnectorContext, IEnumerable<TConnectorResult>> unorderedHandler, Func<IEnumerable<TConnectorResult>, RepositoryConnectorContext, IEnumerable<TMFilesResult>> orderedHandler, Func<IEnumerable<TMFilesId>, IEnumerable<TMFilesResult>> errorHandler) where TMFilesId : ObjID where TConnectorResult : class, IResponse
         {
             var systemSplitter = new SystemObjectSplitter<TMFilesId, TMFilesResult>(this.objectTracker);
             systemSplitter.SetTargets(objIDs.ToList());
@@ -495,7 +495,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// <param name="objIDs">The identifiers of objects to process.</param>
         /// <param name="requiredAccess">Access level required from the connected repository when using a non system authentication. The access is checked based on repository logic which may be different than CyviRel access.</param>
         /// <param name="handler">The delegate to execute in an unspecified order.</param>
-        public void ForObjectIdentifiersBySystemNoReturn<TMFilesId, TConnectorIdentity>(CallContext ctx, IEnumerable<TMFilesId> objIDs, ObjectAccess requiredAccess, Action<IReadOnlyCollection<TConnectorIdentity>, RepositoryConnectorContext> handler) where TMFilesId : ObjID where TConnectorIdentity : ObjectIdentity
+        public void ForObjectIdentifiersBySystemNoReturn<TMFilesId>(CallContext ctx, IEnumerable<TMFilesId> objIDs, ObjectAccess requiredAccess, Action<IReadOnlyCollection<ObjectVersionIdentity>, RepositoryConnectorContext> handler) where TMFilesId : ObjID
         {
             var systemSplitter = new SystemObjectSplitter<TMFilesId, bool>(this.objectTracker);
             systemSplitter.SetTargets(objIDs.ToList());

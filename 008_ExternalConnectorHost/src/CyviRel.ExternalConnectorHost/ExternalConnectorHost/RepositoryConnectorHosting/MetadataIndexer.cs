@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CyviRel.Common.Types;
 using CyviRel.Extensibility.ExternalRepositories;
+using PropertyValue = CyviRel.Common.Types.PropertyValue;
 
 namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 {
