@@ -45,8 +45,8 @@ namespace CyviRelAPI
         public Dictionary<string, Dictionary<string, string>> NamedValues = new Dictionary<string, Dictionary<string, string>>();
     }
 
-    /// <summary>The vault's named value storage.</summary>
-    public partial class VaultNamedValueStorageOperations
+    /// <summary>The vault's named value storage (reached from other AppDomains by reference).</summary>
+    public partial class VaultNamedValueStorageOperations : MarshalByRefObject
     {
         private readonly VaultData data;
 

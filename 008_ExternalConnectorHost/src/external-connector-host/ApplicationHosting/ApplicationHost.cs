@@ -159,7 +159,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                 this.RepositoryConnectorHost = null;
 
                 // Release the COM object of the permanent vault.
-                if (this.permanentVault is MarshalByRefObject)
+                if (Marshal.IsComObject(this.permanentVault))
                 {
                     Marshal.ReleaseComObject(this.permanentVault);
                 }
@@ -465,7 +465,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                 }
 
                 // Removed connections need special attention to be invalidated.
-                foreach (var removedConnectionId in RepositoryConnectorHost.FindRemovedConnections(allConnectionIdsCBN))
+                foreach (var removedConnectionId in RepositoryConnectorHost?.FindRemovedConnections(allConnectionIdsCBN) ?? Enumerable.Empty<string>())
                 {
                     RepositoryConnectorHost.InvalidateConnection(
                         operationContext,
@@ -670,7 +670,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
 
                             try
                             {
-                                RepositoryConnectorHost.InvalidateConnection(
+                                RepositoryConnectorHost?.InvalidateConnection(
                                     operationContext,
                                     (IRepositoryConnectorService)repositoryConnectorService,
                                     applicationGuid,
