@@ -37,7 +37,7 @@ namespace ExternalConnectorHost.Example
             }
 
             // The vault server's side: its vault session, data access and settings.
-            var server = new VaultServer(VaultServer.LogIn("Sample Vault", "admin", "admin"));
+            var server = new ConnectorHostServer(ConnectorHostServer.LogIn("Sample Vault", "admin", "admin"));
             SeedSettings(server.Vault, root);
 
             var host = new ApplicationHost();
@@ -80,7 +80,7 @@ namespace ExternalConnectorHost.Example
             return exitCode;
         }
 
-        private static string RunJob(ApplicationHost host, VaultServer server, Guid application, System.Collections.Generic.List<string> args)
+        private static string RunJob(ApplicationHost host, ConnectorHostServer server, Guid application, System.Collections.Generic.List<string> args)
         {
             string job = args[0];
             string argument = args.Count > 1 ? args[1] : null;

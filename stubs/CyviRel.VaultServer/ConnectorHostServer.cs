@@ -13,7 +13,7 @@ using CyviRelAPI;
 
 namespace CyviRel.VaultServer
 {
-    public class VaultServer
+    public class ConnectorHostServer
     {
         /// <summary>Logs in to the vault by name with a vault account, as the server's own sessions do.</summary>
         public static Vault LogIn(string vaultName, string userName, string password)
@@ -29,7 +29,7 @@ namespace CyviRel.VaultServer
             throw new ArgumentException("No vault named " + vaultName + ".");
         }
 
-        public VaultServer(Vault vault)
+        public ConnectorHostServer(Vault vault)
         {
             this.Vault = vault;
             this.DataAccess = new ServerVaultDataAccess(vault);
