@@ -10,6 +10,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading.Tasks;
+    using ExtensionAuthenticationSpecialUserType = CyviRel.Common.Types.ExtensionAuthenticationSpecialUserType;
     using Latest = CyviRel.Extensibility.Hosting.ExternalRepositories.Latest;
 
     public static class ExtensionMethods
@@ -317,7 +318,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             UseObjectVersionInfo,
         }
 
-        internal static DateTime GetLastChangeForIndexing(this ObjectVersionData objectData, LastChangeUnavailable unavailableBehavior)
+        internal static DateTime GetLastChangeForIndexing(this ObjectVersionData objectData, LastChangeUnavailable unavailableBehavior = LastChangeUnavailable.UseObjectVersionInfo)
         {
             if (objectData.IndexingInfo != null)
             {
@@ -361,7 +362,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             return connectorType + ObjectTypeSeparator + connectorId;
         }
 
-        internal static ObjectIdentity ToIdentity(this ObjID objId, bool includeVersion)
+        internal static ObjectIdentity ToIdentity(this ObjID objId, bool includeVersion = true)
         {
             var objVer = objId as ObjVer;
             if (includeVersion && null != objVer)
@@ -511,7 +512,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             return false;
         }
 
-        internal static void ThrowIfFailed(this IResponse result, bool canAcceptMissingItems)
+        internal static void ThrowIfFailed(this IResponse result, bool canAcceptMissingItems = false)
         {
             var error = result.Error;
             if (error != null)

@@ -24,7 +24,6 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
     using System.Runtime.Remoting.Lifetime;
     using System.Security.Policy;
     using System.Threading;
-    using MFSystem = CyviRel.System;
 
     /// <summary>
     /// Handles the application lifecycle.
@@ -160,7 +159,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                 this.RepositoryConnectorHost = null;
 
                 // Release the COM object of the permanent vault.
-                if (this.permanentVault is MarshalByRefObject)
+                if (Marshal.IsComObject(this.permanentVault))
                 {
                     Marshal.ReleaseComObject(this.permanentVault);
                 }
@@ -466,14 +465,14 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                 }
 
                 // Removed connections need special attention to be invalidated.
-                foreach (var removedConnectionId in RepositoryConnectorHost.FindRemovedConnections(allConnectionIdsCBN))
+                foreach (var removedConnectionId in RepositoryConnectorHost?.FindRemovedConnections(allConnectionIdsCBN) ?? Enumerable.Empty<string>())
                 {
                     RepositoryConnectorHost.InvalidateConnection(
                         operationContext,
-                        factory: null,
+                        serviceCBN: null,
                         applicationGuid: Guid.Empty,
                         connectionId: removedConnectionId,
-                        recreateConnection: false);
+                        recreate: false);
                 }
             }
         }
@@ -671,7 +670,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
 
                             try
                             {
-                                RepositoryConnectorHost.InvalidateConnection(
+                                RepositoryConnectorHost?.InvalidateConnection(
                                     operationContext,
                                     (IRepositoryConnectorService)repositoryConnectorService,
                                     applicationGuid,
