@@ -42,6 +42,8 @@ namespace CyviRel.AuthenticationProviders
         public IStringList Keys { get { return keys; } }
 
         public bool Contains(string key) { return values.ContainsKey(key); }
+
+        public void Add(string key, string value) { this[key] = value; }
     }
 
     /// <summary>0-based, as the callers index it.</summary>

@@ -7,6 +7,7 @@ using PRIVITOR.Utils;
 using System.Web;
 using PRIVITOR.LicensingIntegration;
 using CyviRel.Web.Service;
+using Structs = CyviRel.Web.Service.Structs;
 
 namespace PRIVITOR.RestHandlers
 {

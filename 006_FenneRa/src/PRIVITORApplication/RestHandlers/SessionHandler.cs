@@ -477,7 +477,7 @@ namespace PRIVITOR.RestHandlers
             try
             {
                 var account = LogicContext.CyviRelApplication.LoginAccountOperations.GetLoginAccount(LogicContext.Vault.SessionInfo.AccountName);
-                sessionInfo.IsAdminUser = ((account.ServerRoles & MFServerRole.MFServerRoleSystemAdmin) == MFServerRole.MFServerRoleSystemAdmin);
+                sessionInfo.IsAdminUser = ((account.ServerRoles & MFLoginServerRole.MFLoginServerRoleSystemAdministrator) == MFLoginServerRole.MFLoginServerRoleSystemAdministrator);
                 sessionInfo.FullName = account.FullName;
             }
             catch

@@ -24,6 +24,7 @@ using SFTextPreview;
 using ObjVer = CyviRelAPI.ObjVer;
 using ObjectVersion = CyviRel.Web.Service.Structs.ObjectVersion;
 using PropertyValue = CyviRel.Web.Service.Structs.PropertyValue;
+using FolderContentItems = CyviRel.Web.Service.Structs.FolderContentItems;
 namespace PRIVITOR.RestHandlers
 {
 	public partial class ObjectHandler : RestHandler
