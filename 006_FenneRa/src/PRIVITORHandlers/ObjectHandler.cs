@@ -17,6 +17,7 @@ using Vault = CyviRelAPI.Vault;
 using PropertyValue = CyviRel.Web.Service.Structs.PropertyValue;
 using ObjectVersion = CyviRel.Web.Service.Structs.ObjectVersion;
 using TypedValue = CyviRel.Web.Service.Structs.TypedValue;
+using VersionComment = CyviRelAPI.VersionComment;
 
 namespace PRIVITOR.RestHandlers
 {

@@ -117,6 +117,7 @@ namespace CyviRelAPI
     public enum MFNamedValueType
     {
         MFConfigurationValue = 1,
+        MFUserDefinedValue = 2,
     }
 
     public enum MFObjVerVersionType

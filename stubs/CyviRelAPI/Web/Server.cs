@@ -137,6 +137,20 @@ namespace CyviRelAPI
         public string GetLocaleSpecificDateFormat() { return System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern; }
     }
 
+    public partial class SharedLinkPublicOperations
+    {
+        public FileDownloadSession DownloadSharedFileInBlocks_Begin(Guid vaultGuid, string accessKey, object version)
+        {
+            SharedLinkPublicInfo info = GetSharedLinkInfo(vaultGuid, accessKey, version);
+            return new FileDownloadSession { DownloadID = 1, FileSize = info.Content.Length };
+        }
+
+        public byte[] DownloadSharedFileInBlocks_ReadBlock(Guid vaultGuid, string accessKey, int downloadID, int blockSize, long offset)
+        {
+            return GetSharedLinkInfo(vaultGuid, accessKey, null).Content.Skip((int)offset).Take(blockSize).ToArray();
+        }
+    }
+
     internal partial class ServerData
     {
         public List<string> PasswordResetRequests = new List<string>();

@@ -265,12 +265,17 @@ namespace CyviRelAPI
         public ObjectVersions GetAsObjectVersions() { return ObjectVersions; }
     }
 
-    public partial class VersionComment
+    /// <summary>A version's comment (an interface, as in the COM API, so that it can have a member of its own name).</summary>
+    public partial interface VersionComment
+    {
+        ObjVer ObjVer { get; }
+        PropertyValue VersionComment { get; }
+    }
+
+    public partial class VersionCommentClass : VersionComment
     {
         public ObjVer ObjVer { get; set; }
-        public PropertyValue VersionComment_ { get; set; }
-        public PropertyValue LastModifiedBy { get; set; }
-        public PropertyValue StatusChanged { get; set; }
+        public PropertyValue VersionComment { get; set; }
     }
 
     public partial class VersionComments : ComList<VersionComment> { }
@@ -398,6 +403,9 @@ namespace CyviRelAPI
         public string TimeZone { get; set; }
 
         /// <summary>Whether the user's rights in a list allow the access (full-control users may do everything).</summary>
+        /// <summary>No substitutes are kept here: only the user stands for the user.</summary>
+        public bool IsLoggedOnUserSubstituteOfUser(int userID) { return userID == UserID; }
+
         public bool CheckObjectAccess(AccessControlList acl, MFObjectAccess access)
         {
             return acl == null || acl.Allows(UserID, access) || (VaultRoles & MFUserAccountVaultRole.MFUserAccountVaultRoleFullControl) != 0;
@@ -410,6 +418,8 @@ namespace CyviRelAPI
         internal Dictionary<int, MFObjectAccess> Entries = new Dictionary<int, MFObjectAccess>();
         public bool IsNamedACL { get; set; }
         public int NamedACLID { get; set; }
+
+        public void SetEntry(int userID, MFObjectAccess access) { Entries[userID] = access; }
 
         public bool Allows(int userID, MFObjectAccess access)
         {
@@ -470,7 +480,7 @@ namespace CyviRelAPI
         public int DataAnyFieldFTSFlags { get; set; }
 
         public MFDataFunction DataPropertyValueDataFunction { get; set; }
-        public void SetTypedValueExpression(MFDataType dataType, int valueList, MFParentChildBehavior behavior, object dataFunctionCall) { Type = MFExpressionType.MFExpressionTypeTypedValue; }
+        public void SetTypedValueExpression(MFDataType dataType, int valueList, MFParentChildBehavior behavior, object dataFunctionCall = null) { Type = MFExpressionType.MFExpressionTypeTypedValue; }
         public void SetPropertyValueExpression(int propertyDef, MFParentChildBehavior behavior, object dataFunctionCall = null) { Type = MFExpressionType.MFExpressionTypePropertyValue; DataPropertyValuePropertyDef = propertyDef; }
         public void SetStatusValueExpression(MFStatusType statusType, object dataFunctionCall = null) { Type = MFExpressionType.MFExpressionTypeStatusValue; DataStatusValueType = statusType; }
         public void SetAnyFieldExpression(MFFullTextSearchFlags flags) { Type = MFExpressionType.MFExpressionTypeAnyField; DataAnyFieldFTSFlags = (int)flags; }
@@ -589,7 +599,7 @@ namespace CyviRelAPI
         public int FlagsEx { get; set; }
         public AccessControlList AccessControlListToSet { get; set; }
 
-        public void SetWithPermissions(ObjVer objVer, bool allowModifyingCheckedInObject, PropertyValues propertyValues, AccessControlList acl)
+        public void SetWithPermissions(ObjVer objVer, bool allowModifyingCheckedInObject, bool a, PropertyValues propertyValues, bool b, IDs ids, MFObjectOperationFlags flags, MFACLEnforcingMode mode, AccessControlList acl)
         {
             ObjVer = objVer;
             PropertyValuesToSet = propertyValues;

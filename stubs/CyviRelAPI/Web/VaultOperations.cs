@@ -143,7 +143,7 @@ namespace CyviRelAPI
             return vault.ToObjectVersion(data, version);
         }
 
-        public ObjectVersion GetObjectInfo(ObjVer objVer, bool latestVersion, bool updateFromServer = false)
+        public ObjectVersion GetObjectInfo(ObjVer objVer, bool latestVersion = false, bool updateFromServer = false)
         {
             return Info(latestVersion ? new ObjVer { Type = objVer.Type, ID = objVer.ID } : objVer);
         }
@@ -165,7 +165,7 @@ namespace CyviRelAPI
             return Info(new ObjVer { Type = objID.Type, ID = objID.ID }).ObjVer;
         }
 
-        public ObjectVersionAndPropertiesOfMultipleObjects GetObjectVersionAndPropertiesOfMultipleObjects(ObjVers objVers, bool latestVersions, bool allowMissing, bool updateFromServer = false)
+        public ObjectVersionAndPropertiesOfMultipleObjects GetObjectVersionAndPropertiesOfMultipleObjects(ObjVers objVers, bool latestVersions, bool allowMissing, bool updateFromServer = false, bool notifyViewedByUser = false)
         {
             var result = new ObjectVersionAndPropertiesOfMultipleObjects();
             foreach (ObjVer objVer in objVers)
@@ -275,6 +275,18 @@ namespace CyviRelAPI
         {
             ObjectData data = vault.GetObjectData(objVer.Type, objVer.ID);
             return new ObjectVersionPermissions { ObjVer = Info(objVer).ObjVer, AccessControlList = data.ACL() };
+        }
+
+        /// <summary>Gives the object the named access control list (0 removes it).</summary>
+        public ObjectVersion ChangePermissionsToNamedACL(ObjVer objVer, int namedACL, bool changeAllVersions)
+        {
+            ObjectData data = vault.GetObjectData(objVer.Type, objVer.ID);
+            if (!vault.SessionInfo.CheckObjectAccess(data.ACL(), MFObjectAccess.MFObjectAccessChangePermissions))
+                throw new COMException("Access denied: the user may not change the permissions of the object.", Vault.AccessDenied);
+            if (namedACL != 0 && !vault.Data.NamedACLs.Any(a => a.ID == namedACL))
+                throw new COMException("Not found: named access control list " + namedACL + ".", Vault.NotFound);
+            data.NamedACL = namedACL;
+            return vault.ToObjectVersion(data, data.Versions.Last());
         }
 
         public ObjectVersions GetRelationships(ObjVer objVer, MFRelationshipsMode mode)
@@ -392,7 +404,7 @@ namespace CyviRelAPI
                     continue;
                 var comment = new PropertyValueClass { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefVersionComment };
                 comment.TypedValue.SetValue(MFDataType.MFDatatypeMultiLineText, Convert.ToString(text));
-                comments.Add(-1, new VersionComment { ObjVer = new ObjVer { Type = data.Type, ID = data.ID, Version = version.Version }, VersionComment_ = comment });
+                comments.Add(-1, new VersionCommentClass { ObjVer = new ObjVer { Type = data.Type, ID = data.ID, Version = version.Version }, VersionComment = comment });
             }
             return comments;
         }
@@ -462,10 +474,12 @@ namespace CyviRelAPI
             return data.Versions.Last();
         }
 
-        public ObjectVersion AddEmptyFile(ObjVer objVer, string title, string extension)
+        /// <summary>Adds an empty file to the checked-out object; returns the new file's identity.</summary>
+        public FileVer AddEmptyFile(ObjVer objVer, string title, string extension)
         {
-            CheckedOut(objVer).Files.Add(new FileData { ID = vault.Data.NextFileID(), Version = 1, Title = title, Extension = extension, Bytes = new byte[0] });
-            return vault.ObjectOperations.GetObjectInfo(objVer, true);
+            var file = new FileData { ID = vault.Data.NextFileID(), Version = 1, Title = title, Extension = extension, Bytes = new byte[0] };
+            CheckedOut(objVer).Files.Add(file);
+            return new FileVer { ID = file.ID, Version = file.Version };
         }
 
         public ObjectVersion RemoveFile(ObjVer objVer, FileVer fileVer)
@@ -543,6 +557,12 @@ namespace CyviRelAPI
             }
         }
 
+        public FileDownloadSession DownloadFileInBlocks_BeginEx2(ObjID objID, FileVer fileVer)
+        {
+            vault.GetObjectData(objID.Type, objID.ID);
+            return DownloadFileInBlocks_Begin(fileVer.ID, fileVer.Version);
+        }
+
         public byte[] DownloadFileInBlocks_ReadBlock(int downloadID, int blockSize, long offset)
         {
             lock (uploads)
@@ -617,6 +637,9 @@ namespace CyviRelAPI
                         case MFStatusType.MFStatusTypeDeleted: actual = data.Deleted; break;
                         default: return true;
                     }
+                    break;
+                case MFExpressionType.MFExpressionTypeValueListItem:
+                    version.Properties.TryGetValue(7, out actual);
                     break;
                 case MFExpressionType.MFExpressionTypePropertyValue:
                     version.Properties.TryGetValue(expression.DataPropertyValuePropertyDef, out actual);

@@ -137,10 +137,11 @@ namespace CyviRelAPI
             return item;
         }
 
-        public ValueListItemSearchResults SearchForValueListItems(int valueList, string search, bool excludeDeleted, MFExternalDBRefreshType refresh)
+        /// <summary>The items whose names meet the conditions (on the name, property 7).</summary>
+        public ValueListItemSearchResults SearchForValueListItems(int valueList, SearchConditions conditions, bool excludeDeleted, MFExternalDBRefreshType refresh)
         {
             var results = new ValueListItemSearchResults();
-            foreach (ValueListItem item in Items(valueList).Where(i => i.Name.IndexOf(search ?? "", StringComparison.OrdinalIgnoreCase) >= 0))
+            foreach (ValueListItem item in Items(valueList).Where(i => conditions.All(c => SearchMatch.Meets(c, new ObjectData(), new ObjectVersionData { Properties = { { 7, i.Name } } }))))
                 results.Add(-1, item);
             return results;
         }
@@ -410,6 +411,67 @@ namespace CyviRelAPI
         public ObjectVersionAndProperties PromoteObject(ObjVer objVer, PropertyValues propertyValues, MFACLEnforcingMode mode, AccessControlList acl)
         {
             throw new COMException("Not found: external object " + objVer.ExternalRepositoryName + "/" + objVer.ExternalRepositoryObjectID + ".", Vault.NotFound);
+        }
+    }
+}
+
+namespace CyviRelAPI
+{
+    public partial class UserGroup
+    {
+        public int ID { get; set; }
+        public string Name { get; set; }
+        public int[] Members { get; set; } = new int[0];
+    }
+
+    public partial class Vault
+    {
+        public VaultUserGroupOperations UserGroupOperations { get { return new VaultUserGroupOperations(this); } }
+    }
+
+    internal partial class VaultData
+    {
+        public List<UserGroup> UserGroups = new List<UserGroup>();
+    }
+
+    public partial class VaultUserGroupOperations
+    {
+        private readonly Vault vault;
+        internal VaultUserGroupOperations(Vault vault) { this.vault = vault; }
+
+        public IEnumerable<UserGroup> GetUserGroups() { vault.CheckLoggedIn(); return vault.Data.UserGroups.ToList(); }
+
+        public UserGroup GetUserGroup(int id)
+        {
+            UserGroup group = GetUserGroups().FirstOrDefault(g => g.ID == id);
+            if (group == null)
+                throw new COMException("Not found: user group " + id + ".", Vault.NotFound);
+            return group;
+        }
+
+        public UserGroup AddUserGroup(UserGroup group)
+        {
+            VaultUserOperations.RequireAdmin(vault);
+            if (vault.Data.UserGroups.Any(g => string.Equals(g.Name, group.Name, StringComparison.OrdinalIgnoreCase)))
+                throw new COMException("The user group " + group.Name + " exists already.", Vault.Failed);
+            group.ID = vault.Data.UserGroups.Select(g => g.ID).DefaultIfEmpty(100).Max() + 1;
+            vault.Data.UserGroups.Add(group);
+            return group;
+        }
+
+        public UserGroup ModifyUserGroup(UserGroup group)
+        {
+            VaultUserOperations.RequireAdmin(vault);
+            UserGroup stored = GetUserGroup(group.ID);
+            stored.Name = group.Name;
+            stored.Members = group.Members;
+            return stored;
+        }
+
+        public void RemoveUserGroup(int id)
+        {
+            VaultUserOperations.RequireAdmin(vault);
+            vault.Data.UserGroups.Remove(GetUserGroup(id));
         }
     }
 }

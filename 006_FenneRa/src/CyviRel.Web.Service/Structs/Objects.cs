@@ -91,7 +91,18 @@ namespace CyviRel.Web.Service.Structs
             CheckedOutTo = version.CheckedOutTo;
             Files = version.Files.Select(f => new ObjectFile(f)).ToArray();
             VisibleAfterOperation = version.VisibleAfterOperation;
+            ObjectCheckedOut = version.ObjectCheckedOut;
+            CheckedOutToUserName = version.CheckedOutToUserName;
+            CheckedOutAtUtc = version.CheckedOutAtUtc;
+            CreatedUtc = version.CreatedUtc;
+            DisplayID = version.ObjVer.ID.ToString();
         }
+
+        public bool ObjectCheckedOut { get; set; }
+        public string CheckedOutToUserName { get; set; }
+        public DateTime CheckedOutAtUtc { get; set; }
+        public DateTime CreatedUtc { get; set; }
+        public string DisplayID { get; set; }
 
         public ObjVer ObjVer { get; set; }
         public string Title { get; set; }
@@ -333,7 +344,7 @@ namespace CyviRel.Web.Service.Structs
         public VersionComment(CyviRelAPI.VersionComment comment)
         {
             ObjVer = new ObjVer(comment.ObjVer);
-            Comment = comment.VersionComment_ == null ? null : new PropertyValue(comment.VersionComment_);
+            Comment = comment.VersionComment == null ? null : new PropertyValue(comment.VersionComment);
         }
 
         public ObjVer ObjVer { get; set; }
@@ -459,7 +470,7 @@ namespace CyviRel.Web.Service.Structs
         public int CreatedByUser { get; set; }
         public string CreatedByUserName { get; set; }
         public DateTime? ExpirationTime { get; set; }
-        public ObjectVersion objectVersion { get; set; }
+        public CyviRelAPI.ObjectVersion objectVersion { get; set; }
 
         public CyviRelAPI.SharedLinkInfo toMFType()
         {
@@ -592,8 +603,8 @@ namespace CyviRel.Web.Service.Structs
             UIState = uiState;
         }
 
-        public FolderContentItems(CyviRelAPI.ObjectSearchResults results, CyviRelAPI.Expression expression, string path, int savedViewId, ViewModeInfo viewMode, int limit,
-            int savedViewParent, PRIVITOR.Utils.FolderUIState uiState, IEnumerable<FolderDef> resultPath)
+        public FolderContentItems(CyviRelAPI.ObjectSearchResults results, CyviRelAPI.Expression expression, string path, string savedViewId, ViewModeInfo viewMode, int limit,
+            string savedViewParent, PRIVITOR.Utils.FolderUIState uiState, IEnumerable<FolderDef> resultPath)
             : this(ObjectVersion.ParseVersions(results), path, results.MoreResults, path, viewMode, uiState)
         {
             Limit = limit;
@@ -601,8 +612,8 @@ namespace CyviRel.Web.Service.Structs
             Path2 = resultPath == null ? null : resultPath.ToArray();
         }
 
-        public FolderContentItems(MivaLia.LogicContext context, CyviRelAPI.FolderContentItems items, CyviRelAPI.Expression expression, string path, int savedViewId, ViewModeInfo viewMode,
-            int limit, int savedViewParent, PRIVITOR.Utils.FolderUIState uiState, bool a, bool b, IEnumerable<FolderDef> resultPath, bool c)
+        public FolderContentItems(MivaLia.LogicContext context, CyviRelAPI.FolderContentItems items, CyviRelAPI.Expression expression, string path, string savedViewId, ViewModeInfo viewMode,
+            int limit, string savedViewParent, PRIVITOR.Utils.FolderUIState uiState, bool a, bool b, IEnumerable<FolderDef> resultPath, bool c)
         {
             Items = items.Select(i => new FolderContentItem
             {
@@ -626,7 +637,7 @@ namespace CyviRel.Web.Service.Structs
         public ViewModeInfo ViewMode { get; set; }
         public PRIVITOR.Utils.FolderUIState UIState { get; set; }
         public int Limit { get; set; }
-        public int SavedViewId { get; set; }
+        public string SavedViewId { get; set; }
         [JsonProperty("PathDefs")]
         public FolderDef[] Path2 { get; set; }
     }
@@ -683,16 +694,18 @@ namespace CyviRel.Web.Service.Structs.CyviRelAPIJSON
     /// <summary>An answer to an e-signing prompt.</summary>
     public class ESignResponse
     {
-        public string signatureProofSessionId;
+        public int signatureProofSessionId;
         public string reason;
         public string meaning;
+
+        public string ToJSONString() { return JsonConvert.SerializeObject(this); }
     }
 
     /// <summary>Receives the server's requests during an operation (the e-signing prompt) and carries the answers back.</summary>
     public class ServerDataPushSink
     {
         public string Request { get; set; }
-        public List<ESignResponse> Responses { get; } = new List<ESignResponse>();
+        public List<string> Responses { get; } = new List<string>();
         public List<CyviRelAPI.Vault> VaultClones { get; } = new List<CyviRelAPI.Vault>();
     }
 }

@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace CyviRel.Web.Service.Structs.Scim
 {
+    using Vault = CyviRelAPI.Vault;
     public class MfUser
     {
         private string NAMEDVALUE_NAMESPACE_AUTHENTICATION = "CyviRel.AuthenticationConfiguration";

@@ -25,6 +25,8 @@ using ObjVer = CyviRelAPI.ObjVer;
 using ObjectVersion = CyviRel.Web.Service.Structs.ObjectVersion;
 using PropertyValue = CyviRel.Web.Service.Structs.PropertyValue;
 using FolderContentItems = CyviRel.Web.Service.Structs.FolderContentItems;
+using Vault = CyviRelAPI.Vault;
+using ObjectVersionAndProperties = CyviRelAPI.ObjectVersionAndProperties;
 namespace PRIVITOR.RestHandlers
 {
 	public partial class ObjectHandler : RestHandler

@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using CyviRel.Web.Service.Structs;
 using CyviRel.Web.Service.Utils;
 using CyviRel.Web.Resources;
+using PRIVITOR.Utils;
 
 
 namespace PRIVITOR.RestHandlers
