@@ -4,6 +4,10 @@ namespace CyviRel.Web.Service.Structs
 {
     public enum RequestType
     {
+        Unknown = -1,
+        ExecuteCellStorageRequest = 16,
+        ExecuteCellStorageRelativeRequest = 17,
+        Rename = 18,
         /// <summary>
         /// The request could not be identified.
         /// </summary>

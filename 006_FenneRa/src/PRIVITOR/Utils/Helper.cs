@@ -26,7 +26,7 @@ using CyviRel.Web.Service.Structs;
 
 namespace PRIVITOR.Utils
 {
-  public class Helper
+  public partial class Helper
   {
     /// <summary>
     /// Indicates whether all characters are encoded by HtmlEncode and UrlEncode (read from the EncodeAllCharacters application setting).

@@ -105,7 +105,7 @@ namespace PRIVITOR.RestHandlers
                     DateTime dt;
                     if (DateTime.TryParse(reqDate, out dt)
                         &&
-                        dt != sharedLink.ChangeTimeUtc
+                        dt.ToUniversalTime() >= sharedLink.ChangeTimeUtc.AddSeconds(-1)
                         )
                     {
                         hasModifications = false;
