@@ -174,6 +174,8 @@ namespace CyviRel.Web.Service.Structs.Input
             set
             {
                 AuthType type;
+                if (value == null)
+                    return;
                 if (!Enum.TryParse(value, true, out type))
                     throw new ArgumentException("Unknown authentication type '" + value + "'.");
                 authenticationType = type;

@@ -109,7 +109,7 @@ namespace PRIVITOR
 
         /// <summary>
         /// A route: the segments of a [RestMethod] pattern. A token is a segment in parentheses; "(path)" takes one
-        /// or more segments, "(int:x)" and "(id:x)" take a number, "(latest)" takes "latest", the others one segment.
+        /// or more segments (none at the end), "(int:x)" and "(id:x)" take a number, "(latest)" takes "latest", the others one segment.
         /// </summary>
         internal class Route
         {
@@ -144,6 +144,12 @@ namespace PRIVITOR
                 }
                 if (i == path.Length)
                 {
+                    // A trailing "(path)" may be empty.
+                    if (j == segments.Length - 1 && IsPath(segments[j]))
+                    {
+                        values.Add("");
+                        return true;
+                    }
                     return false;
                 }
                 string segment = segments[j];

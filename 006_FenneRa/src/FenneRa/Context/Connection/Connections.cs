@@ -64,6 +64,13 @@ namespace CyviRel.Web.Service.Context.Connection
 
         public Vault GetActiveVault(string guid) { return LogInToVault(guid); }
 
+        /// <summary>Logs in to the vault that the authentication names, if any.</summary>
+        protected void LogInToRequestedVault(Authentication auth)
+        {
+            if (!string.IsNullOrEmpty(auth.VaultGuid))
+                LogInToVault(auth.VaultGuid.StartsWith("{") ? auth.VaultGuid : "{" + auth.VaultGuid + "}");
+        }
+
         public ConcurrentDictionary<string, Vault> GetAllActiveVaults() { return activeVaults; }
     }
 
@@ -98,6 +105,7 @@ namespace CyviRel.Web.Service.Context.Connection
                         System.Globalization.CultureInfo.CurrentUICulture.Name, PRIVITOR.Utils.Helper.GetAdditionalInfoAsJSON(), PRIVITOR.Utils.Helper.IMLCompatibility);
                     Application = application;
                     AuthenticationToken = auth;
+                    LogInToRequestedVault(auth);
                     return result;
                 }
                 catch (Exception e)
@@ -129,6 +137,7 @@ namespace CyviRel.Web.Service.Context.Connection
                 PRIVITOR.Utils.Helper.GetAdditionalInfoAsJSON(), PRIVITOR.Utils.Helper.IMLCompatibility);
             Application = application;
             AuthenticationToken = auth;
+            LogInToRequestedVault(auth);
             return result;
         }
     }
