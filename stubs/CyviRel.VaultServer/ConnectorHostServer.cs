@@ -10,6 +10,7 @@ using CyviRel.Common.Types;
 using CyviRel.ExternalConnectorHost;
 using CyviRel.ExternalConnectorHost.ApplicationHosting;
 using CyviRelAPI;
+using AccessControlList = CyviRel.Common.Types.AccessControlList;
 
 namespace CyviRel.VaultServer
 {

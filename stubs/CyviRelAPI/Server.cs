@@ -10,7 +10,7 @@ namespace CyviRelAPI
 {
     public partial class CyviRelServerApplication
     {
-        internal UserData LoggedInUser { get; private set; }
+        internal UserData LoggedInUser { get; set; }
         internal MFServerConnection Connection { get; private set; }
 
         internal ServerData Data { get { return ServerData.Current; } }
@@ -33,7 +33,7 @@ namespace CyviRelAPI
                 return Connected(user);
             if (allowAnonymousConnection)
                 return Connected(null);
-            throw new COMException("Authentication failed.", unchecked((int)0x8004000B));
+            throw new COMException("Authentication failed.", unchecked((int)0x80070005));
         }
 
         public PluginInfos GetAuthenticationPluginInformation(string vaultGuid, string domain, string userName, string logicalHostName,
@@ -45,15 +45,15 @@ namespace CyviRelAPI
                 var configuration = new NamedValuesClass();
                 foreach (var entry in plugin.Configuration)
                     configuration[entry.Key] = entry.Value;
-                plugins.Add(new PluginInfoClass { Name = plugin.Name, AssemblyName = plugin.AssemblyName, Configuration = configuration });
+                plugins.Add(-1, new PluginInfoClass { Name = plugin.Name, AssemblyName = plugin.AssemblyName, Configuration = configuration });
             }
             return plugins;
         }
 
         public AuthenticationResult ConnectWithAuthenticationDataEx5(PluginInfo pluginInfo, NamedValues authenticationData, string attemptIdentifier,
-            TimeZoneInformation timeZone, string protocolSequence, string networkAddress, string endpoint, bool encryptedConnection,
-            string localComputerName, bool allowAnonymousConnection, string logicalHostName, string uiLanguage, string additionalInfoAsJSON,
-            bool returnUnmanagedContent)
+            TimeZoneInformation timeZone, string protocolSequence, string networkAddress, string endpoint, bool encryptedConnection = false,
+            string localComputerName = "", bool isServerDependentPlugin = false, string clientUID = "", string language = "", string additionalInfo = "",
+            bool isIMLCompatibility = false)
         {
             PluginData plugin = Data.Plugins.FirstOrDefault(p => p.Name == pluginInfo.Name);
             if (plugin == null)
@@ -61,7 +61,7 @@ namespace CyviRelAPI
             string Value(string name) { return authenticationData.Contains(name) ? (string)authenticationData[name] : ""; }
             UserData user = Data.FindUser(plugin.AccountType, Value("UserName"), Value("Domain"));
             if (user == null || user.Password != Value("Password"))
-                throw new COMException("Authentication failed.", unchecked((int)0x8004000B));
+                throw new COMException("Authentication failed.", unchecked((int)0x80070005));
             return new AuthenticationResult { ServerFinal = new AuthenticationResultFinal { ServerConnection = Connected(user) } };
         }
 
@@ -69,7 +69,7 @@ namespace CyviRelAPI
         {
             var vaults = new VaultsOnServer();
             foreach (VaultData vault in Data.Vaults)
-                vaults.Add(new VaultOnServer(this, vault));
+                vaults.Add(-1, new VaultOnServer(this, vault));
             return vaults;
         }
 
@@ -101,23 +101,14 @@ namespace CyviRelAPI
         {
             UserData user = Application.LoggedInUser;
             if (user == null)
-                throw new COMException("Not logged in to the server.", unchecked((int)0x8004000B));
+                throw new COMException("Not logged in to the server.", unchecked((int)0x80070005));
             if (!Data.Users.Contains(user.UserName, StringComparer.OrdinalIgnoreCase))
                 throw new COMException("Access denied: " + user.UserName + " has no access to the vault " + Name + ".", unchecked((int)0x80070005));
             return new VaultClass(Application, Data, user);
         }
     }
 
-    /// <summary>A 1-based collection, as the COM API has them.</summary>
-    public partial class VaultsOnServer : IEnumerable
-    {
-        private readonly List<VaultOnServer> items = new List<VaultOnServer>();
-
-        public int Count { get { return items.Count; } }
-        public VaultOnServer this[int index] { get { return items[index - 1]; } }
-        internal void Add(VaultOnServer item) { items.Add(item); }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
-    }
+    public partial class VaultsOnServer : ComList<VaultOnServer> { }
 
     public partial class PluginInfo
     {
@@ -128,16 +119,7 @@ namespace CyviRelAPI
 
     public partial class PluginInfoClass : PluginInfo { }
 
-    /// <summary>A 1-based collection, as the COM API has them.</summary>
-    public partial class PluginInfos : IEnumerable
-    {
-        private readonly List<PluginInfo> items = new List<PluginInfo>();
-
-        public int Count { get { return items.Count; } }
-        public PluginInfo this[int index] { get { return items[index - 1]; } }
-        internal void Add(PluginInfo item) { items.Add(item); }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
-    }
+    public partial class PluginInfos : ComList<PluginInfo> { }
 
     public partial class AuthenticationResult
     {

@@ -35,25 +35,28 @@ namespace CyviRelAPI
         }
     }
 
-    /// <summary>A 1-based list of strings.</summary>
-    public partial class Strings : IEnumerable
+    /// <summary>A 1-based collection, as the COM API has them; Add(-1, item) appends.</summary>
+    public partial class ComList<T> : IEnumerable<T>
     {
-        private readonly List<string> items = new List<string>();
+        internal readonly List<T> Items = new List<T>();
 
-        public int Count { get { return items.Count; } }
+        public int Count { get { return Items.Count; } }
+        public T this[int index] { get { return Items[index - 1]; } set { Items[index - 1] = value; } }
 
-        public string this[int index] { get { return items[index - 1]; } }
-
-        public void Add(int index, string value)
+        public void Add(int index, T item)
         {
-            if (index == -1)
-                items.Add(value);
+            if (index == -1 || index > Items.Count)
+                Items.Add(item);
             else
-                items.Insert(index - 1, value);
+                Items.Insert(Math.Max(index - 1, 0), item);
         }
 
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
+        public void Remove(int index) { Items.RemoveAt(index - 1); }
+        public IEnumerator<T> GetEnumerator() { return Items.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return Items.GetEnumerator(); }
     }
+
+    public partial class Strings : ComList<string> { }
 
     /// <summary>Values by name; names compare without case, as in the COM API.</summary>
     public partial class NamedValues

@@ -27,7 +27,6 @@ namespace CyviRelAPI
     {
         /// <summary>The vault applications installed in the vault.</summary>
         public List<VaultApplicationData> Applications = new List<VaultApplicationData>();
-        public List<ObjectTypeData> ObjectTypes = new List<ObjectTypeData>();
     }
 
     internal partial class VaultApplicationData
@@ -39,13 +38,6 @@ namespace CyviRelAPI
         public string Assembly;
         public string Class;
         public string LicenseCode;
-    }
-
-    internal partial class ObjectTypeData
-    {
-        public int ID;
-        public string NameSingular;
-        public string NamePlural;
     }
 
     public partial class Vault
