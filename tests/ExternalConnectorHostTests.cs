@@ -29,7 +29,7 @@ namespace CyviRel.Tests
             host.Start(server.Vault, server.SystemUsers, server.DataAccess, server.NativeConverter);
             var applications = server.GetVaultApplications();
             host.InitializeApplications(applications, server.Vault);
-            return (host, server, applications.Single().Guid);
+            return (host, server, applications.First().Guid);
         }
 
         static string TempRepository()

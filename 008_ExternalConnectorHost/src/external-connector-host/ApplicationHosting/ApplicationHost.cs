@@ -690,7 +690,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                         {
                             try
                             {
-                                this.IntelligenceServiceHost.InvalidateProvider(
+                                this.IntelligenceServiceHost?.InvalidateProvider(
                                     operationContext,
                                     intelligenceService,
                                     applicationGuid,
