@@ -61,7 +61,7 @@ namespace CyviRel.Tests
             var all = intelligence.GetAutomaticMetadataForFiles(server.Vault, user, request, new CyviRelAPI.PropertyValues(), files).PropertyValueSuggestions;
             var result = all.Where(s => s.PropertyDef != 1025).ToList();
 
-            // Nine raw suggestions (a title, a class and a customer per file); text duplicates differ in case only.
+            // Nine raw suggestions (a title, a class and a customer per file) give six values: what two files share, in any case, once.
             var values = result.Select(s => (s.PropertyDef, s.Value.DataType, s.DisplayValue.ToLowerInvariant(), s.Quality)).OrderBy(v => v.Item3).ToList();
             Assert.Equal(new[]
             {
