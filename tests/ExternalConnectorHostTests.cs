@@ -14,6 +14,7 @@ using Xunit;
 
 namespace CyviRel.Tests
 {
+    [Collection("ApplicationHost")]
     public class ExternalConnectorHostTests
     {
         const string ConnectorService = "6B1F0C2D-7E43-4A59-8D26-1C9E5F3A7B40";

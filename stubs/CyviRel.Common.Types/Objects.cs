@@ -367,7 +367,8 @@ namespace CyviRel.Common.Types
         AllVaultUsers = 5,
         Guest = 6,
         EAST_AnonymousUser = Guest,
-        Internal = 7,
+        // The server's internal user is its background (indexing) user: ToCyviRelUserType maps it to CyviRelUserType.Internal.
+        Internal = Indexer,
         Alias = 8,
     }
 

@@ -33,6 +33,12 @@ namespace CyviRel.Extensibility.ExternalRepositories
         public string Id { get; private set; }
 
         public override string ToString() => Id;
+
+        /// <summary>Identities are values: equal when of the same kind and with the same parts (also across AppDomains).</summary>
+        public override bool Equals(object obj) => obj != null && obj.GetType() == GetType() && obj.ToString() == ToString();
+        public override int GetHashCode() => (ToString() ?? "").GetHashCode();
+        public static bool operator ==(Identity x, Identity y) => ReferenceEquals(x, y) || (!ReferenceEquals(x, null) && x.Equals(y));
+        public static bool operator !=(Identity x, Identity y) => !(x == y);
     }
 
     [Serializable]
@@ -94,6 +100,8 @@ namespace CyviRel.Extensibility.ExternalRepositories
         public string FileVersionId { get; private set; }
         public long SortKey { get; private set; }
         public bool IsLatest => FileVersionId == null;
+
+        public override string ToString() => Id + (IsLatest ? "" : "@" + FileVersionId);
     }
 
     [Serializable]
@@ -107,6 +115,8 @@ namespace CyviRel.Extensibility.ExternalRepositories
 
         public ObjectIdentity ObjectIdentity { get; private set; }
         public FileVersionIdentity FileVersionIdentity { get; private set; }
+
+        public override string ToString() => ObjectIdentity + "/" + FileVersionIdentity;
     }
 
     /// <summary>An item that also carries the vault's own id for it (e.g. a vault user).</summary>
@@ -164,7 +174,8 @@ namespace CyviRel.Extensibility.ExternalRepositories
     {
         UserDefined = 0,
         UserNameAndPassword = 1,
-        RepositorySpecificCredentials = 2,
+        // Each user's own credentials: AuthenticationHelper calls it UserDefined, RepositoryConnectorHost RepositorySpecificCredentials.
+        RepositorySpecificCredentials = UserDefined,
         SharedAuthentication = 3,
         AnonymousAccess = 4,
         InteractiveIndexingAccount = 5,

@@ -80,7 +80,7 @@ namespace CyviRel.VaultApplication.LocalFolder
             if (method != "ListFolder")
                 throw new NotSupportedException("Unknown extension method " + method + ".");
             var connection = (LocalFolderConnection)CreateRepositoryConnection(operationContext, instance);
-            var session = (LocalFolderSession)connection.Open(null);
+            var session = connection.OpenForApplication();
             var folder = new FolderIdentity(LocalFolderSession.ToId((input ?? "").Trim().Trim('/')));
             var contents = session.GetFolderContents(folder, null, null, null);
             var result = new JObject

@@ -1,5 +1,6 @@
 // Stand-in for a third-party vault application (not shipped with these files): the connection to a local
-// folder and its sessions, which read the folder through the file system.
+// folder and its sessions, which read the folder through the file system. Users log in with a name and a
+// password from users.json; deleted files are kept in the hidden folder ".deleted" until they are destroyed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +15,7 @@ namespace CyviRel.VaultApplication.LocalFolder
     public class LocalFolderConnection : MarshalByRefObject, IRepositoryConnection
     {
         private readonly string root;
+        private readonly LocalFolderDirectory directory = LocalFolderDirectory.Load();
 
         public LocalFolderConnection(string root)
         {
@@ -21,8 +23,15 @@ namespace CyviRel.VaultApplication.LocalFolder
             this.Declaration = new RepositoryConnectorDeclaration
             {
                 DisplayName = "Local folder " + this.root,
-                RootFolderId = "",
-                AuthenticationMode = ExtensionAuthenticationMode.AnonymousAccess,
+                RootFolderId = LocalFolderSession.RootId,
+                AuthenticationMode = ExtensionAuthenticationMode.RepositorySpecificCredentials,
+                RemoveInvalidCredentials = true,
+                AssociationOptions = new AssociationOptions { GroupReplication = true, AssociationMethods = { new AssociationMethod { Name = "email", Enabled = true } } },
+                SearchIndexOptions = new SearchIndexOptions
+                {
+                    MetadataIndexingOptions = new IndexingOptions { Enabled = true, UseFolderCrawler = true },
+                    FiledataIndexingOptions = new IndexingOptions { Enabled = true, UseFolderCrawler = true },
+                },
                 ObjectTypes = new List<ObjectTypeDeclaration>
                 {
                     new ObjectTypeDeclaration
@@ -41,61 +50,105 @@ namespace CyviRel.VaultApplication.LocalFolder
 
         public ConnectionInfo GetConnectionInfo() => new ConnectionInfo
         {
-            IconId = "folder",
-            RootFolderId = "",
+            IconId = "localfolder",
+            RootFolderId = LocalFolderSession.RootId,
             AccountCapabilities = new AccountCapabilities { AnyAccountCanFetchAllPermissions = true },
         };
 
-        public RepositoryIcon GetConnectionIcon() => null;
+        public RepositoryIcon GetConnectionIcon() => LocalFolderSession.Icon("localfolder");
 
-        /// <summary>The folder is read with the server's account: anonymous access only.</summary>
+        /// <summary>Every user (the indexing account too) logs in with a user name and a password of users.json.</summary>
         public AuthenticationInfoCollection GetSupportedAuthentications(AuthenticationReason reason)
-            => new AuthenticationInfoCollection { new AuthenticationInfo { Name = "Anonymous", ProviderName = "none", IsDefault = true } };
+            => new AuthenticationInfoCollection { new AuthenticationInfo { Name = "LocalFolder", ProviderName = "password", IsDefault = true,
+                Configuration = { ["fields"] = "UserName,Password" } } };
 
         public ITerminology GetTerminology(RepositorySessionInformation sessionInformation) => null;
 
-        public IRepositorySession Open(RepositorySessionInformation sessionInformation) => new LocalFolderSession(this.root);
+        public IRepositorySession Open(RepositorySessionInformation sessionInformation)
+            => new LocalFolderSession(this.root, this.directory, this.directory.Authenticate(sessionInformation?.AuthenticationData?.Data));
+
+        /// <summary>A session of the application itself (its extension method), with every right.</summary>
+        internal LocalFolderSession OpenForApplication() => new LocalFolderSession(this.root, this.directory, null);
 
         public override object InitializeLifetimeService() => null;
     }
 
-    public class LocalFolderSession : MarshalByRefObject, IRepositorySession, IFolderSource
+    public partial class LocalFolderSession : MarshalByRefObject, IRepositorySession, IFolderSource, IDisposable
     {
         public const string FileType = "file";
 
         private readonly string root;
+        private readonly LocalFolderDirectory directory;
+        private readonly LocalFolderDirectory.User user;
+        private bool disposed;
 
-        public LocalFolderSession(string root) { this.root = root; }
+        public LocalFolderSession(string root, LocalFolderDirectory directory, LocalFolderDirectory.User user)
+        {
+            this.root = root;
+            this.directory = directory;
+            this.user = user;
+        }
 
-        /// <summary>Ids are paths under the root with "/" separators; "" is the root.</summary>
-        internal static string ToId(string relativePath) => relativePath.Replace('\\', '/').Trim('/');
+        private string Trash => Path.Combine(this.root, ".deleted");
+
+        /// <summary>Whether the session's user has the right ("read", "edit", "delete"); the application itself has all.</summary>
+        private bool Can(string right) => Open().user == null || this.directory.Can(this.user, right);
+
+        private LocalFolderSession Open() => this.disposed ? throw new ObjectDisposedException("The session of " + this.user?.Name + " is closed.") : this;
+
+        /// <summary>Closes the session: later calls are refused.</summary>
+        public void Dispose() => this.disposed = true;
+
+        /// <summary>Ids are paths under the root with "/" separators; "/" is the root.</summary>
+        public const string RootId = "/";
+
+        internal static string ToId(string relativePath)
+        {
+            string id = relativePath.Replace('\\', '/').Trim('/');
+            return id.Length == 0 ? RootId : id;
+        }
 
         private string FullPath(string id)
         {
-            string full = Path.GetFullPath(Path.Combine(this.root, (id ?? "").Replace('/', Path.DirectorySeparatorChar)));
+            string full = Path.GetFullPath(Path.Combine(this.root, (id ?? "").Trim('/').Replace('/', Path.DirectorySeparatorChar)));
             if (full != this.root && !full.StartsWith(this.root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                 throw new ArgumentException("The path " + id + " is outside the repository.");
             return full;
         }
 
         private string IdOf(string fullPath)
-            => fullPath.Length <= this.root.Length ? "" : ToId(fullPath.Substring(this.root.Length));
+        {
+            string under = fullPath.StartsWith(this.Trash + Path.DirectorySeparatorChar) ? this.Trash : this.root;
+            return fullPath.Length <= under.Length ? RootId : ToId(fullPath.Substring(under.Length));
+        }
+
+        /// <summary>The file of an object id: the file under the root, or else the deleted file; null if neither exists.</summary>
+        private FileInfo FileOf(string id)
+        {
+            var file = new FileInfo(FullPath(id));
+            var deleted = new FileInfo(Path.Combine(this.Trash, FullPath(id).Substring(this.root.Length).TrimStart(Path.DirectorySeparatorChar)));
+            return file.Exists ? file : deleted.Exists ? deleted : null;
+        }
 
         private ObjectVersionData FileData(FileInfo file)
         {
             var identity = new ObjectVersionIdentity(FileType, IdOf(file.FullName), file.LastWriteTimeUtc.Ticks.ToString(), file.LastWriteTimeUtc.Ticks);
             string parent = IdOf(file.DirectoryName);
+            bool deleted = file.FullName.StartsWith(this.Trash + Path.DirectorySeparatorChar);
             return new ObjectVersionData(identity)
             {
                 ObjectVersionInfo = new ObjectVersionInfo
                 {
                     Identity = identity,
                     Type = FileType,
-                    Name = file.Name,
+                    Name = Path.GetFileNameWithoutExtension(file.Name),
                     DisplayId = identity.Id,
                     CreatedAt = file.CreationTimeUtc,
                     ModifiedAt = file.LastWriteTimeUtc,
+                    IsDeleted = deleted,
+                    DeletedAt = deleted ? file.LastAccessTimeUtc : (DateTime?)null,
                     ParentFolderId = new FolderIdentity(parent),
+                    ObjectCapabilities = new ObjectCapabilities { CanBeDeleted = !deleted, CanBeDestroyed = true, CanBeUndeleted = deleted, CanBeRenamed = !deleted, EditableFiles = !deleted },
                     FileContainerType = FileContainerType.ObjectIsFile,
                     Files = new List<ObjectFileInfo>
                     {
@@ -111,6 +164,7 @@ namespace CyviRel.VaultApplication.LocalFolder
                     },
                 },
                 Properties = new List<PropertyValue> { new TextPropertyValue("Name", file.Name) },
+                Permissions = this.directory.Permissions(),
                 Location = new Location { Path = PathTo(parent), IconId = "folder" },
                 IndexingInfo = new IndexingInfo { LastChange = file.LastWriteTimeUtc },
             };
@@ -118,8 +172,8 @@ namespace CyviRel.VaultApplication.LocalFolder
 
         private RepositoryPath PathTo(string folderId)
         {
-            var path = new RepositoryPath { DisplayName = "/" + folderId };
-            path.Folders.Add(new FolderIdentity(""));
+            var path = new RepositoryPath { DisplayName = "/" + folderId.Trim('/') };
+            path.Folders.Add(new FolderIdentity(RootId));
             string current = "";
             foreach (string part in folderId.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -137,26 +191,26 @@ namespace CyviRel.VaultApplication.LocalFolder
                 FolderInfo = new FolderInfo
                 {
                     Identity = new FolderIdentity(id),
-                    Name = id.Length == 0 ? Path.GetFileName(this.root) : directory.Name,
+                    Name = id == RootId ? Path.GetFileName(this.root) : directory.Name,
                     IconId = "folder",
-                    IsRoot = id.Length == 0,
+                    IsRoot = id == RootId,
                     Path = PathTo(id),
                 },
+                Permissions = this.directory.FolderPermissions(),
             };
         }
 
-        public UserData GetCurrentUserData(HostUserDataRequest request)
-            => new UserData { UserInfo = new UserInfo { Identity = new UserIdentity(Environment.UserName), UserName = Environment.UserName } };
+        public UserData GetCurrentUserData(HostUserDataRequest request) => this.directory.UserDataOf(Open().user);
 
         public IEnumerable<ObjectVersionDataResponse> GetObjectData(IReadOnlyList<ObjectVersionIdentity> identities, HostObjectVersionDataRequest request)
         {
             var result = new List<ObjectVersionDataResponse>();
             foreach (var identity in identities)
             {
-                var file = new FileInfo(FullPath(identity.Id));
-                result.Add(identity.Type == FileType && file.Exists
-                    ? new ObjectVersionDataResponse(identity, FileData(file))
-                    : new ObjectVersionDataResponse(identity, ErrorType.ItemNotFound));
+                var file = identity.Type == FileType ? FileOf(identity.Id) : null;
+                result.Add(file == null || !Can("read") ? new ObjectVersionDataResponse(identity, ErrorType.ItemNotFound)
+                    : identity.IsLatest || identity.VersionId == FileData(file).Identity.VersionId ? new ObjectVersionDataResponse(identity, FileData(file))
+                    : new ObjectVersionDataResponse(identity, new ErrorInfo(ErrorType.ItemNotFound, "The folder keeps only the latest version of " + identity.Id + ".")));
             }
             return result;
         }
@@ -164,14 +218,14 @@ namespace CyviRel.VaultApplication.LocalFolder
         public IEnumerable<VersionVisibilityCheckResponse> GetVersionVisibilityToUser(IReadOnlyList<ObjectVersionIdentity> identities)
             => identities.Select(identity =>
             {
-                var file = new FileInfo(FullPath(identity.Id));
-                if (!file.Exists)
+                var file = FileOf(identity.Id);
+                if (file == null || !Can("read"))
                     return VersionVisibilityCheckResponse.CreateObjectNotVisible(identity);
                 var latest = FileData(file);
                 return new VersionVisibilityCheckResponse
                 {
                     RequestedIdentity = identity,
-                    Visible = true,
+                    Visible = identity.IsLatest || identity.VersionId == latest.Identity.VersionId,
                     LatestVisibleVersionIdentity = latest.Identity,
                     LatestVisibleVersion = latest.ObjectVersionInfo,
                 };
@@ -181,12 +235,14 @@ namespace CyviRel.VaultApplication.LocalFolder
             => identities.Select(identity => new FileReadAccessResponse
             {
                 RequestedIdentity = identity,
-                ReadAccessAllowed = File.Exists(FullPath(identity.ObjectIdentity.Id)),
+                ReadAccessAllowed = Can("read") && FileOf(identity.ObjectIdentity.Id) != null,
             }).ToList();
 
         public FileContent DownloadFile(ObjectIdentity objectIdentity, FileVersionIdentity fileIdentity, RequestPart objectInfoRequest)
         {
-            var file = new FileInfo(FullPath(objectIdentity.Id));
+            var file = FileOf(objectIdentity.Id);
+            if (file == null || !Can("read"))
+                throw new CyviRel.Extensibility.ExternalRepositories.Exceptions.NotFoundException("No file " + objectIdentity.Id + ".");
             return new FileContent(FileData(file).ObjectVersionInfo, file.OpenRead(), file.Length);
         }
 
@@ -196,10 +252,10 @@ namespace CyviRel.VaultApplication.LocalFolder
             var directory = new DirectoryInfo(FullPath(folder.Id));
             if (!directory.Exists)
                 throw new CyviRel.Extensibility.ExternalRepositories.Exceptions.NotFoundException("No folder " + folder.Id + ".");
-            int limit = request?.ResultLimit ?? int.MaxValue;
+            int limit = request?.ResultLimit > 0 ? request.ResultLimit.Value : int.MaxValue;
             return new FolderContents(
-                directory.GetFiles().OrderBy(f => f.Name, StringComparer.Ordinal).Take(limit).Select(FileData),
-                directory.GetDirectories().OrderBy(d => d.Name, StringComparer.Ordinal).Take(limit).Select(FolderDataOf));
+                directory.GetFiles().Where(f => !f.Name.StartsWith(".")).OrderBy(f => f.Name, StringComparer.Ordinal).Take(limit).Select(FileData),
+                directory.GetDirectories().Where(d => !d.Name.StartsWith(".")).OrderBy(d => d.Name, StringComparer.Ordinal).Take(limit).Select(FolderDataOf));
         }
 
         public IEnumerable<FolderDataResponse> GetFolderData(IReadOnlyList<FolderIdentity> folders, HostFolderDataRequest request)

@@ -236,15 +236,39 @@ namespace CyviRel.VaultServer
                     subject.InternalSubjectType = AccessControlEntrySubjectType.User;
                     subject.InternalSubjectId = (uint)(index + 1);
                 }
+                lock (this.ReplicatedGroups)
+                {
+                    if (subject.RepositorySubjectType == AccessControlEntrySubjectType.UserGroup
+                        && this.ReplicatedGroups.TryGetValue(Tuple.Create(subject.RepositoryName, subject.RepositorySubjectId), out uint group))
+                    {
+                        subject.InternalSubjectType = AccessControlEntrySubjectType.UserGroup;
+                        subject.InternalSubjectId = group;
+                    }
+                }
             }
             return subjectsToResolve;
         }
+
+        /// <summary>The groups replicated from the repositories (repository name, group id) and their vault group ids (from 101 on).</summary>
+        public Dictionary<Tuple<string, string>, uint> ReplicatedGroups { get; } = new Dictionary<Tuple<string, string>, uint>();
 
         public void AssociateUser(CallInformation callinfo, string repositoryName, RepositoryAclSubject userIdentity, IEnumerable<RepositoryAclSubject> groupIdentities)
             => Notify("associate user " + userIdentity?.RepositorySubjectName + " in " + repositoryName);
 
         public void UpdateGroups(CallInformation callinfo, string repositoryName, IEnumerable<RepositoryUserGroup> groups)
-            => Notify("update groups of " + repositoryName + ": " + string.Join(", ", groups.Select(g => g.RepositoryGroupName)));
+        {
+            groups = groups.ToList();
+            lock (this.ReplicatedGroups)
+            {
+                foreach (var group in groups)
+                {
+                    var key = Tuple.Create(repositoryName, group.RepositoryGroupId);
+                    if (!this.ReplicatedGroups.ContainsKey(key))
+                        this.ReplicatedGroups[key] = (uint)(101 + this.ReplicatedGroups.Count);
+                }
+            }
+            Notify("update groups of " + repositoryName + ": " + string.Join(", ", groups.Select(g => g.RepositoryGroupName + " (" + g.Members.Count + " members)")));
+        }
 
         // ---- extension authentication ----
 

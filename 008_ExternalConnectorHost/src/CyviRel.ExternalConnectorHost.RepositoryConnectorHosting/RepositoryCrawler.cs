@@ -214,7 +214,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
         bool disposedValue = false; // To detect redundant calls
 
-        protected virtual void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (!disposedValue)
             {

@@ -176,7 +176,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			for (var i = 0; i < responses.Count; i++)
 			{
 				if (objectTypes[i] == null)
-					continue;
+					{ yield return null; continue; }
 
 				MappedObjectTypeDeclaration objectTypeDeclaration = objectTypes[i];
 
@@ -454,7 +454,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
 			foreach (var data in MapObjectDataToCyviRel(callcontext, context, response, updateUnsetPermissions, missingMappings))
 			{
-				var res = Tuple.Create(new ObjectVersionExWithProperties(data.ObjectInfo, data.Properties, data.Acl), data.Response.Result);
+				var res = data == null ? null : Tuple.Create(new ObjectVersionExWithProperties(data.ObjectInfo, data.Properties, data.Acl), data.Response.Result);
 				yield return res;
 			}
 		}

@@ -35,6 +35,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
 			for (int i = 0; i < objectVersionDataList.Count; i++)
 			{
+				if (objectVersionDataList[i] == null) continue;
 				var objectIdentity = foundObjects[i];
 				ObjectVersionExWithProperties objectVersionExWithProperties = objectVersionDataList[i].Item1;
 				ObjectVersionData objectVersionData = objectVersionDataList[i].Item2;

@@ -628,7 +628,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     results,
                     requiredData.AclRequested,
                     MappingHelper.MissingMappings.Ignore).
-                Where(r => r != null).Select(r => r.Item1),
+                Select(r => r?.Item1),
                 null
             );
         }

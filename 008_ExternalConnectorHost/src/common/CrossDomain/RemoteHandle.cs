@@ -27,7 +27,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain
     /// </summary>
     /// <typeparam name="TType">The type of the object managed by the handle.</typeparam>
     public class RemoteHandle<TType>
-        : MarshalByRefObject
+        : MarshalByRefObject, IDisposable
         where TType : class
     {
         public TType Value { get; }

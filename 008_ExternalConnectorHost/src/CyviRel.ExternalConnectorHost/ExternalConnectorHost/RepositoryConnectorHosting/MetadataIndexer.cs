@@ -29,7 +29,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             var updatedVersionsLogicalTimestamp = LogicalTimestamp.Ignored();
 
             var result = new List<MetadataIndexingResult>();
-            foreach (var pd in propertyData)
+            foreach (var pd in propertyData.Where(pd => pd != null))
             {
                 var objectIDInfo = new ObjIDInfoForMIX
                 {
