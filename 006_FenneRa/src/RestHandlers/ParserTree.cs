@@ -98,7 +98,10 @@ namespace ParserTree
         public override bool Parse(ParseState state) { return state.AtEnd; }
     }
 
-    /// <summary>Every node in turn.</summary>
+    /// <summary>
+    /// Every node in turn. A literal that is not there is skipped: in a sequence it marks an optional part
+    /// (the "f" and data function after a property search's ID).
+    /// </summary>
     public class SequentialNode : Node
     {
         private readonly Node[] nodes;
@@ -107,8 +110,13 @@ namespace ParserTree
         public override bool Parse(ParseState state)
         {
             foreach (Node node in nodes)
-                if (!node.Parse(state))
+            {
+                ParseState attempt = state.Copy();
+                if (node.Parse(attempt))
+                    state.Take(attempt);
+                else if (!(node is CharNode))
                     return false;
+            }
             return true;
         }
     }

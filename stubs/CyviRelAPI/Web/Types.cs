@@ -133,7 +133,7 @@ namespace CyviRelAPI
             DataType = dataType;
             if (dataType == MFDataType.MFDatatypeLookup && value is int)
                 value = new Lookup { Item = (int)value };
-            Value = value ?? DBNull.Value;
+            Value = Converted(dataType, value) ?? DBNull.Value;
             DisplayValue = Convert.ToString(value);
         }
 
@@ -383,7 +383,7 @@ namespace CyviRelAPI
 
         /// <summary>Whether the user's rights in a list allow the access (full-control users may do everything).</summary>
         /// <summary>No substitutes are kept here: only the user stands for the user.</summary>
-        public bool IsLoggedOnUserSubstituteOfUser(int userID) { return userID == UserID; }
+        public bool IsLoggedOnUserSubstituteOfUser(int userID) { return false; }
 
         public bool CheckObjectAccess(AccessControlList acl, MFObjectAccess access)
         {
@@ -583,6 +583,8 @@ namespace CyviRelAPI
             ObjVer = objVer;
             PropertyValuesToSet = propertyValues;
             AccessControlListToSet = acl;
+            AllowModifyingCheckedInObject = allowModifyingCheckedInObject;
+            PropertyValuesToRemove = ids;
         }
     }
 

@@ -94,7 +94,7 @@ namespace CyviRelAPI
                 Class = Convert.ToInt32(objectClass ?? 0, CultureInfo.InvariantCulture),
                 Deleted = data.Deleted,
                 Files = files,
-                SingleFile = version.Files.Count == 1,
+                SingleFile = version.Properties.ContainsKey(22) ? Convert.ToBoolean(version.Properties[22], CultureInfo.InvariantCulture) : version.Files.Count == 1,
                 LastModifiedUtc = version.Modified,
                 CheckedOutTo = data.CheckedOutTo,
                 ObjectCheckedOutToThisUser = data.CheckedOutTo != 0 && data.CheckedOutTo == User.GetID(),
@@ -111,7 +111,7 @@ namespace CyviRelAPI
             {
                 PropertyDefData def = Data.PropertyDefs.FirstOrDefault(p => p.ID == property.Key);
                 var value = new PropertyValueClass { PropertyDef = property.Key };
-                value.TypedValue.SetValue(def == null ? MFDataType.MFDatatypeText : def.DataType, property.Value is Newtonsoft.Json.Linq.JToken ? property.Value.ToString() : property.Value);
+                value.TypedValue = ToTypedValue(def, property.Value);
                 values.Add(-1, value);
             }
             return values;
@@ -125,6 +125,8 @@ namespace CyviRelAPI
                 return ((Lookup)value.Value).Item;
             if (value.Value is Lookups)
                 return new Newtonsoft.Json.Linq.JArray(((Lookups)value.Value).Select(l => l.Item));
+            if (value.Value is DateTime && value.DataType == MFDataType.MFDatatypeDate)
+                return ((DateTime)value.Value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             return value.Value;
         }
     }
@@ -247,7 +249,7 @@ namespace CyviRelAPI
             return vault.ToObjectVersion(data, data.Versions.Last());
         }
 
-        public ObjectVersionAndProperties CreateNewObjectEx(int objectType, PropertyValues propertyValues, SourceObjectFiles sourceFiles, bool checkIn, bool checkInComments, AccessControlList acl)
+        public ObjectVersionAndProperties CreateNewObjectEx(int objectType, PropertyValues propertyValues, SourceObjectFiles sourceFiles, bool singleFile, bool checkIn, AccessControlList acl)
         {
             vault.CheckLoggedIn();
             int id = vault.Data.Objects.Where(o => o.Type == objectType).Select(o => o.ID).DefaultIfEmpty(0).Max() + 1;
@@ -257,6 +259,7 @@ namespace CyviRelAPI
             if (sourceFiles != null)
                 foreach (SourceObjectFile file in sourceFiles)
                     version.Files.Add(new FileData { ID = vault.Data.NextFileID(), Version = 1, Title = file.Title, Extension = file.Extension, Bytes = file.SourceFilePath == null ? new byte[0] : System.IO.File.ReadAllBytes(file.SourceFilePath) });
+            version.Properties[(int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFile] = singleFile;
             var data = new ObjectData { Type = objectType, ID = id, CheckedOutTo = checkIn ? 0 : vault.CurrentLoggedInUserID };
             data.Versions.Add(version);
             vault.Data.Objects.Add(data);
@@ -268,7 +271,8 @@ namespace CyviRelAPI
             ObjectVersion info = Info(objVer);
             if (singleFile && info.Files.Count != 1)
                 throw new COMException("A single-file object must have exactly one file.", Vault.Failed);
-            return info;
+            vault.GetObjectData(objVer.Type, objVer.ID).GetVersion(info.ObjVer.Version).Properties[(int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFile] = singleFile;
+            return Info(objVer);
         }
 
         public ObjectVersionPermissions GetObjectPermissions(ObjVer objVer)
@@ -296,7 +300,7 @@ namespace CyviRelAPI
             foreach (var property in version.Properties.Where(p => p.Key != 100))
             {
                 PropertyDefData def = vault.Data.PropertyDefs.FirstOrDefault(p => p.ID == property.Key);
-                int type = def == null ? -1 : vault.Data.ObjectTypeOfValueList(def.ValueList);
+                int type = def == null || def.DataType != MFDataType.MFDatatypeLookup ? -1 : vault.Data.ObjectTypeOfValueList(def.ValueList);
                 if (type < 0)
                     continue;
                 ObjectData target = vault.Data.FindObject(type, Convert.ToInt32(property.Value, CultureInfo.InvariantCulture));
@@ -389,7 +393,7 @@ namespace CyviRelAPI
         {
             var result = new ObjectVersionAndPropertiesOfMultipleObjects();
             foreach (SetPropertiesParams item in parameters)
-                result.Add(-1, SetProperties(item.ObjVer, item.PropertyValuesToSet));
+                result.Add(-1, SetPropertiesOf(item));
             return result;
         }
 

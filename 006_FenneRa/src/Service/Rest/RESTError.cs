@@ -35,6 +35,11 @@ namespace CyviRel.Web.Service
                 return ((WebAccessException)exception).Status;
             if (exception is UnauthorizedAccessException)
                 return 403;
+            // The vault server's "not found" and "access denied", as WebAccessException.ThrowFromCOMException maps them.
+            if (exception is System.Runtime.InteropServices.COMException && (uint)((System.Runtime.InteropServices.COMException)exception).ErrorCode == 0x8004000B)
+                return 404;
+            if (exception is System.Runtime.InteropServices.COMException && (uint)((System.Runtime.InteropServices.COMException)exception).ErrorCode == 0x80070005)
+                return 403;
             if (exception is ArgumentException || exception is FormatException || exception is JsonException)
                 return 400;
             if (exception is NotImplementedException || exception is NotSupportedException)
