@@ -75,6 +75,12 @@ namespace CyviRel.Tests
             return result;
         }
 
+        /// <summary>Runs code in a request of this session (e.g. with the session's LogicContext).</summary>
+        public void Within(string query, Action<HttpContext> action)
+        {
+            Run("GET", "/", new byte[0], null, query, action, output => { });
+        }
+
         int Run(string verb, string path, byte[] body, string contentType, string query, Action<HttpContext> handle, Action<string> written)
         {
             var output = new StringWriter();

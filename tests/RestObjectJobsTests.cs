@@ -9,6 +9,7 @@ using Xunit.Abstractions;
 namespace CyviRel.Tests
 {
     /// <summary>The jobs on objects (W5 to W11) through RestHandlerFactory, logged in to the stand-in vault as alice.</summary>
+    [Collection("Stand-in vault")]
     public class RestObjectJobsTests
     {
         const string SampleVault = "{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}";
@@ -16,7 +17,7 @@ namespace CyviRel.Tests
 
         public RestObjectJobsTests(ITestOutputHelper log) { this.log = log; }
 
-        RestClient LogIn(string user = "alice", string password = "wonderland")
+        internal static RestClient LogIn(string user = "alice", string password = "wonderland")
         {
             var client = new RestClient();
             Assert.Equal(200, client.Send("PUT", "/session", "{\"Username\":\"" + user + "\",\"Password\":\"" + password + "\"}").status);
@@ -66,9 +67,11 @@ namespace CyviRel.Tests
         public void W6ExportSearchResultsToCsv()
         {
             var client = LogIn();
+            // The client sends the object versions that its search found.
+            JToken found = Call(client, "GET", "/objects/0", query: "p100=1")["Items"];
             string form = "timeZoneOffset=0&isPerformSearch=true&viewPath=&PropertyDefIds=" + Uri.EscapeDataString("[0,1020]")
                 + "&PropertyNames=" + Uri.EscapeDataString("[\"Name or title\",\"Amount\"]")
-                + "&ObjectsDetails=" + Uri.EscapeDataString("[{\"Type\":0,\"ID\":1,\"Version\":-1},{\"Type\":0,\"ID\":3,\"Version\":-1}]");
+                + "&ObjectsDetails=" + Uri.EscapeDataString(new JArray(found.Select(o => o["ObjVer"])).ToString(Newtonsoft.Json.Formatting.None));
             var (status, csv) = client.SendRaw("POST", "/views/exportdatatofile", Encoding.UTF8.GetBytes(form), "application/x-www-form-urlencoded");
             log.WriteLine("POST /views/exportdatatofile {0} -> {1} {2}", form, status, csv);
             Assert.Equal(200, status);
@@ -77,8 +80,9 @@ namespace CyviRel.Tests
             Assert.Equal("Name or title,Amount", lines[1]);
             Assert.Contains(lines, l => l.Contains("Invoice 1001") && l.Contains("1300"));
             Assert.Contains(lines, l => l.Contains("Invoice 1002"));
+            Assert.Equal(found.Count(), lines.Count(l => l.StartsWith("Invoice")));
 
-            form = form.Replace("%22ID%22%3A3", "%22ID%22%3A99");
+            form = form.Replace("%22ID%22%3A3%2C", "%22ID%22%3A99%2C");
             (status, csv) = client.SendRaw("POST", "/views/exportdatatofile", Encoding.UTF8.GetBytes(form), "application/x-www-form-urlencoded");
             log.WriteLine("POST /views/exportdatatofile (object 0-99) -> {0} {1}", status, csv);
             Assert.Equal(404, status);
@@ -183,13 +187,22 @@ namespace CyviRel.Tests
         {
             var client = LogIn();
             Assert.True((bool)Call(client, "GET", "/objects/1/latest/canCompleteAssignment")["Value"]);
-            Call(client, "PUT", "/objects/10/1/latest/complete", "{\"Value\":true}");
+            Call(client, "PUT", "/objects/10/1/latest/complete", "{\"Value\":true,\"Comment\":\"Checked\"}");
             Assert.False((bool)Call(client, "GET", "/objects/1/latest/canCompleteAssignment")["Value"]);
+            Assert.Equal(new[] { 1 }, Users(Call(client, "GET", "/objects/10/1/latest/properties"), 44));
+            Assert.Equal(new[] { 2 }, Users(Call(client, "GET", "/objects/10/1/latest/properties"), 45));
             Call(client, "PUT", "/objects/10/2/latest/reject", "{\"Value\":true}");
             Assert.False((bool)Call(client, "GET", "/objects/2/latest/canCompleteAssignment")["Value"]);
+            Assert.Equal(new[] { 2 }, Users(Call(client, "GET", "/objects/10/2/latest/properties"), 97));
             var admin = LogIn("admin", "admin");
             Call(admin, "GET", "/objects/10/1/latest/markcomplete");
+            Assert.Equal(new[] { 2, 1 }, Users(Call(admin, "GET", "/objects/10/1/latest/properties"), 45));
             Call(admin, "PUT", "/objects/10/1/latest/complete", "{\"Value\":false}", expected: 400);
+        }
+
+        static int[] Users(JToken properties, int propertyDef)
+        {
+            return properties.Single(p => (int)p["PropertyDef"] == propertyDef)["TypedValue"]["Lookups"].Select(l => (int)l["Item"]).ToArray();
         }
 
         const string MultipartType = "multipart/form-data; boundary=XyZ";

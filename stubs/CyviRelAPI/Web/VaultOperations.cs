@@ -441,7 +441,8 @@ namespace CyviRelAPI
                 throw new COMException("The assignment is not assigned to the user.", Vault.AccessDenied);
             ObjectVersionData next = version.Copy(version.Version + 1);
             next.Properties[(int)MFBuiltInPropertyDef.MFBuiltInPropertyDefAssignedTo] = new Newtonsoft.Json.Linq.JArray(ids);
-            next.Properties[45] = new Newtonsoft.Json.Linq.JArray(user);
+            object completed;
+            next.Properties[45] = new Newtonsoft.Json.Linq.JArray((version.Properties.TryGetValue(45, out completed) && completed is Newtonsoft.Json.Linq.JArray ? ((Newtonsoft.Json.Linq.JArray)completed).Select(i => (int)i) : new int[0]).Concat(new[] { user }));
             data.Versions.Add(next);
             return vault.ObjectOperations.GetObjectVersionAndProperties(new ObjVer { Type = objVer.Type, ID = objVer.ID });
         }
