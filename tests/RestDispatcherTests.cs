@@ -10,6 +10,7 @@ using Xunit;
 
 namespace CyviRel.Tests
 {
+    [Collection("Stand-in vault")]
     public class RestDispatcherTests
     {
         const string SampleVault = "{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}";

@@ -116,6 +116,7 @@ namespace CyviRel.Tests
                 + "],\"Files\":[{\"UploadID\":" + file.UploadID + ",\"Title\":\"offer\",\"Extension\":\"txt\",\"Size\":" + file.Size + "}]}");
             string id = (string)created["ObjVer"]["ID"];
             Assert.Equal("offer", (string)created["Files"][0]["Name"]);
+            Assert.True((bool)created["SingleFile"]);
 
             Call(client, "PUT", "/objects/0/" + id + "/latest/properties", "[" + Text(0, "Offer 17") + "," + Lookup(100, 2) + "," + Floating(1020, "120") + "]");
             Call(client, "PUT", "/objects/0/" + id + "/latest/properties", "[" + Floating(1020, "\"a lot\"") + "]", expected: 400);
@@ -127,10 +128,12 @@ namespace CyviRel.Tests
             Assert.Contains(Call(client, "GET", "/objects/0", query: "p1022=true")["Items"], o => (int)o["ObjVer"]["ID"] == 3);
             Assert.Contains(Call(client, "GET", "/objects/0/" + id + "/latest/properties"), p => (int)p["PropertyDef"] == 1022 && (bool)p["TypedValue"]["Value"]);
             Assert.Equal("Offer 17 (final)", (string)Call(client, "PUT", "/objects/0/" + id + "/latest/title", "{\"Value\":\"Offer 17 (final)\"}")["Title"]);
+            // A single-file object's file takes the new name too.
+            Assert.Equal("Offer 17 (signed)", (string)Call(client, "PUT", "/objects/0/" + id + "/latest/rename", "{\"Value\":\"Offer 17 (signed)\"}")["Files"][0]["Name"]);
             Call(client, "PUT", "/objects/0/2/latest/singlefile", "true", expected: 500);
             Assert.False((bool)Call(client, "PUT", "/objects/0/" + id + "/latest/singlefile", "false")["SingleFile"]);
             Call(client, "DELETE", "/objects/0/" + id);
-            Assert.DoesNotContain("Offer 17 (final)", Titles(Call(client, "GET", "/objects/0")));
+            Assert.DoesNotContain("Offer 17 (signed)", Titles(Call(client, "GET", "/objects/0")));
             Assert.False((bool)Call(client, "PUT", "/objects/0/" + id + "/deleted", "{\"Value\":false}")["Deleted"]);
             Call(client, "DELETE", "/objects/0/99", expected: 404);
         }

@@ -369,10 +369,10 @@ namespace CyviRelAPI
             return data.Versions.Last();
         }
 
+        /// <summary>Sets the values given; the others stay (as SetProperties does, unlike SetAllProperties).</summary>
         public ObjectVersionAndProperties SetProperties(ObjVer objVer, PropertyValues propertyValues)
         {
             ObjectVersionData version = CheckedOutVersion(objVer);
-            version.Properties.Clear();
             foreach (PropertyValue value in propertyValues)
                 version.Properties[value.PropertyDef] = Vault.Stored(value.TypedValue);
             return vault.ObjectOperations.GetObjectVersionAndProperties(new ObjVer { Type = objVer.Type, ID = objVer.ID });
