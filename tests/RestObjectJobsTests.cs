@@ -112,6 +112,8 @@ namespace CyviRel.Tests
             var client = LogIn();
             var upload = (Union)client.GetObject("POST", "/filesws", Multipart("offer.txt", "Offer 17"), MultipartType);
             var file = (UploadInfo)upload.Value;
+            var nothing = Assert.Throws<System.Reflection.TargetInvocationException>(() => client.GetObject("POST", "/filesws", Multipart(null, null), MultipartType));
+            Assert.Equal("No file was posted.", nothing.InnerException.Message);
             JToken created = Call(client, "POST", "/objects/0", "{\"PropertyValues\":[" + Text(0, "Offer 17") + "," + Lookup(100, 2) + "," + Floating(1020, "99.5")
                 + "],\"Files\":[{\"UploadID\":" + file.UploadID + ",\"Title\":\"offer\",\"Extension\":\"txt\",\"Size\":" + file.Size + "}]}");
             string id = (string)created["ObjVer"]["ID"];
@@ -212,6 +214,8 @@ namespace CyviRel.Tests
 
         static byte[] Multipart(string fileName, string content)
         {
+            if (fileName == null)
+                return Encoding.UTF8.GetBytes("--XyZ\r\nContent-Disposition: form-data; name=\"comment\"\r\n\r\nno file\r\n--XyZ--\r\n");
             return Encoding.UTF8.GetBytes("--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\nContent-Type: text/plain\r\n\r\n" + content + "\r\n--XyZ--\r\n");
         }
     }

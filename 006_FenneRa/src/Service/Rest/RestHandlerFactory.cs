@@ -75,11 +75,19 @@ namespace PRIVITOR
         }
 
         /// <summary>
-        /// Runs the handler of a path and returns its result without writing it.
+        /// Runs the handler of a path and returns its result without writing it. A failure comes as the reflection
+        /// call reports it: a TargetInvocationException around the handler's exception (UploadFrame.aspx shows its InnerException).
         /// </summary>
         public object GetObject(string path, string verb, HttpContext context)
         {
-            return GetRestHandlerInfo(path, verb, context).Invoke(context);
+            try
+            {
+                return GetRestHandlerInfo(path, verb, context).Invoke(context);
+            }
+            catch (Exception e)
+            {
+                throw new TargetInvocationException(e);
+            }
         }
 
         private static List<Route> Routes
