@@ -100,7 +100,7 @@ namespace CyviRel.Tests
             Assert.True((bool)Call(client, "GET", "/objects/0/1/latest/effectivePermissions")["Edit"]);
             Assert.Equal("Amount corrected", (string)Call(client, "GET", "/objects/0/1/2/comments")[0]["Comment"]["TypedValue"]["Value"]);
             Assert.Equal("Invoice 1002", (string)Call(client, "GET", "/objects/0/1/2/relationshipsAsArray").Single()["Title"]);
-            Call(client, "GET", "/objects/0/1/latest/subobjects");
+            Assert.Empty(Call(client, "GET", "/objects/0/1/latest/subobjects"));
             JToken suggestions = Call(client, "POST", "/objects/automaticmetadata", "{\"ObjectType\":0,\"PropertyValues\":[" + Lookup(100, 1) + "]}");
             Assert.Contains(suggestions, s => (int)s["PropertyDef"] == 1023);
             Call(client, "GET", "/objects/0/99/latest/properties", expected: 404);
@@ -128,7 +128,9 @@ namespace CyviRel.Tests
                 + "{\"ObjVer\":{\"Type\":0,\"ID\":3,\"Version\":-1},\"Properties\":[" + Text(0, "Invoice 1002") + "," + Lookup(100, 1) + "," + Floating(1020, "80") + ","
                 + Lookup(1023, 2) + ",{\"PropertyDef\":1024,\"TypedValue\":{\"DataType\":2,\"Value\":1}}," + approved + "]}]}");
             Assert.Contains(Call(client, "GET", "/objects/0", query: "p1022=true")["Items"], o => (int)o["ObjVer"]["ID"] == 3);
-            Assert.Contains(Call(client, "GET", "/objects/0/" + id + "/latest/properties"), p => (int)p["PropertyDef"] == 1022 && (bool)p["TypedValue"]["Value"]);
+            JToken offer = Call(client, "GET", "/objects/0/" + id + "/latest/properties");
+            Assert.Contains(offer, p => (int)p["PropertyDef"] == 1020 && (double)p["TypedValue"]["Value"] == 120);
+            Assert.Contains(offer, p => (int)p["PropertyDef"] == 1022 && (bool)p["TypedValue"]["Value"]);
             Assert.Equal("Offer 17 (final)", (string)Call(client, "PUT", "/objects/0/" + id + "/latest/title", "{\"Value\":\"Offer 17 (final)\"}")["Title"]);
             // A single-file object's file takes the new name too.
             Assert.Equal("Offer 17 (signed)", (string)Call(client, "PUT", "/objects/0/" + id + "/latest/rename", "{\"Value\":\"Offer 17 (signed)\"}")["Files"][0]["Name"]);
