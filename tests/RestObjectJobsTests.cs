@@ -153,7 +153,9 @@ namespace CyviRel.Tests
             Assert.False((bool)checkedIn["ObjectCheckedOut"]);
 
             Assert.Equal(version + 1, (int)Call(client, "PUT", "/objects/0/2/latest/checkedout", "{\"Value\":2}")["ObjVer"]["Version"]);
-            Assert.Equal(version + 1, (int)Call(client, "PUT", "/objects/0/2/" + (version + 1) + "/signedcheckin", "{}")["ObjVer"]["Version"]);
+            // The signer logs in once more: that login proves the signature.
+            string signature = "{\"Authentication\":{\"Username\":\"alice\",\"Password\":\"wonderland\"},\"ESignResponses\":[{\"reason\":\"Approved\",\"meaning\":\"Final\"}]}";
+            Assert.Equal(version + 1, (int)Call(client, "PUT", "/objects/0/2/" + (version + 1) + "/signedcheckin", signature)["ObjVer"]["Version"]);
 
             Call(client, "PUT", "/objects/0/2/latest/checkedout", "{\"Value\":2}");
             Assert.Equal(version + 1, (int)Call(client, "GET", "/objects/0/2/" + (version + 2) + "/forceundocheckout")["ObjVer"]["Version"]);
@@ -163,7 +165,7 @@ namespace CyviRel.Tests
             Assert.Equal(1, (int)Call(admin, "GET", "/objects/0/2/latest/checkedout")["Value"]);
             Assert.Equal(version + 1, (int)Call(admin, "PUT", "/objects/0/2/latest/checkedout", "{\"Value\":0}", "force=true")["ObjVer"]["Version"]);
 
-            Assert.Equal("The object is not checked out to the user.", (string)Call(client, "PUT", "/objects/0/2/" + (version + 1) + "/signedcheckin", "{}", expected: 500)["Message"]);
+            Assert.Equal("The object is not checked out to the user.", (string)Call(client, "PUT", "/objects/0/2/" + (version + 1) + "/signedcheckin", signature, expected: 500)["Message"]);
         }
 
         [Fact]
