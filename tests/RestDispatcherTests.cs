@@ -10,60 +10,6 @@ using Xunit;
 
 namespace CyviRel.Tests
 {
-    /// <summary>A request with a verb and a body, as the web server hands it over.</summary>
-    class TestWorkerRequest : SimpleWorkerRequest
-    {
-        readonly string verb;
-        readonly byte[] body;
-
-        public TestWorkerRequest(string page, string query, TextWriter output, string verb, byte[] body) : base(page, query, output)
-        {
-            this.verb = verb;
-            this.body = body;
-        }
-
-        public override string GetHttpVerbName() { return verb; }
-        public override byte[] GetPreloadedEntityBody() { return body; }
-        public override bool IsEntireEntityBodyIsPreloaded() { return true; }
-        public override string GetKnownRequestHeader(int index) { return index == HeaderContentLength ? body.Length.ToString() : base.GetKnownRequestHeader(index); }
-    }
-
-    /// <summary>Sends requests through the REST dispatcher as 009's PRIVITORRestHandler.ashx does, in one ASP.NET session.</summary>
-    class RestClient
-    {
-        static RestClient()
-        {
-            // Without an ASP.NET host, Mono's web configuration needs the application's paths to read appSettings.
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".hostingVirtualPath", "/");
-            AppDomain.CurrentDomain.SetData(".hostingInstallDir", Path.GetDirectoryName(typeof(object).Assembly.Location));
-        }
-
-        readonly HttpSessionStateContainer session = new HttpSessionStateContainer("s" + Guid.NewGuid().ToString("N"), new SessionStateItemCollection(),
-            new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
-
-        public (int status, JToken body) Send(string verb, string path, string body = null, string query = "")
-        {
-            var output = new StringWriter();
-            var context = new HttpContext(new TestWorkerRequest("REST" + path, query, output, verb, Encoding.UTF8.GetBytes(body ?? "")));
-            SessionStateUtility.AddHttpSessionStateToContext(context, session);
-            HttpContext.Current = context;
-            try
-            {
-                // As PRIVITORRestHandler.ashx: the path after /REST, the request's verb.
-                RestHandlerFactory.GetRestHandlerInfo(path, context.Request.HttpMethod, context).ProcessRequest(context);
-                context.Response.Flush();
-            }
-            finally
-            {
-                HttpContext.Current = null;
-            }
-            string text = output.ToString();
-            return (context.Response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
-        }
-    }
-
     public class RestDispatcherTests
     {
         const string SampleVault = "{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}";

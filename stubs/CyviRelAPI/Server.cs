@@ -55,6 +55,9 @@ namespace CyviRelAPI
             string localComputerName = "", bool isServerDependentPlugin = false, string clientUID = "", string language = "", string additionalInfo = "",
             bool isIMLCompatibility = false)
         {
+            AuthenticationResult configured = ConnectWithVaultConfiguration(pluginInfo, authenticationData) ?? ConnectWithAccessKey(authenticationData);
+            if (configured != null)
+                return configured;
             PluginData plugin = Data.Plugins.FirstOrDefault(p => p.Name == pluginInfo.Name);
             if (plugin == null)
                 throw new COMException("Authentication plug-in not found: " + pluginInfo.Name);

@@ -95,7 +95,7 @@ namespace CyviRelAPI
         {
             VaultData vault = application.Data.Vaults.FirstOrDefault(v => Guid.Parse(v.Guid) == vaultGuid);
             SharedLinkInfo link = vault?.SharedLinks.FirstOrDefault(l => l.AccessKey == accessKey);
-            if (link == null)
+            if (link == null || link.IsExpired(DateTime.UtcNow))
                 throw new COMException("Not found: shared link " + accessKey + ".", Vault.NotFound);
             ObjectData data = vault.FindObject(link.ObjVer.Type, link.ObjVer.ID);
             FileData file = data?.GetVersion(link.ObjVer.Version)?.Files.FirstOrDefault(f => link.FileVer == null || f.ID == link.FileVer.ID);

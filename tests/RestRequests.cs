@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using System.Web.SessionState;
+using Newtonsoft.Json.Linq;
+using PRIVITOR;
+
+namespace CyviRel.Tests
+{
+    /// <summary>A request with a verb, headers and a body, as the web server hands it over.</summary>
+    class TestWorkerRequest : SimpleWorkerRequest
+    {
+        readonly string verb;
+        readonly byte[] body;
+        readonly IDictionary<string, string> headers;
+
+        public TestWorkerRequest(string page, string query, TextWriter output, string verb, byte[] body, IDictionary<string, string> headers = null) : base(page, query, output)
+        {
+            this.verb = verb;
+            this.body = body;
+            this.headers = headers ?? new Dictionary<string, string>();
+        }
+
+        public bool Secure { get; set; }
+
+        public override string GetHttpVerbName() { return verb; }
+        public override bool IsSecure() { return Secure; }
+        public override string GetProtocol() { return Secure ? "https" : "http"; }
+        public override byte[] GetPreloadedEntityBody() { return body; }
+        public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+
+        public override string GetKnownRequestHeader(int index)
+        {
+            if (index == HeaderContentLength)
+                return body.Length.ToString();
+            string value;
+            return headers.TryGetValue(GetKnownRequestHeaderName(index), out value) ? value : base.GetKnownRequestHeader(index);
+        }
+
+        public override string[][] GetUnknownRequestHeaders()
+        {
+            return headers.Where(h => GetKnownRequestHeaderIndex(h.Key) < 0).Select(h => new[] { h.Key, h.Value }).ToArray();
+        }
+    }
+
+    /// <summary>Sends requests through the REST dispatcher as 009's PRIVITORRestHandler.ashx does, in one ASP.NET session.</summary>
+    class RestClient
+    {
+        static RestClient()
+        {
+            // Without an ASP.NET host, Mono's web configuration needs the application's paths to read appSettings.
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".hostingVirtualPath", "/");
+            AppDomain.CurrentDomain.SetData(".hostingInstallDir", Path.GetDirectoryName(typeof(object).Assembly.Location));
+        }
+
+        readonly HttpSessionStateContainer session = new HttpSessionStateContainer("s" + Guid.NewGuid().ToString("N"), new SessionStateItemCollection(),
+            new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
+
+        /// <summary>Headers sent with every request (e.g. Authorization).</summary>
+        public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>();
+
+        /// <summary>Whether requests come over HTTPS.</summary>
+        public bool Secure { get; set; }
+
+        public (int status, JToken body) Send(string verb, string path, string body = null, string query = "")
+        {
+            var (status, text) = SendRaw(verb, path, body, query);
+            return (status, text.Length == 0 ? null : JToken.Parse(text));
+        }
+
+        /// <summary>The status and the body as text.</summary>
+        public (int status, string text) SendRaw(string verb, string path, string body = null, string query = "")
+        {
+            var output = new StringWriter();
+            var context = new HttpContext(new TestWorkerRequest("REST" + path, query, output, verb, Encoding.UTF8.GetBytes(body ?? ""), Headers) { Secure = Secure });
+            SessionStateUtility.AddHttpSessionStateToContext(context, session);
+            HttpContext.Current = context;
+            try
+            {
+                // As PRIVITORRestHandler.ashx: the path after /REST, the request's verb.
+                RestHandlerFactory.GetRestHandlerInfo(path, context.Request.HttpMethod, context).ProcessRequest(context);
+                context.Response.Flush();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+            return (context.Response.StatusCode, output.ToString());
+        }
+
+        /// <summary>Logs in with a user name and password and picks a vault.</summary>
+        public RestClient LogIn(string user, string password, string vault)
+        {
+            Send("PUT", "/session", "{\"Username\":\"" + user + "\",\"Password\":\"" + password + "\"}");
+            Send("PUT", "/session/vault", "{\"GUID\":\"" + vault + "\"}");
+            return this;
+        }
+    }
+}
