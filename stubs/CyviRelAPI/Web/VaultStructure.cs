@@ -207,8 +207,9 @@ namespace CyviRelAPI
             UserData user = ServerData.Current.Users.FirstOrDefault(u => string.Equals(u.AccountName, account.LoginName, StringComparison.OrdinalIgnoreCase));
             if (user == null)
                 throw new COMException("Not found: login account " + account.LoginName + ".", Vault.NotFound);
-            if (!vault.Data.Users.Contains(user.UserName, StringComparer.OrdinalIgnoreCase))
-                vault.Data.Users.Add(user.UserName);
+            if (vault.Data.Users.Contains(user.UserName, StringComparer.OrdinalIgnoreCase))
+                throw new COMException("The user account " + account.LoginName + " exists already.", Vault.Failed);
+            vault.Data.Users.Add(user.UserName);
             return ToAccount(user);
         }
 

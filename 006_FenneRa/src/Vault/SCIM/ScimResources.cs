@@ -27,22 +27,22 @@ namespace CyviRel.Web.Service.Structs.Scim
 
     public class ScimName
     {
-        public string formatted { get; set; }
-        public string givenName { get; set; }
-        public string familyName { get; set; }
+        public string formatted;
+        public string givenName;
+        public string familyName;
     }
 
     public class ScimMultiValue
     {
-        public string value { get; set; }
-        public string display { get; set; }
-        public string type { get; set; }
-        public bool? primary { get; set; }
+        public string value;
+        public string display;
+        public string type;
+        public bool? primary;
         [JsonProperty("$ref")]
-        public string reference { get; set; }
+        public string reference;
     }
 
-    /// <summary>A user as SCIM 2.0 has it: userName is "user@domain".</summary>
+    /// <summary>A user as SCIM 2.0 has it: userName is "user@domain". Fields, as ScimFilter reads them (GetField).</summary>
     public class ScimUser
     {
         public ScimUser() { }
@@ -60,15 +60,15 @@ namespace CyviRel.Web.Service.Structs.Scim
             meta = new ScimMetadata(host, ScimMetadata.ResourceType.User, user.ID);
         }
 
-        public string[] schemas { get; set; }
-        public int? id { get; set; }
-        public string externalId { get; set; }
-        public string userName { get; set; }
-        public ScimName name { get; set; }
-        public string displayName { get; set; }
-        public List<ScimMultiValue> emails { get; set; }
-        public bool? active { get; set; }
-        public ScimMetadata meta { get; set; }
+        public string[] schemas;
+        public int? id;
+        public string externalId;
+        public string userName;
+        public ScimName name;
+        public string displayName;
+        public List<ScimMultiValue> emails;
+        public bool? active;
+        public ScimMetadata meta;
 
         /// <summary>The primary (or first) e-mail address, or null.</summary>
         public string GetEmail()
@@ -96,10 +96,10 @@ namespace CyviRel.Web.Service.Structs.Scim
             meta = new ScimMetadata(host, ScimMetadata.ResourceType.Group, group.ID);
         }
 
-        public string[] schemas { get; set; }
-        public int? id { get; set; }
-        public string displayName { get; set; }
-        public List<ScimMultiValue> members { get; set; }
+        public string[] schemas;
+        public int? id;
+        public string displayName;
+        public List<ScimMultiValue> members;
         public ScimMetadata meta { get; set; }
 
         public ScimGroup SelectFields(Attributes fields) { return ScimFields.Select(this, fields); }
@@ -136,7 +136,7 @@ namespace CyviRel.Web.Service.Structs.Scim
         public static List<ScimGroup> GetGroups(Vault vault, string host, Attributes fields, ScimFilter filter)
         {
             return vault.UserGroupOperations.GetUserGroups().Select(g => new ScimGroup(new MfGroup(vault, g), host, vault))
-                .Where(g => filter == null || filter.TestItem(JObject.FromObject(g))).ToList();
+                .Where(g => filter == null || filter.TestItem(g)).ToList();
         }
 
         public static void DeleteGroup(Vault vault, string groupID)
@@ -200,11 +200,12 @@ namespace CyviRel.Web.Service.Structs.Scim
             return true;
         }
 
+        /// <summary>Adds or changes the group in the vault; with a host, returns it as a SCIM resource.</summary>
         public ScimGroup SaveGroup(string host = null)
         {
             var group = new CyviRelAPI.UserGroup { ID = ID, Name = Name, Members = Members.ToArray() };
             ID = ID == 0 ? vault.UserGroupOperations.AddUserGroup(group).ID : vault.UserGroupOperations.ModifyUserGroup(group).ID;
-            return new ScimGroup(this, host, vault);
+            return host == null ? null : new ScimGroup(this, host, vault);
         }
     }
 
