@@ -78,20 +78,35 @@ namespace CyviRel.Tests
         public (int status, string text) SendRaw(string verb, string path, string body = null, string query = "")
         {
             var output = new StringWriter();
-            var context = new HttpContext(new TestWorkerRequest("REST" + path, query, output, verb, Encoding.UTF8.GetBytes(body ?? ""), Headers) { Secure = Secure });
-            SessionStateUtility.AddHttpSessionStateToContext(context, session);
-            HttpContext.Current = context;
-            try
+            int status = Within("REST" + path, query, verb, body, output, context =>
             {
                 // As PRIVITORRestHandler.ashx: the path after /REST, the request's verb.
                 RestHandlerFactory.GetRestHandlerInfo(path, context.Request.HttpMethod, context).ProcessRequest(context);
                 context.Response.Flush();
+                return context.Response.StatusCode;
+            });
+            return (status, output.ToString());
+        }
+
+        /// <summary>Runs code in a GET request for a page of the web application, in this client's session (as a page's code-behind runs).</summary>
+        public T Within<T>(string page, string query, Func<HttpContext, T> action)
+        {
+            return Within(page, query, "GET", null, new StringWriter(), action);
+        }
+
+        T Within<T>(string page, string query, string verb, string body, TextWriter output, Func<HttpContext, T> action)
+        {
+            var context = new HttpContext(new TestWorkerRequest(page, query, output, verb, Encoding.UTF8.GetBytes(body ?? ""), Headers) { Secure = Secure });
+            SessionStateUtility.AddHttpSessionStateToContext(context, session);
+            HttpContext.Current = context;
+            try
+            {
+                return action(context);
             }
             finally
             {
                 HttpContext.Current = null;
             }
-            return (context.Response.StatusCode, output.ToString());
         }
 
         /// <summary>Logs in with a user name and password and picks a vault.</summary>

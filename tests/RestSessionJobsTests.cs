@@ -130,6 +130,15 @@ namespace CyviRel.Tests
             Assert.Equal("txt", (string)info["Extension"]);
             Assert.Equal("Agenda: budget, hiring.\n", anonymous.SendRaw("GET", "/sharedlinks/" + vault + "/" + keys[1] + "/content").text);
 
+            // What ManageSharedLinks.aspx and SharedLinks.aspx do with the same handlers.
+            var listed = alice.Within("ManageSharedLinks.aspx", "active-vault=" + SampleVault, context => PRIVITOR.RestHandler.Acquire<PRIVITOR.RestHandlers.SharedLinksHandlers>(context).GetAllShareLinks());
+            Assert.Subset(listed.Select(l => l.AccessKey).ToHashSet(), keys.ToHashSet());
+            var shared = anonymous.Within("SharedLinks.aspx", "accesskey=" + keys[0] + "&VaultGUID=" + vault, context => PRIVITOR.RestHandler.Acquire<PRIVITOR.RestHandlers.SharedLinksPublicHandlers>(context).GetSharedFileInfo(SampleVault, keys[0]));
+            Assert.Equal("Price list", shared.Title);
+            // The link's access key also logs in to the vault (the "CyviRel AccessKey" login) to read the link with its object.
+            var byKey = anonymous.Within("SharedLinks.aspx", "", context => new PRIVITOR.RestHandlers.SharedLinksHandlers { HttpContext = context }.GetShareLinks(vault, keys[1]));
+            Assert.Equal("Meeting notes", byKey.objectVersion.Title);
+
             Assert.Equal(200, alice.Send("DELETE", "/sharedlinks/" + keys[1]).status);
             Assert.DoesNotContain(alice.Send("GET", "/sharedlinks").body, l => (string)l["AccessKey"] == keys[1]);
             var (status, body) = anonymous.Send("GET", "/sharedlinks/" + vault + "/" + keys[1] + "/sharedfileinfo");
