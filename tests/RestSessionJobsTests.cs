@@ -57,8 +57,10 @@ namespace CyviRel.Tests
             withToken.Headers["X-Authentication"] = Uri.EscapeDataString(token); // header values are URL-decoded (Helper.GetRequestParameter)
             Assert.Equal("alice", (string)withToken.Send("GET", "/session").body["AccountName"]);
             Assert.Equal("alice", Authentication.Decode((string)alice.Send("GET", "/session/authenticationtoken").body["Value"]).Username);
-            string temporary = (string)alice.Send("POST", "/session/tempauthenticationtokens", "{\"ObjVer\":{\"Type\":0,\"ID\":3,\"Version\":-1}}").body["Value"];
-            Assert.True(Guid.TryParse(temporary, out _));
+            // A temporary token keeps what the client posts, e.g. the object information that WOPI.cs reads back by its access_token.
+            string wopiInfo = "{\"ObjVer\":{\"Type\":0,\"ID\":3,\"Version\":-1},\"fileObj\":{\"ID\":31},\"VaultGUID\":\"" + SampleVault + "\",\"Action\":\"EDIT\",\"HistoryView\":false}";
+            string temporary = (string)alice.Send("POST", "/session/tempauthenticationtokens", wopiInfo).body["Value"];
+            Assert.Equal(31, (int)JObject.Parse((string)alice.Within("wopi.ashx/files/x", "access_token=" + temporary, context => context.Application[temporary]))["fileObj"]["ID"]);
 
             // The server's authentication plug-ins with their protocols.
             (status, body) = anonymous.Send("GET", "/server/authenticationprotocols");
@@ -73,7 +75,6 @@ namespace CyviRel.Tests
             Assert.DoesNotContain("wonderland", token);
             Authentication decoded = Authentication.Decode(token);
             Assert.Equal(new[] { "alice", "wonderland", SampleVault, "cyvirel" }, new[] { decoded.Username, decoded.Password, decoded.VaultGuid, decoded.AuthenticationType });
-            Assert.NotEqual(Authentication.Decode(auth.Encode()).Password, null);
 
             auth.Expiration = DateTime.UtcNow.AddMinutes(-1);
             Assert.Throws<ArgumentException>(() => Authentication.Decode(auth.Encode()));
