@@ -47,6 +47,26 @@ namespace CyviRel.Tests
         }
     }
 
+    /// <summary>A web setting in the registry (HKLM) for the length of a test; the value is removed afterwards (Mono keeps the registry in files).</summary>
+    class RegistrySetting : IDisposable
+    {
+        readonly string key, name;
+
+        public RegistrySetting(string key, string name, string value)
+        {
+            this.key = key;
+            this.name = name;
+            using (var created = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key))
+                created.SetValue(name, value);
+        }
+
+        public void Dispose()
+        {
+            using (var opened = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key, true))
+                opened?.DeleteValue(name, false);
+        }
+    }
+
     /// <summary>Sends requests through the REST dispatcher as 009's PRIVITORRestHandler.ashx does, in one ASP.NET session.</summary>
     class RestClient
     {

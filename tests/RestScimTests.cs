@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using CyviRel.Web.Service.Structs.Scim;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -14,9 +13,6 @@ namespace CyviRel.Tests
 
         static RestClient Provisioning(string token)
         {
-            // The web site's host names its vault (system setting VaultDNSConfig); the vault's SCIM configuration holds the token.
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CyviRel\Web\Settings"))
-                key.SetValue("VaultDNSConfig", "127.0.0.1=" + SampleVault);
             var client = new RestClient();
             client.Headers["Authorization"] = "Bearer " + token;
             return client;
@@ -26,6 +22,13 @@ namespace CyviRel.Tests
 
         [Fact]
         public void W14_ProvisionUsersAndGroups()
+        {
+            // The web site's host names its vault (system setting VaultDNSConfig); the vault's SCIM configuration holds the token.
+            using (new RegistrySetting(@"SOFTWARE\CyviRel\Web\Settings", "VaultDNSConfig", "127.0.0.1=" + SampleVault))
+                Provision();
+        }
+
+        static void Provision()
         {
             var (status, body) = Provisioning("not-the-token").Send("GET", "/scim/Users");
             Assert.Equal(403, status);

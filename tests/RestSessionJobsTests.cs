@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Authentication = CyviRel.Web.Service.Structs.Input.Authentication;
@@ -29,13 +28,14 @@ namespace CyviRel.Tests
             Assert.Equal(200, new RestClient().Send("PUT", "/session", "{\"Username\":\"bob\",\"Password\":\"mason\"}").status);
 
             // Password reset requests: the login page offers them over HTTPS when switched on.
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CyviRel\Web"))
-                key.SetValue("ForgotPasswordLink", "1");
             var anonymous = new RestClient();
-            Assert.Equal("This operation is not allowed.", (string)anonymous.Send("POST", "/session/resetpasswordrequest", "{\"UserName\":\"alice\",\"EmailAddress\":\"alice@example.com\"}").body["Message"]);
-            anonymous.Secure = true;
-            Assert.Equal(200, anonymous.Send("POST", "/session/resetpasswordrequest", "{\"UserName\":\"alice\",\"EmailAddress\":\"alice@example.com\"}").status);
-            Assert.Equal("No login account with that name and e-mail address.", (string)anonymous.Send("POST", "/session/resetpasswordrequest", "{\"UserName\":\"alice\",\"EmailAddress\":\"bob@example.com\"}").body["Message"]);
+            using (new RegistrySetting(@"SOFTWARE\CyviRel\Web", "ForgotPasswordLink", "1"))
+            {
+                Assert.Equal("This operation is not allowed.", (string)anonymous.Send("POST", "/session/resetpasswordrequest", "{\"UserName\":\"alice\",\"EmailAddress\":\"alice@example.com\"}").body["Message"]);
+                anonymous.Secure = true;
+                Assert.Equal(200, anonymous.Send("POST", "/session/resetpasswordrequest", "{\"UserName\":\"alice\",\"EmailAddress\":\"alice@example.com\"}").status);
+                Assert.Equal("No login account with that name and e-mail address.", (string)anonymous.Send("POST", "/session/resetpasswordrequest", "{\"UserName\":\"alice\",\"EmailAddress\":\"bob@example.com\"}").body["Message"]);
+            }
 
             // The public key encrypts the file-transfer MAC key that the client sends back.
             var alice = new RestClient().LogIn("alice", "wonderland", SampleVault);
@@ -171,9 +171,8 @@ namespace CyviRel.Tests
             Assert.Equal("2", (string)settings["LayOut"]);
             Assert.Equal("14", (string)settings["DefaultShareExpireIn"]);
 
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CyviRel\Web\Settings\Vaults\" + SampleVault + @"\mobile"))
-                key.SetValue("AllowOffline", "0");
-            settings = alice.Send("GET", "/vault/settings/mobile").body;
+            using (new RegistrySetting(@"SOFTWARE\CyviRel\Web\Settings\Vaults\" + SampleVault + @"\mobile", "AllowOffline", "0"))
+                settings = alice.Send("GET", "/vault/settings/mobile").body;
             Assert.Equal("0", (string)settings["AllowOffline"]);
             Assert.Equal("6", (string)settings["PIN.Length"]);
             Assert.Equal(JTokenType.Null, alice.Send("GET", "/vault/settings/nosuchsettings").body.Type);
