@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
@@ -9,28 +11,59 @@ using PRIVITOR;
 
 namespace CyviRel.Tests
 {
-    /// <summary>A request with a verb and a body, as the web server hands it over.</summary>
+    /// <summary>A request with a verb, headers and a body, as the web server hands it over.</summary>
     class TestWorkerRequest : SimpleWorkerRequest
     {
         readonly string verb;
         readonly byte[] body;
-        readonly string contentType;
+        readonly IDictionary<string, string> headers;
 
-        public TestWorkerRequest(string page, string query, TextWriter output, string verb, byte[] body, string contentType = null) : base(page, query, output)
+        public TestWorkerRequest(string page, string query, TextWriter output, string verb, byte[] body, IDictionary<string, string> headers) : base(page, query, output)
         {
             this.verb = verb;
             this.body = body;
-            this.contentType = contentType;
+            this.headers = headers;
         }
 
+        public bool Secure { get; set; }
+
         public override string GetHttpVerbName() { return verb; }
+        public override bool IsSecure() { return Secure; }
+        public override string GetProtocol() { return Secure ? "https" : "http"; }
         public override byte[] GetPreloadedEntityBody() { return body; }
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+
         public override string GetKnownRequestHeader(int index)
         {
-            if (index == HeaderContentType && contentType != null)
-                return contentType;
-            return index == HeaderContentLength ? body.Length.ToString() : base.GetKnownRequestHeader(index);
+            if (index == HeaderContentLength)
+                return body.Length.ToString();
+            string value;
+            return headers.TryGetValue(GetKnownRequestHeaderName(index), out value) ? value : base.GetKnownRequestHeader(index);
+        }
+
+        public override string[][] GetUnknownRequestHeaders()
+        {
+            return headers.Where(h => GetKnownRequestHeaderIndex(h.Key) < 0).Select(h => new[] { h.Key, h.Value }).ToArray();
+        }
+    }
+
+    /// <summary>A web setting in the registry (HKLM) for the length of a test; the value is removed afterwards (Mono keeps the registry in files).</summary>
+    class RegistrySetting : IDisposable
+    {
+        readonly string key, name;
+
+        public RegistrySetting(string key, string name, string value)
+        {
+            this.key = key;
+            this.name = name;
+            using (var created = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key))
+                created.SetValue(name, value);
+        }
+
+        public void Dispose()
+        {
+            using (var opened = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key, true))
+                opened?.DeleteValue(name, false);
         }
     }
 
@@ -49,55 +82,85 @@ namespace CyviRel.Tests
         readonly HttpSessionStateContainer session = new HttpSessionStateContainer("s" + Guid.NewGuid().ToString("N"), new SessionStateItemCollection(),
             new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
 
+        /// <summary>Headers sent with every request (e.g. Authorization).</summary>
+        public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>();
+
+        /// <summary>Whether requests come over HTTPS.</summary>
+        public bool Secure { get; set; }
+
         public (int status, JToken body) Send(string verb, string path, string body = null, string query = "")
         {
-            var (status, text) = SendRaw(verb, path, Encoding.UTF8.GetBytes(body ?? ""), null, query);
+            var (status, text) = SendRaw(verb, path, body, query);
             return (status, text.Length == 0 ? null : JToken.Parse(text));
+        }
+
+        /// <summary>The status and the body as text.</summary>
+        public (int status, string text) SendRaw(string verb, string path, string body = null, string query = "")
+        {
+            return SendRaw(verb, path, Encoding.UTF8.GetBytes(body ?? ""), null, query);
         }
 
         /// <summary>Sends a request with a content type (a form or a multipart upload); returns the status and the text written.</summary>
         public (int status, string text) SendRaw(string verb, string path, byte[] body, string contentType, string query = "")
         {
-            string text = null;
-            int status = Run(verb, path, body, contentType, query, context =>
+            var output = new StringWriter();
+            int status = Within("REST" + path, query, verb, body, contentType, output, context =>
             {
                 // As PRIVITORRestHandler.ashx: the path after /REST, the request's verb.
                 RestHandlerFactory.GetRestHandlerInfo(path, context.Request.HttpMethod, context).ProcessRequest(context);
-            }, output => text = output);
-            return (status, text);
+                context.Response.Flush();
+                return context.Response.StatusCode;
+            });
+            return (status, output.ToString());
         }
 
         /// <summary>As UploadFrame.aspx: RestHandlerFactory.GetObject for the path, the handler's result unwritten.</summary>
         public object GetObject(string verb, string path, byte[] body, string contentType, string query = "")
         {
-            object result = null;
-            Run(verb, path, body, contentType, query, context => result = new RestHandlerFactory().GetObject(path, verb, context), output => { });
-            return result;
+            return Within("REST" + path, query, verb, body, contentType, new StringWriter(), context => new RestHandlerFactory().GetObject(path, verb, context));
         }
 
         /// <summary>Runs code in a request of this session (e.g. with the session's LogicContext).</summary>
         public void Within(string query, Action<HttpContext> action)
         {
-            Run("GET", "/", new byte[0], null, query, action, output => { });
+            Within("REST/", query, action);
         }
 
-        int Run(string verb, string path, byte[] body, string contentType, string query, Action<HttpContext> handle, Action<string> written)
+        /// <summary>Runs code in a GET request for a page of the web application, in this client's session (as a page's code-behind runs).</summary>
+        public T Within<T>(string page, string query, Func<HttpContext, T> action)
         {
-            var output = new StringWriter();
-            var context = new HttpContext(new TestWorkerRequest("REST" + path, query, output, verb, body, contentType));
+            return Within(page, query, "GET", new byte[0], null, new StringWriter(), action);
+        }
+
+        void Within(string page, string query, Action<HttpContext> action)
+        {
+            Within<object>(page, query, context => { action(context); return null; });
+        }
+
+        T Within<T>(string page, string query, string verb, byte[] body, string contentType, TextWriter output, Func<HttpContext, T> action)
+        {
+            var headers = new Dictionary<string, string>(Headers);
+            if (contentType != null)
+                headers["Content-Type"] = contentType;
+            var context = new HttpContext(new TestWorkerRequest(page, query, output, verb, body, headers) { Secure = Secure });
             SessionStateUtility.AddHttpSessionStateToContext(context, session);
             HttpContext.Current = context;
             try
             {
-                handle(context);
-                context.Response.Flush();
+                return action(context);
             }
             finally
             {
                 HttpContext.Current = null;
             }
-            written(output.ToString());
-            return context.Response.StatusCode;
+        }
+
+        /// <summary>Logs in with a user name and password and picks a vault.</summary>
+        public RestClient LogIn(string user, string password, string vault)
+        {
+            Send("PUT", "/session", "{\"Username\":\"" + user + "\",\"Password\":\"" + password + "\"}");
+            Send("PUT", "/session/vault", "{\"GUID\":\"" + vault + "\"}");
+            return this;
         }
     }
 }
