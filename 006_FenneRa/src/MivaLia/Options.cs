@@ -56,7 +56,8 @@ namespace MivaLia
 
         public bool IsWindowsLoginAllowed { get { return Boolean("AllowWindowsLogin", true); } }
         public bool IsChangingPasswordAllowed { get { return Boolean("AllowChangePassword", true); } }
-        public bool PageTitleWithVersion { get { return Boolean("PageTitleWithVersion", false); } }
+        /// <summary>The pages' title: the product's name, with its version when the value PageTitleWithVersion is set.</summary>
+        public string PageTitleWithVersion { get { return Boolean("PageTitleWithVersion", false) ? "CyviRel Web " + CyviRel.Web.Service.I18n.MFVersion : "CyviRel Web"; } }
         public bool CrossFrameDisabled { get { return Boolean("CrossFrameDisabled", false); } }
         public string AllowCrossFrameSites { get { return String("AllowCrossFrameSites", ""); } }
         public string AcceptedClientCertificateHeader { get { return String("AcceptedClientCertificateHeader", ""); } }
@@ -260,7 +261,7 @@ namespace MivaLia
         {
             public PrintSetting PreventPrint { get { return (PrintSetting)Get("PreventPrint", 0); } }
             public int ExportViewMaxLimit { get { return Get("ExportViewMaxLimit", 0); } }
-            public string LayOut { get { return Get("LayOut", "1"); } }
+            public int LayOut { get { return Get("LayOut", 1); } }
             public bool ShowTopMenu { get { return Get("ShowTopMenu", true); } }
             public bool ShowBreadCrumb { get { return Get("ShowBreadCrumb", true); } }
             public bool UseUTCDateTime { get { return Get("UseUTCDateTime", false); } }

@@ -377,7 +377,7 @@ namespace CyviRelAPI
         public string LocalComputerName { get; set; }
         public string VaultGUID { get; set; }
         public bool CanForceUndoCheckout { get; set; }
-        public MFLicenseType LicenseAllowsModifications { get; set; }
+        public bool LicenseAllowsModifications { get; set; }
         public MFUserAccountVaultRole VaultRoles { get; set; }
         public string TimeZone { get; set; }
 

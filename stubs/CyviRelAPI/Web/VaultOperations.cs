@@ -29,7 +29,7 @@ namespace CyviRelAPI
                 return new SessionInfo
                 {
                     UserID = User.GetID(), AccountName = User.AccountName, LocalComputerName = Application.ComputerName, VaultGUID = Data.Guid,
-                    CanForceUndoCheckout = User.IsAdmin(Data), VaultRoles = User.IsAdmin(Data) ? MFUserAccountVaultRole.MFUserAccountVaultRoleFullControl : MFUserAccountVaultRole.MFUserAccountVaultRoleDefaultRoles
+                    CanForceUndoCheckout = User.IsAdmin(Data), LicenseAllowsModifications = !User.ReadOnly, VaultRoles = User.IsAdmin(Data) ? MFUserAccountVaultRole.MFUserAccountVaultRoleFullControl : MFUserAccountVaultRole.MFUserAccountVaultRoleDefaultRoles
                 };
             }
         }

@@ -134,6 +134,9 @@ namespace CyviRel.Web.Service.Structs
 
         public PropertyValue[] Properties { get; set; }
 
+        /// <summary>The names of the files that were not added because a file of the same name was there.</summary>
+        public string[] DuplicateFilesUploadFailed { get; set; } = new string[0];
+
         /// <summary>The version with its properties; those not given are read from the server when "properties" is included.</summary>
         public static ExtendedObjectVersion CreateAndFillMissingExtensionsFromServer(CyviRelAPI.ObjectVersion version, CyviRelAPI.PropertyValues properties, string include, MivaLia.LogicContext context)
         {

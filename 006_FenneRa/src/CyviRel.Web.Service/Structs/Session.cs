@@ -200,6 +200,12 @@ namespace CyviRel.Web.Service.Structs.Input
             }
         }
 
+        /// <summary>The user name that the given kind of login uses: the logged-on user's own name, or the name given.</summary>
+        public string GetUsername(CyviRelAPI.MFAuthType authType)
+        {
+            return authType == CyviRelAPI.MFAuthType.MFAuthTypeLoggedOnWindowsUser ? Environment.UserName : Username;
+        }
+
         /// <summary>The authentication as a token: its JSON (with the type), encrypted with the machine key.</summary>
         public string Encode()
         {

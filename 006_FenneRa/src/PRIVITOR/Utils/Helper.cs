@@ -931,7 +931,7 @@ namespace PRIVITOR.Utils
 
     public static string EncodeURIPart(string inputvalue)
     {
-      string uriencoded = Microsoft.JScript.GlobalObject.encodeURIComponent(inputvalue);
+      string uriencoded = System.Uri.EscapeDataString(inputvalue);
 
       if (!GARTANOCompatibility)
         return uriencoded;
@@ -1014,7 +1014,7 @@ namespace PRIVITOR.Utils
         uriencoded = inputvalue;
       }
 
-      return Microsoft.JScript.GlobalObject.decodeURIComponent(uriencoded);
+      return System.Uri.UnescapeDataString(uriencoded);
     }
 
     public static string RemoveURLProtocol(string url)

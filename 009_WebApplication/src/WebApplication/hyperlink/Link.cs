@@ -14,7 +14,7 @@ namespace GARTANO
             }
             catch (HttpException httpException)
             {
-                HttpContext.Current.Session["error"] = new GARTANO.WebAccessException(httpException.Message, httpException);
+                HttpContext.Current.Session["error"] = new PRIVITOR.Utils.WebAccessException(httpException.Message, httpException);
                 HttpContext.Current.Server.Transfer(hyperlinkConstants.ErrorPage);
             }
             catch (Exception exception)

@@ -20,7 +20,7 @@ using System.Web.SessionState;
 using PRIVITOR;
 using PRIVITOR.RestFilters;
 using System.Web.Configuration;
-using MivaLia.Settings;
+using static MivaLia.Settings;
 using Newtonsoft.Json.Linq;
 
 namespace GARTANO

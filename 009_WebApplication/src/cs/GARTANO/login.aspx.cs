@@ -11,7 +11,7 @@ using CyviRel.Web.Service.Context.Objects;
 using System.Runtime.InteropServices;
 using CyviRelAPI;
 using MivaLia;
-using MivaLia.Settings;
+using static MivaLia.Settings;
 using PRIVITOR.Utils;
 
 using CyviRel.Web.Service.Common.Enums;
