@@ -82,7 +82,7 @@ namespace GARTANO
         protected void Page_Load(object sender, EventArgs e)
         {
             if (string.IsNullOrEmpty(Helper.GetRequestParameter(Context, "X-Extensions", "extensions")))
-                Context.Request.Headers.Add("X-Extensions", "GARTANO,IML");
+                Context.Request.Headers.AddHeader("X-Extensions", "GARTANO,IML");
             LogicContext = MivaLia.LogicContext.Acquire(Context);
             if (LogicContext.Vault == null || !LogicContext.Vault.LoggedIn)
             {

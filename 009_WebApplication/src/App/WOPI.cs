@@ -82,7 +82,7 @@ namespace GARTANO
                 ReturnServerError(context.Response);
             }
             var requestData = ParseRequest(context.Request);
-            System.Web.HttpContext.Current.Request.Headers.Add("X-Active-Vault", requestData.VaultGUID);
+            System.Web.HttpContext.Current.Request.Headers.AddHeader("X-Active-Vault", requestData.VaultGUID);
             logicContext = LogicContext.Acquire(context);
             WOPILogErrors = logicContext.Settings.VaultLevel.WOPILogErrors;
 

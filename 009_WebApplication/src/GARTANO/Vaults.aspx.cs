@@ -25,7 +25,7 @@ namespace GARTANO
 
             if (!LogicContext.IsLoggedOnToApplication)
             {
-                Context.Response.Redirect("Login.aspx" + Context.Request.Url.Query);
+                Context.Response.Redirect("login.aspx" + Context.Request.Url.Query);
             }
             else if (Context.Request["vault"] != null)
             {

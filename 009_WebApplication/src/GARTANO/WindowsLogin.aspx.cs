@@ -52,7 +52,7 @@ namespace GARTANO
             //To pass 'X-Extensions' header since it is not required if we use extensions query string parameter.
             if (String.IsNullOrEmpty(Helper.GetRequestParameter(this.Context, "X-Extensions", "extensions")))
             {
-                this.Context.Request.Headers.Add("X-Extensions", "GARTANO,IML");
+                this.Context.Request.Headers.AddHeader("X-Extensions", "GARTANO,IML");
             }
 
             LogicContext = LogicContext.Acquire(this.Context);

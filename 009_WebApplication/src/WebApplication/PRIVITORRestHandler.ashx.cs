@@ -12,7 +12,7 @@ namespace GARTANO
     {
         public void ProcessRequest(HttpContext context)
         {
-            string REQUEST_URL = "/" + context.Request["restPath"];
+            string REQUEST_URL = "/" + (context.Request["restPath"] ?? context.Request.AppRelativeCurrentExecutionFilePath.Substring("~/REST/".Length));
             // Problem: sometimes there is the trailing ".aspx" (a handler in some situations) which cannot be used.
             // In those cases we remove the part and continue with URL.
             if (REQUEST_URL.EndsWith(".aspx"))

@@ -39,7 +39,7 @@ namespace CyviRelAPI
 
     public enum MFBuiltInValueList
     {
-        MFBuiltInValueListUsers = 16,
+        MFBuiltInValueListUsers = 6,
     }
 
     public enum MFConditionType

@@ -128,7 +128,7 @@ namespace CyviRelAPI
         private readonly Vault vault;
         internal VaultValueListItemOperations(Vault vault) { this.vault = vault; }
 
-        /// <summary>An item of a value list; the users list (16) holds the users of the vault.</summary>
+        /// <summary>An item of a value list; the users list (6, as 009's master page reads it) holds the users of the vault.</summary>
         public ValueListItem GetValueListItemByID(int valueList, int id)
         {
             ValueListItem item = Items(valueList).FirstOrDefault(i => i.ID == id);

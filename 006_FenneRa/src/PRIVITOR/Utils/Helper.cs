@@ -1056,7 +1056,7 @@ namespace PRIVITOR.Utils
           eventLogId = 2147745797L;
         }
 
-        Log.WriteEvent(new EventInstance(eventLogId, 0, type), null, msg);
+        Log.WriteEvent(new EventInstance(eventLogId & 0xFFFF, 0, type), null, msg);
       }
     }
 

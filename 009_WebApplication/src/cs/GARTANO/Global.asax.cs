@@ -99,7 +99,7 @@ namespace GARTANO
             //.NET chooses TaiwanCalendar for traditional Chinese (zh-hant), and other non-Gregorian calendars for some cultures.
             //Default back to the Gregorian calendar whenever the culture offers it.
             var cultureInfo = System.Globalization.CultureInfo.CurrentCulture;
-            if (!cultureInfo.DateTimeFormat.Calendar.IsReadOnly)
+            if (!cultureInfo.DateTimeFormat.IsReadOnly)
             {
                 var gc = cultureInfo.OptionalCalendars.FirstOrDefault(c => c is System.Globalization.GregorianCalendar);
                 cultureInfo.DateTimeFormat.Calendar =  gc ?? cultureInfo.Calendar;
@@ -153,7 +153,7 @@ namespace GARTANO
 
                     if (!string.IsNullOrEmpty(HttpContext.Current.Request.Headers["Authorization"]) && HttpContext.Current.Request.Headers["Authorization"].ToLower().StartsWith("bearer"))
                     {
-                        HttpContext.Current.Request.Headers.Remove("Authorization");
+                        HttpContext.Current.Request.Headers.RemoveHeader("Authorization");
                     }
                 }
             }

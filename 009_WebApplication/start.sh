@@ -1,0 +1,81 @@
+#!/usr/bin/env bash
+# Starts the web application on 127.0.0.1: fastcgi-mono-server4 serves the site (site/: pages, web.config,
+# bin/ with the assemblies and the stand-in vault's vaultdata.json), nginx passes the requests to it.
+# Installs nothing (README: apt-get install -y mono-complete nginx-light mono-fastcgi-server4).
+# PORT (8088) and FASTCGI_PORT (9099) choose the ports, RUN_DIR (./run) the folder for the registry,
+# logs and process ids; PRESHARED_KEY, when set, makes the site require that pre-shared key.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+site=$here/site
+run=${RUN_DIR:-$here/run}
+port=${PORT:-8088}
+fastcgi_port=${FASTCGI_PORT:-9099}
+
+[ -f "$site/bin/GARTANO.dll" ] || dotnet build "$here/WebApplication.csproj"
+RUN_DIR=$run "$here/stop.sh" >/dev/null 2>&1 || true
+rm -rf "$run/registry"
+mkdir -p "$run"/{registry,eventlog,body,fastcgi,proxy,uwsgi,scgi}
+
+# The registry values that the pages read (Mono keeps LocalMachine in files under MONO_REGISTRY_PATH).
+seed() { # KEY NAME:TYPE:VALUE...
+    local dir="$run/registry/LocalMachine/$(printf '%s' "$1" | tr 'A-Z\\' 'a-z/')"; shift
+    mkdir -p "$dir"
+    { echo "<values>"; for v in "$@"; do
+        IFS=: read -r name type value <<<"$v"; echo "<value name=\"$name\" type=\"$type\">$value</value>"
+      done; echo "</values>"; } > "$dir/values.xml"
+}
+version=$(sed -n 's/.*key="MFVersion" value="\([^"]*\)".*/\1/p' "$site/web.config")
+gartano="SOFTWARE\\Motive\\CyviRel\\$version\\Server\\GARTANO"
+seed 'SOFTWARE\CyviRel\Web' 'Server:string:localhost' 'AutoLogin:int:0'
+seed 'SOFTWARE\CyviRel\Web\Settings' 'Language:string:auto' 'WindowsSSO:string:Disabled'
+seed "$gartano\\Sites\\1" 'Language:string:auto'
+if [ -n "${PRESHARED_KEY:-}" ]; then
+    seed "$gartano" 'PresharedKeyRequired:int:1' "PresharedKey1:string:$PRESHARED_KEY"
+else
+    seed "$gartano" 'PresharedKeyRequired:int:0'
+fi
+
+cat > "$run/nginx.conf" <<CONF
+daemon off;
+worker_processes 1;
+error_log $run/error.log;
+pid $run/nginx.pid;
+events { worker_connections 64; }
+http {
+  access_log $run/access.log;
+  client_body_temp_path $run/body;
+  fastcgi_temp_path $run/fastcgi;
+  proxy_temp_path $run/proxy;
+  uwsgi_temp_path $run/uwsgi;
+  scgi_temp_path $run/scgi;
+  server {
+    listen 127.0.0.1:$port;
+    root $site;
+    location / {
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_param INSTANCE_ID 1;
+      fastcgi_index Default.aspx;
+      fastcgi_pass 127.0.0.1:$fastcgi_port;
+    }
+  }
+}
+CONF
+
+cd "$run"
+MONO_REGISTRY_PATH="$run/registry" MONO_EVENTLOG_TYPE="local:$run/eventlog" CYVIRELAPI_DATA="$site/bin/vaultdata.json" \
+    setsid fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fastcgi_port > "$run/fastcgi.log" 2>&1 < /dev/null &
+echo $! > "$run/fastcgi.pid"
+setsid nginx -e "$run/error.log" -p "$run" -c "$run/nginx.conf" > "$run/nginx.log" 2>&1 < /dev/null &
+
+# The first request compiles the pages: wait for the login page.
+for i in $(seq 1 120); do
+    if [ "$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$port/login.aspx")" = 200 ]; then
+        echo "CyviRel Web: http://127.0.0.1:$port/login.aspx"
+        exit 0
+    fi
+    sleep 1
+done
+echo "The site did not answer; see $run/fastcgi.log and $run/error.log" >&2
+exit 1
