@@ -69,9 +69,15 @@ MONO_REGISTRY_PATH="$run/registry" MONO_EVENTLOG_TYPE="local:$run/eventlog" CYVI
 echo $! > "$run/fastcgi.pid"
 setsid nginx -e "$run/error.log" -p "$run" -c "$run/nginx.conf" > "$run/nginx.log" 2>&1 < /dev/null &
 
-# The first request compiles the pages: wait for the login page.
+# The first request starts the application and compiles the page: wait for the login page.
+status() {
+    exec 3<>"/dev/tcp/127.0.0.1/$port" || return
+    printf 'GET /login.aspx HTTP/1.0\r\nHost: 127.0.0.1\r\nX-PresharedKey: %s\r\n\r\n' "${PRESHARED_KEY:-}" >&3
+    head -n 1 <&3 | cut -d ' ' -f 2
+    exec 3>&-
+}
 for i in $(seq 1 120); do
-    if [ "$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$port/login.aspx")" = 200 ]; then
+    if [ "$(status 2>/dev/null)" = 200 ]; then
         echo "CyviRel Web: http://127.0.0.1:$port/login.aspx"
         exit 0
     fi

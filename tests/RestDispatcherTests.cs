@@ -43,16 +43,24 @@ namespace CyviRel.Tests
         readonly HttpSessionStateContainer session = new HttpSessionStateContainer("s" + Guid.NewGuid().ToString("N"), new SessionStateItemCollection(),
             new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
 
+        /// <summary>A handler that takes the REST requests (009's PRIVITORRestHandler: "restPath" names the path); none: the dispatcher itself.</summary>
+        public IHttpHandler Handler { get; set; }
+
         public (int status, JToken body) Send(string verb, string path, string body = null, string query = "")
         {
             var output = new StringWriter();
-            var context = new HttpContext(new TestWorkerRequest("REST" + path, query, output, verb, Encoding.UTF8.GetBytes(body ?? "")));
+            if (Handler != null)
+                query = "restPath=" + HttpUtility.UrlEncode(path.Substring(1)) + (query.Length == 0 ? "" : "&" + query);
+            var context = new HttpContext(new TestWorkerRequest(Handler != null ? "PRIVITORRestHandler.ashx" : "REST" + path, query, output, verb, Encoding.UTF8.GetBytes(body ?? "")));
             SessionStateUtility.AddHttpSessionStateToContext(context, session);
             HttpContext.Current = context;
             try
             {
                 // As PRIVITORRestHandler.ashx: the path after /REST, the request's verb.
-                RestHandlerFactory.GetRestHandlerInfo(path, context.Request.HttpMethod, context).ProcessRequest(context);
+                if (Handler != null)
+                    Handler.ProcessRequest(context);
+                else
+                    RestHandlerFactory.GetRestHandlerInfo(path, context.Request.HttpMethod, context).ProcessRequest(context);
                 context.Response.Flush();
             }
             finally

@@ -219,7 +219,7 @@ namespace GARTANO
                     Application[existingSessionId + "-Validate_CSRF_Token"] != null)
                 {
                     // if CSRF token validation is enabled, then CSRF token has to be sent in the request header or form field gartano-csrftoken else kill the request
-                    if (Request.Headers.AllKeys.Contains("gartano-csrftoken") || Request.Form["gartano-csrftoken"] != null)
+                    if (Request.Headers.AllKeys.Contains("gartano-csrftoken", StringComparer.OrdinalIgnoreCase) || Request.Form["gartano-csrftoken"] != null)
                     {
                         string requestToken = "";
                         string serverToken = "";
@@ -285,7 +285,7 @@ namespace GARTANO
             error.URL = Request.Path;
             error.Method = httpMethod;
             error.Status = 403;
-            if (Request.Headers.AllKeys.Contains("gartano-csrftoken") && !String.IsNullOrEmpty(Request.Headers["gartano-csrftoken"]) || !string.IsNullOrEmpty(Request.Form["gartano-csrftoken"]))
+            if (Request.Headers.AllKeys.Contains("gartano-csrftoken", StringComparer.OrdinalIgnoreCase) && !String.IsNullOrEmpty(Request.Headers["gartano-csrftoken"]) || !string.IsNullOrEmpty(Request.Form["gartano-csrftoken"]))
             {
                 error.Stack = requestBody;
             }

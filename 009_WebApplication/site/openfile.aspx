@@ -1,0 +1,41 @@
+<%@ Page Language="C#" %>
+<%@ Import Namespace="System.Linq" %>
+<script runat="server">
+    // Opens (downloads) the file that the request names: V={vault}/object/{type}/{id}/{version}/{file}/{file version},
+    // as the hyperlink handler sends it. Without a login: the login page, which comes back here.
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        var logicContext = MivaLia.LogicContext.Acquire(Context);
+        if (!logicContext.IsLoggedOnToApplication)
+        {
+            Response.Redirect("login.aspx?url=openfile.aspx&" + Request.QueryString);
+            return;
+        }
+
+        string[] parts = (Request["V"] ?? "").Split('/');
+        if (parts.Length != 7 || parts[1] != "object")
+            throw new ArgumentException("The link names no file: " + Request["V"]);
+        string vault = "{" + parts[0].Trim('{', '}') + "}";
+        if (!logicContext.IsLoggedOnToVault || !string.Equals(logicContext.Vault.GetGUID(), vault, StringComparison.OrdinalIgnoreCase))
+            logicContext.LogInToVault(vault);
+
+        var objVer = new CyviRelAPI.ObjVer();
+        objVer.SetIDs(int.Parse(parts[2]), int.Parse(parts[3]), int.Parse(parts[4]));
+        var version = logicContext.Vault.ObjectOperations.GetObjectInfo(objVer, objVer.Version == -1);
+        var file = version.Files.Cast<CyviRelAPI.ObjectFile>().First(f => f.ID == int.Parse(parts[5]));
+
+        var files = logicContext.Vault.ObjectFileOperations;
+        var download = files.DownloadFileInBlocks_BeginEx2(version.ObjVer.ObjID, file.FileVer);
+        Response.ContentType = "application/octet-stream";
+        Response.AddHeader("Content-Disposition", "attachment; filename=\"" + file.Title + (string.IsNullOrEmpty(file.Extension) ? "" : "." + file.Extension) + "\"");
+        for (long offset = 0; offset < download.FileSize; offset += 65536)
+            Response.BinaryWrite(files.DownloadFileInBlocks_ReadBlock(download.DownloadID, 65536, offset));
+    }
+
+    // The file is the whole answer.
+    protected override void Render(HtmlTextWriter writer)
+    {
+        if (Response.ContentType != "application/octet-stream")
+            base.Render(writer);
+    }
+</script>

@@ -1,0 +1,169 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace CyviRel.Tests
+{
+    /// <summary>The web application as its start script starts it (nginx + fastcgi-mono-server4), with a pre-shared key.</summary>
+    public sealed class WebSite : IDisposable
+    {
+        public const string Key = "test-key";
+        public const string Url = "http://127.0.0.1:18088/";
+        readonly string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../009_WebApplication"));
+
+        public WebSite()
+        {
+            Assert.Equal(0, Run("start.sh"));
+        }
+
+        public void Dispose()
+        {
+            Run("stop.sh");
+        }
+
+        int Run(string script)
+        {
+            var start = new ProcessStartInfo("bash", Path.Combine(folder, script)) { UseShellExecute = false };
+            start.EnvironmentVariables["PORT"] = "18088";
+            start.EnvironmentVariables["FASTCGI_PORT"] = "19099";
+            start.EnvironmentVariables["RUN_DIR"] = Path.Combine(Path.GetTempPath(), "cyvirel-web-tests");
+            start.EnvironmentVariables["PRESHARED_KEY"] = Key;
+            using (var process = Process.Start(start))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        /// <summary>A browser: its own cookies, no redirects followed, the pre-shared key unless told otherwise.</summary>
+        public static HttpClient Browser(bool withKey = true)
+        {
+            var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Url) };
+            if (withKey)
+                client.DefaultRequestHeaders.Add("X-PresharedKey", Key);
+            return client;
+        }
+    }
+
+    static class BrowserExtensions
+    {
+        public static (int status, string text) Send(this HttpClient client, string method, string path, string body = null, string csrfToken = null)
+        {
+            var request = new HttpRequestMessage(new HttpMethod(method), path);
+            if (body != null)
+                request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            if (csrfToken != null)
+                request.Headers.Add("gartano-csrftoken", csrfToken);
+            using (var response = client.SendAsync(request).Result)
+                return ((int)response.StatusCode, response.Content.ReadAsStringAsync().Result);
+        }
+
+        public static string CsrfToken(string page)
+        {
+            const string marker = "<meta name=\"gartano-csrftoken\" content=\"";
+            int start = page.IndexOf(marker) + marker.Length;
+            return page.Substring(start, page.IndexOf('"', start) - start);
+        }
+    }
+
+    public class WebApplicationTests : IClassFixture<WebSite>
+    {
+        const string SampleVault = "{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}";
+
+        [Fact]
+        public void W1_LogInPickAVaultReachTheListingAndLogOut()
+        {
+            var browser = WebSite.Browser();
+            var (status, text) = browser.Send("GET", "login.aspx");
+            Assert.Equal(200, status);
+            Assert.Contains("id=\"loginForm\"", text);
+
+            (status, text) = browser.Send("PUT", "REST/session", "{\"Username\":\"alice\",\"Password\":\"wrong\"}");
+            Assert.NotEqual(200, status);
+            Assert.Equal("Authentication failed.", (string)JObject.Parse(text)["Message"]);
+
+            (status, text) = browser.Send("PUT", "REST/session", "{\"Username\":\"alice\",\"Password\":\"wonderland\"}");
+            Assert.Equal(200, status);
+            (status, text) = browser.Send("GET", "Vaults.aspx?url=listing.aspx");
+            Assert.Contains("vault=" + SampleVault + "\" target=\"_top\">Sample Vault</a>", text);
+
+            var response = browser.GetAsync("Vaults.aspx?url=listing.aspx&vault=" + Uri.EscapeDataString(SampleVault)).Result;
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            Assert.Equal("/listing.aspx", response.Headers.Location.OriginalString);
+
+            (status, text) = browser.Send("GET", "listing.aspx");
+            Assert.Equal(200, status);
+            Assert.Contains("<span id=\"userName\">Alice Archer</span>", text);
+            Assert.Contains("<span id=\"vaultName\">Sample Vault</span>", text);
+
+            Assert.Equal(200, browser.Send("DELETE", "REST/session", null, BrowserExtensions.CsrfToken(text)).status);
+            Assert.Equal(403, browser.Send("GET", "REST/session").status);
+            Assert.Equal("/login.aspx?url=listing.aspx", browser.GetAsync("listing.aspx").Result.Headers.Location.OriginalString);
+        }
+
+        [Fact]
+        public void W16_PagesJavaScriptPresharedKeyAndCsrf()
+        {
+            // Without the pre-shared key only SetPresharedKey.ashx answers; it hands the key out as a cookie.
+            var stranger = WebSite.Browser(false);
+            Assert.Equal(403, stranger.Send("GET", "login.aspx").status);
+            Assert.Equal(403, stranger.Send("GET", "REST/server/version").status);
+            var set = stranger.GetAsync("SetPresharedKey.ashx?presharedKey=" + WebSite.Key).Result;
+            Assert.Equal("The pre-shared key was set.", set.Content.ReadAsStringAsync().Result);
+            Assert.StartsWith("gartano-presharedkey=" + WebSite.Key + ";", set.Headers.GetValues("Set-Cookie").Single());
+
+            var browser = WebSite.Browser();
+            Assert.Equal(200, browser.Send("PUT", "REST/session", "{\"Username\":\"admin\",\"Password\":\"admin\",\"VaultGuid\":\"" + SampleVault + "\"}").status);
+            string token = null;
+            foreach (var (page, layout) in new[] { ("listing.aspx", 5), ("SearchListing.aspx", 5), ("ManageListing.aspx", 4), ("CustomNavigator.aspx", 3) })
+            {
+                var (status, text) = browser.Send("GET", page);
+                Assert.Equal(200, status);
+                Assert.Contains("<span id=\"layout\" data-layout=\"" + layout + "\">", text);
+                token = BrowserExtensions.CsrfToken(text);
+            }
+
+            Assert.Contains("The session has not been established.", browser.Send("GET", "errorPage.aspx").text);
+            Assert.Contains("The resource was not found.", browser.Send("GET", "errorpageloader.aspx").text);
+            Assert.Contains("The link is not valid.", browser.Send("GET", "Link.ashx?action=none").text);
+
+            // The master page switched the CSRF check on: a change needs the page's token.
+            Assert.Equal(403, browser.Send("PUT", "REST/session/setusemobilesite", "true").status);
+            Assert.Equal(403, browser.Send("PUT", "REST/session/setusemobilesite", "true", "wrong").status);
+            Assert.Equal(200, browser.Send("PUT", "REST/session/setusemobilesite", "true", token).status);
+
+            foreach (var (script, name) in new[] { ("Icons.js", "GARTANO.Icons"), ("I18n.js", "GARTANO.I18n"), ("Enumerations.js", "GARTANO.Enumerations") })
+            {
+                var response = browser.GetAsync(script).Result;
+                Assert.Equal("text/javascript", response.Content.Headers.ContentType.MediaType);
+                var text = response.Content.ReadAsStringAsync().Result;
+                Assert.StartsWith("MFNamespace('" + name + "', {", text);
+                Assert.EndsWith(");", text.TrimEnd());
+            }
+        }
+    }
+
+    public class WebApplicationHandlerTests
+    {
+        [Fact]
+        public void W2_ServerAndSessionInformationThroughPrivitorRestHandler()
+        {
+            var client = new RestClient { Handler = new GARTANO.PRIVITORRestHandler() };
+            Assert.Equal(200, client.Send("PUT", "/session", "{\"Username\":\"alice\",\"Password\":\"wonderland\",\"VaultGuid\":\"{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}\"}").status);
+
+            var session = client.Send("GET", "/session").body;
+            Assert.Equal("alice", (string)session["AccountName"]);
+            Assert.Equal("{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}", (string)session["VaultGUID"]);
+            Assert.Equal("Alice Archer", (string)client.Send("GET", "/session/sessioninfo").body["FullName"]);
+            Assert.True((bool)client.Send("GET", "/server/status").body["Successful"]);
+            Assert.Equal("12.0.6400.37", (string)client.Send("GET", "/server/version").body["Value"]);
+            Assert.Equal(new[] { "Archive", "Sample Vault" }, client.Send("GET", "/session/vaults").body.Select(v => (string)v["Name"]).OrderBy(n => n));
+        }
+    }
+}
