@@ -13,8 +13,8 @@ fastcgi_port=${FASTCGI_PORT:-9099}
 
 [ -f "$site/bin/GARTANO.dll" ] || dotnet build "$here/WebApplication.csproj"
 RUN_DIR=$run "$here/stop.sh" >/dev/null 2>&1 || true
-rm -rf "$run/registry"
-mkdir -p "$run"/{registry,eventlog,body,fastcgi,proxy,uwsgi,scgi}
+rm -rf "$run/registry" "$run/tmp"
+mkdir -p "$run"/{tmp,registry,eventlog,body,fastcgi,proxy,uwsgi,scgi}
 
 # The registry values that the pages read (Mono keeps LocalMachine in files under MONO_REGISTRY_PATH).
 seed() { # KEY NAME:TYPE:VALUE...
@@ -64,7 +64,7 @@ http {
 CONF
 
 cd "$run"
-MONO_REGISTRY_PATH="$run/registry" MONO_EVENTLOG_TYPE="local:$run/eventlog" CYVIRELAPI_DATA="$site/bin/vaultdata.json" \
+TMPDIR="$run/tmp" MONO_REGISTRY_PATH="$run/registry" MONO_EVENTLOG_TYPE="local:$run/eventlog" CYVIRELAPI_DATA="$site/bin/vaultdata.json" \
     setsid fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fastcgi_port > "$run/fastcgi.log" 2>&1 < /dev/null &
 echo $! > "$run/fastcgi.pid"
 setsid nginx -e "$run/error.log" -p "$run" -c "$run/nginx.conf" > "$run/nginx.log" 2>&1 < /dev/null &

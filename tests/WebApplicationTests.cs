@@ -138,6 +138,13 @@ namespace CyviRel.Tests
             Assert.Equal(403, browser.Send("PUT", "REST/session/setusemobilesite", "true", "wrong").status);
             Assert.Equal(200, browser.Send("PUT", "REST/session/setusemobilesite", "true", token).status);
 
+            // The ASP.NET AJAX scripts of the login page come through the Net35 wrapper.
+            var login = browser.Send("GET", "login.aspx").text;
+            int at = login.IndexOf("/ScriptResource.axd?");
+            var ajax = browser.GetAsync(WebUtility.HtmlDecode(login.Substring(at, login.IndexOf('"', at) - at))).Result;
+            Assert.Equal(HttpStatusCode.OK, ajax.StatusCode);
+            Assert.Contains("Sys", ajax.Content.ReadAsStringAsync().Result);
+
             foreach (var (script, name) in new[] { ("Icons.js", "GARTANO.Icons"), ("I18n.js", "GARTANO.I18n"), ("Enumerations.js", "GARTANO.Enumerations") })
             {
                 var response = browser.GetAsync(script).Result;
