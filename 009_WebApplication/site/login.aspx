@@ -28,7 +28,7 @@
             if (token) xhr.setRequestHeader('gartano-csrftoken', token);
             xhr.onload = function () {
                 if (xhr.status == 200)
-                    location.href = targetVault ? target : 'Vaults.aspx?url=' + encodeURIComponent(target);
+                    location.href = targetVault ? target : 'Vaults.aspx?url=' + target;  // target is URL-encoded already
                 else {
                     var error = document.getElementById('error');
                     try { error.textContent = JSON.parse(xhr.responseText).Message; } catch (e) { error.textContent = xhr.statusText; }
