@@ -114,6 +114,7 @@ namespace CyviRel.Tests
             var stranger = WebSite.Browser(false);
             Assert.Equal(403, stranger.Send("GET", "login.aspx").status);
             Assert.Equal(403, stranger.Send("GET", "REST/server/version").status);
+            Assert.Contains("Not found: shared link abc.", stranger.Send("GET", "REST/sharedlinks/" + Uri.EscapeDataString(SampleVault) + "/abc/sharedfileinfo").text);
             var set = stranger.GetAsync("SetPresharedKey.ashx?presharedKey=" + WebSite.Key).Result;
             Assert.Equal("The pre-shared key was set.", set.Content.ReadAsStringAsync().Result);
             Assert.StartsWith("gartano-presharedkey=" + WebSite.Key + ";", set.Headers.GetValues("Set-Cookie").Single());

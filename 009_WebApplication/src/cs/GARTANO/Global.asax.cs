@@ -554,7 +554,7 @@ namespace GARTANO
 
                 if (requestPath.Contains("rest"))
                 {
-                    requestPath = context.Request.PathInfo;
+                    requestPath = requestPath.StartsWith("rest/") ? requestPath.Substring(4) : context.Request.PathInfo;
                     if (requestPath.EndsWith(".aspx"))
                         requestPath = requestPath.Substring(0, requestPath.LastIndexOf('.'));
 
