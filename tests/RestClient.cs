@@ -88,6 +88,9 @@ namespace CyviRel.Tests
         /// <summary>Whether requests come over HTTPS.</summary>
         public bool Secure { get; set; }
 
+        /// <summary>A handler that takes the REST requests (009's PRIVITORRestHandler: "restPath" names the path); none: the dispatcher itself.</summary>
+        public IHttpHandler Handler { get; set; }
+
         public (int status, JToken body) Send(string verb, string path, string body = null, string query = "")
         {
             var (status, text) = SendRaw(verb, path, body, query);
@@ -104,10 +107,15 @@ namespace CyviRel.Tests
         public (int status, string text) SendRaw(string verb, string path, byte[] body, string contentType, string query = "")
         {
             var output = new StringWriter();
-            int status = Within("REST" + path, query, verb, body, contentType, output, context =>
+            if (Handler != null)
+                query = "restPath=" + HttpUtility.UrlEncode(path.Substring(1)) + (query.Length == 0 ? "" : "&" + query);
+            int status = Within(Handler != null ? "PRIVITORRestHandler.ashx" : "REST" + path, query, verb, body, contentType, output, context =>
             {
                 // As PRIVITORRestHandler.ashx: the path after /REST, the request's verb.
-                RestHandlerFactory.GetRestHandlerInfo(path, context.Request.HttpMethod, context).ProcessRequest(context);
+                if (Handler != null)
+                    Handler.ProcessRequest(context);
+                else
+                    RestHandlerFactory.GetRestHandlerInfo(path, context.Request.HttpMethod, context).ProcessRequest(context);
                 context.Response.Flush();
                 return context.Response.StatusCode;
             });

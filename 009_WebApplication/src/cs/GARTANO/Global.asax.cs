@@ -20,7 +20,7 @@ using System.Web.SessionState;
 using PRIVITOR;
 using PRIVITOR.RestFilters;
 using System.Web.Configuration;
-using MivaLia.Settings;
+using static MivaLia.Settings;
 using Newtonsoft.Json.Linq;
 
 namespace GARTANO
@@ -99,7 +99,7 @@ namespace GARTANO
             //.NET chooses TaiwanCalendar for traditional Chinese (zh-hant), and other non-Gregorian calendars for some cultures.
             //Default back to the Gregorian calendar whenever the culture offers it.
             var cultureInfo = System.Globalization.CultureInfo.CurrentCulture;
-            if (!cultureInfo.DateTimeFormat.Calendar.IsReadOnly)
+            if (!cultureInfo.DateTimeFormat.IsReadOnly)
             {
                 var gc = cultureInfo.OptionalCalendars.FirstOrDefault(c => c is System.Globalization.GregorianCalendar);
                 cultureInfo.DateTimeFormat.Calendar =  gc ?? cultureInfo.Calendar;
@@ -153,7 +153,7 @@ namespace GARTANO
 
                     if (!string.IsNullOrEmpty(HttpContext.Current.Request.Headers["Authorization"]) && HttpContext.Current.Request.Headers["Authorization"].ToLower().StartsWith("bearer"))
                     {
-                        HttpContext.Current.Request.Headers.Remove("Authorization");
+                        HttpContext.Current.Request.Headers.RemoveHeader("Authorization");
                     }
                 }
             }
@@ -219,7 +219,7 @@ namespace GARTANO
                     Application[existingSessionId + "-Validate_CSRF_Token"] != null)
                 {
                     // if CSRF token validation is enabled, then CSRF token has to be sent in the request header or form field gartano-csrftoken else kill the request
-                    if (Request.Headers.AllKeys.Contains("gartano-csrftoken") || Request.Form["gartano-csrftoken"] != null)
+                    if (Request.Headers.AllKeys.Contains("gartano-csrftoken", StringComparer.OrdinalIgnoreCase) || Request.Form["gartano-csrftoken"] != null)
                     {
                         string requestToken = "";
                         string serverToken = "";
@@ -285,7 +285,7 @@ namespace GARTANO
             error.URL = Request.Path;
             error.Method = httpMethod;
             error.Status = 403;
-            if (Request.Headers.AllKeys.Contains("gartano-csrftoken") && !String.IsNullOrEmpty(Request.Headers["gartano-csrftoken"]) || !string.IsNullOrEmpty(Request.Form["gartano-csrftoken"]))
+            if (Request.Headers.AllKeys.Contains("gartano-csrftoken", StringComparer.OrdinalIgnoreCase) && !String.IsNullOrEmpty(Request.Headers["gartano-csrftoken"]) || !string.IsNullOrEmpty(Request.Form["gartano-csrftoken"]))
             {
                 error.Stack = requestBody;
             }
@@ -554,7 +554,7 @@ namespace GARTANO
 
                 if (requestPath.Contains("rest"))
                 {
-                    requestPath = context.Request.PathInfo;
+                    requestPath = requestPath.StartsWith("rest/") ? requestPath.Substring(4) : context.Request.PathInfo;
                     if (requestPath.EndsWith(".aspx"))
                         requestPath = requestPath.Substring(0, requestPath.LastIndexOf('.'));
 
