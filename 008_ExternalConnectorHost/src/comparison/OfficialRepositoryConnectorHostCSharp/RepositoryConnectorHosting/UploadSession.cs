@@ -27,6 +27,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		
 		private Task<ObjVer> UploadTask { get; set; }
 
+		private Task UploadCompletion { get; set; }
+
         internal event EventHandler<UploadCompletedEventArgs> UploadCompleted;
 		
 		protected override Stream Stream
@@ -112,7 +114,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
 			// NOTE: If the upload fails, we need to close the writer end of the buffer,
 			// so the data transfer stream's Write() raises an exception and aborts the data transfer.
-			UploadTask.ContinueWith((previous) => {
+			UploadCompletion = UploadTask.ContinueWith((previous) => {
 				if(previous.IsFaulted)
 				{
 					TransferBuffer.ReportFailure(previous.Exception.InnerException);
@@ -134,6 +136,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		        throw new IOException("Cannot wait for reader until all data has been written to the buffer.");
 		    }
 
+			UploadCompletion.Wait(); // the session goes back to the cache before the caller may dispose this upload
 			UploadTask.Wait();
 
 			if (UploadTask.IsFaulted)
