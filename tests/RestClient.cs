@@ -145,7 +145,8 @@ namespace CyviRel.Tests
             Within<object>(page, query, context => { action(context); return null; });
         }
 
-        T Within<T>(string page, string query, string verb, byte[] body, string contentType, TextWriter output, Func<HttpContext, T> action)
+        /// <summary>Runs code in a request for a page with a verb and a body; output takes what the response writes.</summary>
+        public T Within<T>(string page, string query, string verb, byte[] body, string contentType, TextWriter output, Func<HttpContext, T> action)
         {
             var headers = new Dictionary<string, string>(Headers);
             if (contentType != null)

@@ -174,4 +174,98 @@ namespace CyviRel.Tests
             Assert.Equal(new[] { "Archive", "Sample Vault" }, client.Send("GET", "/session/vaults").body.Select(v => (string)v["Name"]).OrderBy(n => n));
         }
     }
+
+    /// <summary>W15: wopi.ashx in the test's session, with the access token that the REST service issues.</summary>
+    public class WopiTests
+    {
+        const string SampleVault = "{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}";
+        const string File = "wopi.ashx/files/" + SampleVault + "/0-5-51-EDIT";
+
+        static string Token(RestClient client)
+        {
+            string info = "{\"ObjVer\":{\"Type\":0,\"ID\":5,\"Version\":-1},\"fileObj\":{\"ID\":51},\"VaultGUID\":\"" + SampleVault + "\",\"Action\":\"EDIT\",\"HistoryView\":false}";
+            return (string)client.Send("POST", "/session/tempauthenticationtokens", info).body["Value"];
+        }
+
+        /// <summary>A WOPI request (X-WOPI-Override, X-WOPI-Lock, X-WOPI-OldLock when given): status, X-WOPI-Lock of the answer, body.</summary>
+        static (int status, string lockHeader, string text) Wopi(RestClient client, string token, string path, string overrideHeader = null, string lockId = null, string oldLock = null, string body = null)
+        {
+            client.Headers.Clear();
+            foreach (var (name, value) in new[] { ("X-WOPI-Override", overrideHeader), ("X-WOPI-Lock", lockId), ("X-WOPI-OldLock", oldLock) })
+                if (value != null)
+                    client.Headers[name] = value;
+            var output = new StringWriter();
+            var (status, lockHeader) = client.Within(path, token == null ? "" : "access_token=" + token, overrideHeader == null && body == null ? "GET" : "POST",
+                Encoding.UTF8.GetBytes(body ?? ""), null, output, context =>
+                {
+                    new GARTANO.wopi().ProcessRequest(context);
+                    context.Response.Flush();
+                    return (context.Response.StatusCode, context.Response.Headers["X-WOPI-Lock"]);
+                });
+            return (status, lockHeader, output.ToString());
+        }
+
+        [Fact]
+        public void W15_CheckFileInfoGetLockPutRefreshRelockUnlock()
+        {
+            var alice = new RestClient().LogIn("alice", "wonderland", SampleVault);
+            string token = Token(alice);
+            Assert.Equal(401, Wopi(alice, null, File).status);
+
+            var info = JObject.Parse(Wopi(alice, token, File).text);
+            Assert.Equal("Price list.txt", (string)info["BaseFileName"]);
+            Assert.True((bool)info["UserCanWrite"]);
+            string before = Wopi(alice, token, File + "/contents").text;
+            Assert.Equal((int)info["Size"], before.Length);
+
+            Assert.Equal(200, Wopi(alice, token, File, "LOCK", "L1").status);
+            Assert.Equal(200, Wopi(alice, token, File + "/contents", lockId: "L1", body: before + "Gizmo 3.10\n").status);
+            Assert.Equal(before + "Gizmo 3.10\n", Wopi(alice, token, File + "/contents").text);
+            Assert.Equal(int.Parse((string)info["Version"]) + 1, int.Parse((string)JObject.Parse(Wopi(alice, token, File).text)["Version"]));
+
+            Assert.Equal(200, Wopi(alice, token, File, "REFRESH_LOCK", "L1").status);
+            Assert.Equal(200, Wopi(alice, token, File, "LOCK", "L2", "L1").status);
+            Assert.Equal(200, Wopi(alice, token, File, "UNLOCK", "L2").status);
+        }
+
+        [Fact]
+        public void WopiLockRules()
+        {
+            var alice = new RestClient().LogIn("alice", "wonderland", SampleVault);
+            string token = Token(alice);
+            var locks = (System.Collections.IDictionary)typeof(GARTANO.wopi).GetField("Locks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Action<int> age = minutes =>
+            {
+                object lockInfo = locks[locks.Keys.Cast<string>().Single(id => id.EndsWith("/0-5-51-EDIT"))]; // the path as the request has it
+                var created = lockInfo.GetType().GetProperty("DateCreated");
+                created.SetValue(lockInfo, ((DateTime)created.GetValue(lockInfo)).AddMinutes(-minutes));
+            };
+
+            // Another lock, a change or a refresh under another lock: 409 with the lock held.
+            Assert.Equal(200, Wopi(alice, token, File, "LOCK", "L1").status);
+            Assert.Equal((409, "L1"), Pair(Wopi(alice, token, File, "LOCK", "L9")));
+            Assert.Equal((409, "L1"), Pair(Wopi(alice, token, File + "/contents", lockId: "L9", body: "x")));
+            Assert.Equal((409, "L1"), Pair(Wopi(alice, token, File, "REFRESH_LOCK", "L9")));
+
+            // A refresh starts the 30 minutes again; a lock older than that is gone.
+            age(29);
+            Assert.Equal(200, Wopi(alice, token, File, "REFRESH_LOCK", "L1").status);
+            age(2);
+            Assert.Equal((409, "L1"), Pair(Wopi(alice, token, File, "LOCK", "L9")));
+            age(31);
+            Assert.Equal(200, Wopi(alice, token, File, "LOCK", "L9").status);
+
+            // Unlock and relock needs the lock held; the new lock holds as a lock does.
+            Assert.Equal((409, "L9"), Pair(Wopi(alice, token, File, "LOCK", "L2", "L1")));
+            Assert.Equal(200, Wopi(alice, token, File, "LOCK", "L2", "L9").status);
+            Assert.Equal((409, "L2"), Pair(Wopi(alice, token, File, "UNLOCK", "L9")));
+            Assert.Equal(200, Wopi(alice, token, File, "UNLOCK", "L2").status);
+            Assert.Equal((409, (string)null), Pair(Wopi(alice, token, File, "UNLOCK", "L2")));
+        }
+
+        static (int, string) Pair((int status, string lockHeader, string text) answer)
+        {
+            return (answer.status, answer.lockHeader);
+        }
+    }
 }

@@ -47,7 +47,7 @@ namespace CyviRel.Web.Service.Structs
         public string Id { get; set; }
         public string RawID { get; set; }
 
-        public Dictionary<string, string> headers = new Dictionary<string, string>();
+        public Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public string FullPath { get { return Id; } }
 

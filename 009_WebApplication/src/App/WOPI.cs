@@ -292,7 +292,7 @@ namespace GARTANO
             }
 
             LockInfo lockInfo;
-            if (Locks.TryGetValue(requestData.RawID, out lockInfo) && string.IsNullOrEmpty(lockInfo.Lock))
+            if (Locks.TryGetValue(requestData.RawID, out lockInfo))
             {
                 lockInfo.DateCreated = DateTime.UtcNow;
             }
@@ -309,7 +309,7 @@ namespace GARTANO
                 if (lockInfo.Lock == newLockHeader)
                 {
                     Locks.Remove(requestData.RawID);
-                    Locks[requestData.RawID] = new LockInfo { Lock = lockHeader };
+                    Locks[requestData.RawID] = new LockInfo { Lock = lockHeader, DateCreated = DateTime.UtcNow };
                 }
                 else
                 {
