@@ -51,12 +51,16 @@ http {
   server {
     listen 127.0.0.1:$port;
     root $site;
+    include /etc/nginx/fastcgi_params;
+    fastcgi_param PATH_INFO "";
+    fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+    fastcgi_param INSTANCE_ID 1;
     location / {
-      include /etc/nginx/fastcgi_params;
-      fastcgi_param PATH_INFO "";
-      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
-      fastcgi_param INSTANCE_ID 1;
       fastcgi_index Default.aspx;
+      fastcgi_pass 127.0.0.1:$fastcgi_port;
+    }
+    # No index page after a REST path's trailing slash (/REST/vault/settings/ is a path, not a folder).
+    location /REST/ {
       fastcgi_pass 127.0.0.1:$fastcgi_port;
     }
   }

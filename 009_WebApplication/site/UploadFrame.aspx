@@ -12,6 +12,7 @@
         var uploadType = '<%= HttpUtility.JavaScriptStringEncode(UploadTypeParameter) %>';
         var objectVersion = <%= SerializedObjectVersion ?? "null" %>;
         var duplicateFiles = <%= SerializedduplicateFiles ?? "null" %>;
+        var fileUpload = <%= FileUpload == null ? "null" : Newtonsoft.Json.JsonConvert.SerializeObject(FileUpload, new Newtonsoft.Json.JsonSerializerSettings { StringEscapeHandling = Newtonsoft.Json.StringEscapeHandling.EscapeHtml }) %>;
     </script>
 </body>
 </html>

@@ -17,7 +17,7 @@ namespace GARTANO
                 HttpContext.Current.Session["error"] = new PRIVITOR.Utils.WebAccessException(httpException.Message, httpException);
                 HttpContext.Current.Server.Transfer(hyperlinkConstants.ErrorPage);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!(exception is System.Threading.ThreadAbortException)) // Server.Transfer ends the request by aborting the thread
             {
                 HttpContext.Current.Session["error"] = exception;
                 HttpContext.Current.Server.Transfer(hyperlinkConstants.ErrorPage);
