@@ -10,8 +10,6 @@ namespace CyviRel.Tests
 {
     public class ReplicationTests
     {
-        static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
-
         static string NewFolder()
         {
             string path = Path.Combine(Path.GetTempPath(), "cyvirel-" + Guid.NewGuid().ToString("N"));
@@ -24,28 +22,36 @@ namespace CyviRel.Tests
         {
             string source = NewFolder(), target = NewFolder(), remote = NewFolder();
             File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            var data = new byte[1500000]; // over the plug-in's 1 MB part size: the package is split
+            new Random(7).NextBytes(data);
+            File.WriteAllBytes(Path.Combine(source, "sub", "b.bin"), data);
             string connection = "LocalFolder{" + remote + "}";
             var transport = new CallInterface();
 
-            if (OnMono)
-            {
-                // FileRoutines calls kernel32, which Mono does not have: packing stops there.
-                Assert.Throws<EntryPointNotFoundException>(() => transport.ProcessDirectory(source, "key", connection));
-                // Receiving goes through the plug-in first: the package arrives, then unpacking stops at kernel32.
-                string package = Path.Combine(remote, "p1");
-                Directory.CreateDirectory(package);
-                File.WriteAllText(Path.Combine(package, "MFREPacket0.ebin"), "x");
-                File.WriteAllText(Path.Combine(package, "Ready.ebin"), "y");
-                Assert.Throws<EntryPointNotFoundException>(() => transport.ProcessPackages(target, "key", connection, "{VAULT}", "Vault"));
-                Assert.True(File.Exists(Path.Combine(target, "p1", "MFREPacket0.ebin")));
-                return;
-            }
-
             transport.ProcessDirectory(source, "key", connection);
+            Assert.Empty(Directory.GetFileSystemEntries(source));
+            Assert.Equal(3, Directory.GetFiles(Directory.GetDirectories(remote).Single()).Length); // two parts and Ready.ebin
             transport.ProcessPackages(target, "key", connection, "{VAULT}", "Vault");
             string received = Directory.GetDirectories(target).Single();
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(received, "a.txt")));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(received, "sub", "b.bin")));
             transport.ProcessPackagesFinalize(received, connection);
+            Assert.Empty(Directory.GetDirectories(remote));
+        }
+
+        [Fact]
+        public void PackageSentWithAnotherKeyIsNotUnpacked()
+        {
+            string source = NewFolder(), target = NewFolder(), remote = NewFolder();
+            File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
+            string connection = "LocalFolder{" + remote + "}";
+            var transport = new CallInterface();
+
+            transport.ProcessDirectory(source, "key", connection);
+            var error = Record.Exception(() => transport.ProcessPackages(target, "other", connection, "{VAULT}", "Vault"));
+            Assert.True(error is System.Security.Cryptography.CryptographicException || error.Message == "File MD5 mismatch", error.ToString());
+            Assert.False(File.Exists(Path.Combine(Directory.GetDirectories(target).Single(), "a.txt")));
         }
 
         [Fact]
@@ -76,17 +82,10 @@ namespace CyviRel.Tests
         {
             string folder = NewFolder();
             byte[] data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
-            if (OnMono)
-            {
-                // The parts are opened through kernel32 handles that a Mono FileStream cannot use.
-                Assert.Throws<EntryPointNotFoundException>(() => new SplitStream(1000, "Part", folder));
-                return;
-            }
-
             using (var split = new SplitStream(1000, "Part", folder))
             {
-                split.Write(data, 0, 700);
-                split.Write(data, 700, 1800);
+                for (int i = 0; i < data.Length; i += 700) // a write splits at most once
+                    split.Write(data, i, Math.Min(700, data.Length - i));
             }
             Assert.Equal(3, Directory.GetFiles(folder, "Part*.ebin").Length);
             var joined = new MemoryStream();
