@@ -50,7 +50,15 @@ namespace CyviRel.Tests
             var domain = host.GetRemoteDomainByApplicationGuid(application).AppDomain;
             Assert.NotEqual(AppDomain.CurrentDomain.Id, domain.Id);
 
-            host.UpdateServiceHostInitializationStatus(server.Vault, server.GetServiceHostInitializationContext(), out _, out _);
+            // Without the intelligent metadata layer licence no service host starts.
+            var context = server.GetServiceHostInitializationContext();
+            Assert.False(context.IntelligentMetadataLayerLicenseValid);
+            host.UpdateServiceHostInitializationStatus(server.Vault, context,
+                out IntelligenceServiceHost intelligenceServiceHost, out RepositoryConnectorHost repositoryConnectorHost);
+            Assert.Null(intelligenceServiceHost);
+            Assert.Null(repositoryConnectorHost);
+            Assert.Null(host.RepositoryConnectorHost);
+
             var listing = JObject.Parse(host.ExecuteExtensionMethod(server.Vault, application, ConnectorService, "LocalFolder", "ListFolder", "sub"));
             Assert.Equal("sub/b.txt", (string)listing["objects"][0]["id"]);
             Assert.Equal(6, (int)listing["objects"][0]["size"]);
@@ -65,25 +73,6 @@ namespace CyviRel.Tests
             host.Stop();
             Assert.Throws<AppDomainUnloadedException>(() => domain.FriendlyName);
             Assert.Empty(server.DataAccess.Reports);
-            Directory.Delete(root, true);
-        }
-
-        [Fact]
-        public void WithoutTheIntelligentMetadataLayerLicenceNoServiceHostStarts()
-        {
-            string root = TempRepository();
-            var (host, server, application) = StartHost(root);
-            var context = server.GetServiceHostInitializationContext();
-            Assert.False(context.IntelligentMetadataLayerLicenseValid);
-
-            host.UpdateServiceHostInitializationStatus(server.Vault, context,
-                out IntelligenceServiceHost intelligenceServiceHost, out RepositoryConnectorHost repositoryConnectorHost);
-
-            Assert.Null(intelligenceServiceHost);
-            Assert.Null(repositoryConnectorHost);
-            Assert.Null(host.RepositoryConnectorHost);
-            host.UninitializeApplications(server.Vault);
-            host.Stop();
             Directory.Delete(root, true);
         }
 

@@ -109,6 +109,11 @@ namespace CyviRel.Tests
                 Assert.Equal("file!alpha.txt", f.Host.RenameObject(ctx, Current(f, "a.txt"), "alpha").RepositoryItemId);
                 Assert.Equal("file!alpha.md", f.Host.RenameFile(ctx, Current(f, "alpha.txt"), FileVer.Unmanaged("alpha.txt"), "alpha", "md").RepositoryItemId);
                 Assert.Equal(new[] { "alpha.md", "b.txt" }, Listing(f));
+                // The renames' change events run on a background task: the host stops once each has reached both indexes.
+                int Removals() { lock (f.Server.DataAccess.Notifications) return f.Server.DataAccess.Notifications.Count(n => n == "IndexerEvent_QuickRemoveNeeded for LocalFolder"); }
+                for (int wait = 0; wait < 50 && Removals() < 4; wait++)
+                    Thread.Sleep(100);
+                Assert.Equal(4, Removals());
             }
         }
 
@@ -126,7 +131,7 @@ namespace CyviRel.Tests
                 Assert.Equal("file!b.txt", locked.Single().RepositoryItemId);
                 f.Host.VerifyObjectLock(alice, Fixture.Files("b.txt"));
 
-                // A second lock is refused: the connector's error comes back and nothing is locked for bob.
+                // A second lock by bob, who may edit, is refused by alice's lock: nothing is locked for bob.
                 f.Host.LockObjects(bob, Fixture.Files("b.txt"), false, out locked, out error);
                 Assert.Empty(locked);
                 Assert.Equal(Extensibility.ExternalRepositories.ErrorType.AccessDenied, Assert.IsAssignableFrom<Extensibility.ExternalRepositories.Exceptions.ConnectorException>(error).ErrorType);
@@ -134,11 +139,13 @@ namespace CyviRel.Tests
 
                 f.Host.ReleaseLockForObjects(alice, Fixture.Files("b.txt"), false, out var released, out error);
                 Assert.Single(released);
-                f.Host.LockObjects(alice, Fixture.Files("b.txt"), false, out locked, out error);
-                f.Host.DiscardLockForObjects(bob, Fixture.Files("b.txt"), true, false, out var discarded, out error);
+                // Once alice's lock is gone bob's lock is taken; a forced discard by alice removes it.
+                f.Host.LockObjects(bob, Fixture.Files("b.txt"), false, out locked, out error);
+                Assert.Single(locked);
+                f.Host.DiscardLockForObjects(alice, Fixture.Files("b.txt"), true, false, out var discarded, out error);
                 Assert.Null(error);
                 Assert.Single(discarded);
-                Assert.Throws<Extensibility.ExternalRepositories.Exceptions.LockOverriddenException>(() => f.Host.VerifyObjectLock(alice, Fixture.Files("b.txt")));
+                Assert.Throws<Extensibility.ExternalRepositories.Exceptions.LockOverriddenException>(() => f.Host.VerifyObjectLock(bob, Fixture.Files("b.txt")));
             }
         }
 
@@ -201,7 +208,7 @@ namespace CyviRel.Tests
 
                 f.Host.TestAuthentication(f.User(1), int.MinValue, Easut.IndexingUser, Fixture.Connection, Fixture.Credentials("crawler", "crawl"));
                 f.Host.UpdateGroups(alice);
-                Assert.Contains("update groups of LocalFolder: Staff (3 members), Editors (1 members)", f.Server.DataAccess.Notifications);
+                Assert.Contains("update groups of LocalFolder: Staff (3 members), Editors (2 members)", f.Server.DataAccess.Notifications);
                 var subject = new RepositoryAclSubject { RepositoryName = Fixture.Connection, RepositorySubjectId = "bob", RepositorySubjectType = CyviRel.Common.Types.Acl.AccessControlEntrySubjectType.User };
                 Assert.Equal("bob@example.com", f.Host.GetSubjectProperties(alice, subject)["email"]);
             }

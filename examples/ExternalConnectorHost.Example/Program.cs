@@ -60,10 +60,10 @@ namespace ExternalConnectorHost.Example
                 initializationContext.IntelligentMetadataLayerLicenseValid,
                 intelligenceServiceHost == null ? "none" : "started", repositoryConnectorHost == null ? "none" : "started");
 
-            Guid application = appOption != null ? Guid.Parse(appOption) : applications.First().Guid;
             int exitCode = 0;
             try
             {
+                Guid application = appOption != null ? Guid.Parse(appOption) : applications.First().Guid;
                 Console.WriteLine(RunJob(host, server, application, list));
             }
             catch (Exception ex)

@@ -23,7 +23,7 @@ namespace Aspose.Words
 
     public enum LoadFormat
     {
-        Auto, Doc, Dot, DocPreWord60, Docx, Docm, Dotx, Dotm, FlatOpc, Rtf, WordML, Html, Text,
+        Doc, Dot, DocPreWord60, Docx, Docm, Dotx, Dotm, FlatOpc, WordML,
     }
 
     public static class FileFormatUtil
@@ -32,11 +32,9 @@ namespace Aspose.Words
         {
             switch (format)
             {
-                case LoadFormat.Auto: throw new ArgumentException("Cannot convert this load format to an extension.");
                 case LoadFormat.DocPreWord60: return ".doc";
                 case LoadFormat.FlatOpc: return ".xml";
                 case LoadFormat.WordML: return ".xml";
-                case LoadFormat.Text: return ".txt";
                 default: return "." + format.ToString().ToLowerInvariant();
             }
         }

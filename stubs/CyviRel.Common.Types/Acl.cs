@@ -105,6 +105,5 @@ namespace CyviRel.Common.Types
     public class AccessControlList
     {
         public AccessControlEntryCollection Entries { get; set; } = new AccessControlEntryCollection();
-        public bool IsFullyAuthoritative { get; set; }
     }
 }

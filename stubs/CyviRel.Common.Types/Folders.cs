@@ -41,9 +41,7 @@ namespace CyviRel.Common.Types
     [Serializable]
     public class FolderDataRequestFlags
     {
-        public bool FolderInfoRequested { get; set; }
         public bool AclRequested { get; set; }
-        public bool ObjectDataRequested { get; set; }
     }
 
     /// <summary>Which parts of object data the server asks for.</summary>

@@ -71,8 +71,6 @@ namespace CyviRel.Common.Types
             LogicalSize = logicalSize;
             CreationTime = creationTime;
             LastWriteTime = lastWriteTime;
-            LastAccessTime = lastAccessTime;
-            ChangeTime = changeTime;
         }
 
         public string Title { get; set; }
@@ -81,8 +79,6 @@ namespace CyviRel.Common.Types
         public long LogicalSize { get; set; }
         public DateTime CreationTime { get; set; }
         public DateTime LastWriteTime { get; set; }
-        public DateTime LastAccessTime { get; set; }
-        public DateTime ChangeTime { get; set; }
     }
 
     [Serializable]

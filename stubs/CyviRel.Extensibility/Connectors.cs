@@ -718,7 +718,6 @@ namespace CyviRel.Extensibility.Authentication
     {
         public AuthenticationData AuthenticationData { get; protected set; }
         public CyviRel.Extensibility.ExternalRepositories.AuthenticationReason AuthenticationReason { get; protected set; }
-        public IAuthenticationDataStore AuthenticationDataStore { get; protected set; }
     }
 
     [Serializable]

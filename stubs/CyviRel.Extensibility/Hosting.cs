@@ -105,7 +105,6 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
         public HostFolderContentsRequest(RepositoryConnectorDeclaration declaration) { }
 
         public int? ResultLimit { get; private set; }
-        public HostFolderDataRequest FolderDataRequest { get; set; }
         public HostObjectVersionDataRequest ObjectDataRequest { get; set; }
 
         public HostFolderContentsRequest SetResultLimit(int? limit) { ResultLimit = limit; return this; }
@@ -137,7 +136,6 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
         public HostUserGroupDataRequest SetUserGroupMembersRequest(RequestPartUsage usage) { Members.Usage = usage; return this; }
 
         public HostUserGroupDataRequest SetAssociationProperties(RequestPartUsage usage) { AssociationProperties.Usage = usage; return this; }
-        public HostUserGroupDataRequest SetMembers(RequestPartUsage usage) { Members.Usage = usage; return this; }
     }
 
     /// <summary>The vault user behind a session.</summary>
@@ -158,7 +156,6 @@ namespace CyviRel.Extensibility.Hosting.ExternalRepositories
         {
             AuthenticationData = authenticationData;
             AuthenticationReason = reason;
-            AuthenticationDataStore = store;
             User = user;
         }
 

@@ -80,17 +80,17 @@ namespace CyviRel.VaultServer
 
         private static DataType ToDataType(API.MFDataType type) => (DataType)(int)type;
 
-        // The stand-in's metadata has no GUIDs or aliases: every look-up by them finds nothing (-1).
+        // The stand-in's metadata has no GUIDs: every look-up by them finds nothing (-1). Aliases come from the vault's data.
         public int GetValueListItemByGuid(int valueList, string guid) => -1;
         public int GetPropertyDefIdByGuid(string guid) => -1;
-        public int GetPropertyDefIdByAlias(string alias) => -1;
+        public int GetPropertyDefIdByAlias(string alias) => Data.IDByAlias(alias);
         public int GetValueListIdByGuid(string guid) => -1;
-        public int GetValueListIdByAlias(string alias) => -1;
-        public int GetClassIdByAlias(string alias) => -1;
-        public int GetWorkflowIdByAlias(string alias) => -1;
-        public int GetStateIdByAlias(string alias) => -1;
-        public int GetStateTransitionIdByAlias(string alias) => -1;
-        public int GetUserGroupIdByAlias(string alias) => -1;
+        public int GetValueListIdByAlias(string alias) => Data.IDByAlias(alias);
+        public int GetClassIdByAlias(string alias) => Data.IDByAlias(alias);
+        public int GetWorkflowIdByAlias(string alias) => Data.IDByAlias(alias);
+        public int GetStateIdByAlias(string alias) => Data.IDByAlias(alias);
+        public int GetStateTransitionIdByAlias(string alias) => Data.IDByAlias(alias);
+        public int GetUserGroupIdByAlias(string alias) => Data.IDByAlias(alias);
 
         public List<ItemInfo> SearchForItems(CallInformation callinfo, int propertyDef, string searchString)
         {
@@ -184,8 +184,24 @@ namespace CyviRel.VaultServer
             return new API.UserAccount { ID = id, LoginName = user.UserName, Enabled = Data.Users.Contains(user.UserName, StringComparer.OrdinalIgnoreCase) };
         }
 
+        /// <summary>A named access control list of the vault: an allow entry for each user's access.</summary>
         public AccessControlList GetNaclAsAccessControlList(int naclId)
-            => throw new ArgumentException("No named access control list " + naclId + ".");
+        {
+            var nacl = Data.NamedACLs.FirstOrDefault(a => a.ID == naclId) ?? throw new ArgumentException("No named access control list " + naclId + ".");
+            var result = new AccessControlList();
+            foreach (var entry in nacl.Entries)
+            {
+                var permissions = AccessControlEntryPermissions.None;
+                foreach (var pair in new[] { Tuple.Create(API.MFObjectAccess.MFObjectAccessRead, AccessControlEntryPermissions.Read),
+                    Tuple.Create(API.MFObjectAccess.MFObjectAccessEdit, AccessControlEntryPermissions.Edit),
+                    Tuple.Create(API.MFObjectAccess.MFObjectAccessDelete, AccessControlEntryPermissions.Delete),
+                    Tuple.Create(API.MFObjectAccess.MFObjectAccessChangePermissions, AccessControlEntryPermissions.ChangePermissions) })
+                    if ((entry.Value & pair.Item1) != 0)
+                        permissions |= pair.Item2 | (AccessControlEntryPermissions)((int)pair.Item2 << 1);
+                result.Entries.Add(new AccessControlEntry(AccessControlEntrySubject.User((uint)entry.Key)) { Permissions = permissions });
+            }
+            return result;
+        }
 
         /// <summary>Deny entries win over allow entries; an entry for the user or for "all users" (group 1) applies.</summary>
         private static bool Allows(CallInformation callInfo, AccessControlList acl, AccessControlEntryPermissions permission)

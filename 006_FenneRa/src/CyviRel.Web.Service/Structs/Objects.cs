@@ -509,7 +509,6 @@ namespace CyviRel.Web.Service.Structs
         public string Title { get; set; }
         public string Extension { get; set; }
         public long? Size { get; set; }
-        public string TempFilePath { get; set; }
     }
 
     public class SourceObjectFile
@@ -582,7 +581,6 @@ namespace CyviRel.Web.Service.Structs
     public class ViewModeInfo
     {
         public GroupingInfo DisplayMode { get; set; } = GroupingInfo.GroupingInfoGroupObjectsByObjectType | GroupingInfo.GroupingInfoGroupViewsAndFolders;
-        public int SortBy { get; set; } = -1;
 
         /// <summary>The view mode stored in the session for a path, or the default.</summary>
         public static ViewModeInfo UnserializeViewMode(MivaLia.LogicContext context, string path)
