@@ -133,6 +133,8 @@ namespace CyviRel.Tests
             Assert.Contains("The session has not been established.", browser.Send("GET", "errorPage.aspx").text);
             Assert.Contains("The resource was not found.", browser.Send("GET", "errorpageloader.aspx").text);
             Assert.Contains("The link is not valid.", browser.Send("GET", "Link.ashx?action=none").text);
+            // W10: a download link without an object version opens the file of the latest version.
+            Assert.Equal("Invoice 1001: 1300.75 EUR", browser.Send("GET", "Link.ashx?action=download&vault=" + Uri.EscapeDataString(SampleVault) + "&objectType=0&objectID=1&fileID=1").text);
 
             // The master page switched the CSRF check on: a change needs the page's token.
             Assert.Equal(403, browser.Send("PUT", "REST/session/setusemobilesite", "true").status);

@@ -20,12 +20,14 @@
             logicContext.LogInToVault(vault);
 
         var objVer = new CyviRelAPI.ObjVer();
-        objVer.SetIDs(int.Parse(parts[2]), int.Parse(parts[3]), int.Parse(parts[4]));
+        int number; // an empty, "latest" or -1 version is the latest one
+        objVer.SetIDs(int.Parse(parts[2]), int.Parse(parts[3]), int.TryParse(parts[4], out number) ? number : -1);
         var version = logicContext.Vault.ObjectOperations.GetObjectInfo(objVer, objVer.Version == -1);
         var file = version.Files.Cast<CyviRelAPI.ObjectFile>().First(f => f.ID == int.Parse(parts[5]));
 
         var files = logicContext.Vault.ObjectFileOperations;
-        var download = files.DownloadFileInBlocks_BeginEx2(version.ObjVer.ObjID, file.FileVer);
+        var fileVer = int.TryParse(parts[6], out number) && number != -1 ? new CyviRelAPI.FileVer { ID = file.ID, Version = number } : file.FileVer;
+        var download = files.DownloadFileInBlocks_BeginEx2(version.ObjVer.ObjID, fileVer);
         Response.ContentType = "application/octet-stream";
         Response.AddHeader("Content-Disposition", "attachment; filename=\"" + file.Title + (string.IsNullOrEmpty(file.Extension) ? "" : "." + file.Extension) + "\"");
         for (long offset = 0; offset < download.FileSize; offset += 65536)
