@@ -207,6 +207,12 @@ namespace CyviRel.Tests
             Call(admin, "GET", "/objects/10/1/latest/markcomplete");
             Assert.Equal(new[] { 2, 1 }, Users(Call(admin, "GET", "/objects/10/1/latest/properties"), 45));
             Call(admin, "PUT", "/objects/10/1/latest/complete", "{\"Value\":false}", expected: 400);
+
+            // An assignment created with only "Assigned to": its user completes it.
+            string created = (string)Call(client, "POST", "/objects/10", "{\"PropertyValues\":[" + Text(0, "Check the offer") + ",{\"PropertyDef\":44,\"TypedValue\":{\"DataType\":10,\"Lookups\":[{\"Item\":2}]}}]}")["ObjVer"]["ID"];
+            Call(client, "PUT", "/objects/10/" + created + "/latest/complete", "{\"Value\":true}");
+            Assert.Equal(new[] { 2 }, Users(Call(client, "GET", "/objects/10/" + created + "/latest/properties"), 45));
+            Call(client, "DELETE", "/objects/10/" + created); // the other tests count the seeded assignments
         }
 
         static int[] Users(JToken properties, int propertyDef)

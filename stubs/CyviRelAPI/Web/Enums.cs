@@ -155,7 +155,9 @@ namespace CyviRelAPI
 
     public enum MFRelationshipsMode
     {
-        MFRelationshipsModeAll = 1,
+        MFRelationshipsModeFromThisObject = 1,
+        MFRelationshipsModeToThisObject = 2,
+        MFRelationshipsModeAll = 3,
     }
 
     [Flags]

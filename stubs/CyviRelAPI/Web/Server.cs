@@ -231,6 +231,8 @@ namespace CyviRelAPI
         public int CheckedOutTo;
         /// <summary>The named access control list of the object, or 0 for none (everyone).</summary>
         public int NamedACL;
+        /// <summary>When the object was created (seeded objects: the date of the seed).</summary>
+        public DateTime Created = new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Utc);
 
         internal VaultData Vault;
 

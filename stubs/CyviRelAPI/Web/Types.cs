@@ -134,7 +134,7 @@ namespace CyviRelAPI
             if (dataType == MFDataType.MFDatatypeLookup && value is int)
                 value = new Lookup { Item = (int)value };
             Value = Converted(dataType, value) ?? DBNull.Value;
-            DisplayValue = Convert.ToString(value);
+            DisplayValue = Value is Lookup ? ((Lookup)Value).DisplayValue : Convert.ToString(value); // a lookup shows the name that it carries
         }
 
         public void SetValueToLookup(Lookup lookup)

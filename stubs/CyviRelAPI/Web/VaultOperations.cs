@@ -96,7 +96,9 @@ namespace CyviRelAPI
                 Files = files,
                 SingleFile = version.Properties.ContainsKey(22) ? Convert.ToBoolean(version.Properties[22], CultureInfo.InvariantCulture) : version.Files.Count == 1,
                 LastModifiedUtc = version.Modified,
+                CreatedUtc = data.Created,
                 CheckedOutTo = data.CheckedOutTo,
+                CheckedOutToUserName = Data.VaultUsers().FirstOrDefault(u => u.GetID() == data.CheckedOutTo)?.AccountName,
                 ObjectCheckedOutToThisUser = data.CheckedOutTo != 0 && data.CheckedOutTo == User.GetID(),
                 ThisVersionCheckedOut = data.CheckedOutTo != 0 && version == latest,
                 ThisVersionLatestToThisUser = version == latest,
@@ -260,7 +262,10 @@ namespace CyviRelAPI
                 foreach (SourceObjectFile file in sourceFiles)
                     version.Files.Add(new FileData { ID = vault.Data.NextFileID(), Version = 1, Title = file.Title, Extension = file.Extension, Bytes = file.SourceFilePath == null ? new byte[0] : System.IO.File.ReadAllBytes(file.SourceFilePath) });
             version.Properties[(int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFile] = singleFile;
-            var data = new ObjectData { Type = objectType, ID = id, CheckedOutTo = checkIn ? 0 : vault.CurrentLoggedInUserID };
+            if (objectType == (int)MFBuiltInObjectType.MFBuiltInObjectTypeAssignment) // "marked as complete by" and "rejected by", empty
+                foreach (int def in new[] { 45, 97 }.Where(d => !version.Properties.ContainsKey(d)))
+                    version.Properties[def] = new Newtonsoft.Json.Linq.JArray();
+            var data = new ObjectData { Type = objectType, ID = id, Created = version.Modified, CheckedOutTo = checkIn ? 0 : vault.CurrentLoggedInUserID };
             data.Versions.Add(version);
             vault.Data.Objects.Add(data);
             return GetObjectVersionAndProperties(new ObjVer { Type = objectType, ID = id });
@@ -293,10 +298,22 @@ namespace CyviRelAPI
             return vault.ToObjectVersion(data, data.Versions.Last());
         }
 
+        /// <summary>The objects that the version points to (from this object), that point to it (to this object), or both.</summary>
         public ObjectVersions GetRelationships(ObjVer objVer, MFRelationshipsMode mode)
         {
-            ObjectVersionData version = vault.GetObjectData(objVer.Type, objVer.ID).GetVersion(objVer.Version);
+            ObjectData data = vault.GetObjectData(objVer.Type, objVer.ID);
             var related = new ObjectVersions();
+            if (mode != MFRelationshipsMode.MFRelationshipsModeToThisObject)
+                foreach (ObjectData target in Targets(data.GetVersion(objVer.Version)))
+                    related.Add(-1, vault.ToObjectVersion(target, target.Versions.Last()));
+            if (mode != MFRelationshipsMode.MFRelationshipsModeFromThisObject)
+                foreach (ObjectData source in vault.Data.Objects.Where(o => !o.Deleted && Targets(o.Versions.Last()).Contains(data)))
+                    related.Add(-1, vault.ToObjectVersion(source, source.Versions.Last()));
+            return related;
+        }
+
+        private IEnumerable<ObjectData> Targets(ObjectVersionData version)
+        {
             foreach (var property in version.Properties.Where(p => p.Key != 100))
             {
                 PropertyDefData def = vault.Data.PropertyDefs.FirstOrDefault(p => p.ID == property.Key);
@@ -305,9 +322,8 @@ namespace CyviRelAPI
                     continue;
                 ObjectData target = vault.Data.FindObject(type, Convert.ToInt32(property.Value, CultureInfo.InvariantCulture));
                 if (target != null)
-                    related.Add(-1, vault.ToObjectVersion(target, target.Versions.Last()));
+                    yield return target;
             }
-            return related;
         }
 
         public ObjectVersions GetCollectionMembers(ObjVer objVer)
@@ -651,6 +667,8 @@ namespace CyviRelAPI
                     break;
                 case MFExpressionType.MFExpressionTypeAnyField:
                     actual = string.Join(" ", version.Properties.Values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)));
+                    if ((expression.DataAnyFieldFTSFlags & (int)MFFullTextSearchFlags.MFFullTextSearchFlagsLookInFileData) != 0) // and the text of the files
+                        actual += " " + string.Join(" ", version.Files.Select(f => System.Text.Encoding.UTF8.GetString(f.Bytes)));
                     break;
                 default:
                     return true;

@@ -408,8 +408,7 @@ namespace CyviRelAPI
             foreach (var group in sameClass.SelectMany(o => o.Versions.Last().Properties).Where(p => p.Key > 1000 && propertyValues.SearchForProperty(p.Key) == null).GroupBy(p => p.Key))
             {
                 var value = group.GroupBy(p => Convert.ToString(p.Value)).OrderByDescending(g => g.Count()).First();
-                var typed = new TypedValueClass();
-                typed.SetValue(vault.Data.PropertyDefs.FirstOrDefault(p => p.ID == group.Key)?.DataType ?? MFDataType.MFDatatypeText, value.First().Value);
+                var typed = vault.ToTypedValue(vault.Data.PropertyDefs.FirstOrDefault(p => p.ID == group.Key), value.First().Value);
                 result.PropertyValueSuggestions.Add(-1, new PropertyValueSuggestion { PropertyDef = group.Key, TypedValue = typed, Confidence = (double)value.Count() / group.Count() });
             }
             return result;
