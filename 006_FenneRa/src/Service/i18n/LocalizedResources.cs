@@ -12,7 +12,7 @@ namespace CyviRel.Web.Resources
     {
         private static readonly Dictionary<string, string> english = new Dictionary<string, string>
         {
-            { "Alerts.ErrorReference", "Error reference: {0}" },
+            { "Alerts.ErrorReference", "Error reference:" },
             { "Alerts.InternalServerError", "An internal server error occurred." },
             { "Alerts.OperationFailed", "The operation failed." },
             { "Chrome.PluginError", "The browser plug-in could not be started." },
@@ -38,8 +38,8 @@ namespace CyviRel.Web.Resources
             { "EventLog.SystemInformation", "System information:" },
             { "EventLog.URL", "URL: " },
             { "ExportToFile.Name", "Search results" },
-            { "ExportToFile.ResultsExceedsMessage", "The results exceed the export limit; only the first {0} rows were exported." },
-            { "ExportToFile.SuccessMessage", "The search results were exported." },
+            { "ExportToFile.ResultsExceedsMessage", "The results exceed the export limit; the rest were not exported." },
+            { "ExportToFile.SuccessMessage", "{0} search results were exported." },
             { "Hyperlink.Error", "The link is not valid." },
             { "Login.ErrorAuthenticationFailed", "Authentication failed. Check the user name and the password." },
             { "Login.ErrorCurrentWindowsUserAuthenticationNotEnabled", "Logging in as the current Windows user is not enabled." },
