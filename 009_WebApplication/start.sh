@@ -17,17 +17,19 @@ rm -rf "$run/registry" "$run/tmp"
 mkdir -p "$run"/{tmp,registry,eventlog,body,fastcgi,proxy,uwsgi,scgi}
 
 # The registry values that the pages read (Mono keeps LocalMachine in files under MONO_REGISTRY_PATH).
-seed() { # KEY NAME:TYPE:VALUE...
+seed() { # KEY NAME:TYPE:VALUE... (printf %b: \0 in a VALUE separates the strings of a list)
     local dir="$run/registry/LocalMachine/$(printf '%s' "$1" | tr 'A-Z\\' 'a-z/')"; shift
     mkdir -p "$dir"
     { echo "<values>"; for v in "$@"; do
-        IFS=: read -r name type value <<<"$v"; echo "<value name=\"$name\" type=\"$type\">$value</value>"
+        IFS=: read -r name type value <<<"$v"; printf '<value name="%s" type="%s">%b</value>\n' "$name" "$type" "$value"
       done; echo "</values>"; } > "$dir/values.xml"
 }
 version=$(sed -n 's/.*key="MFVersion" value="\([^"]*\)".*/\1/p' "$site/web.config")
 gartano="SOFTWARE\\Motive\\CyviRel\\$version\\Server\\GARTANO"
 seed 'SOFTWARE\CyviRel\Web' 'Server:string:localhost' 'AutoLogin:int:0'
-seed 'SOFTWARE\CyviRel\Web\Settings' 'Language:string:auto' 'WindowsSSO:string:Disabled'
+# VaultDNSConfig: "HOST=VAULT" entries separated by \0 (the sample vault holds the SCIM configuration).
+sample='{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}'
+seed 'SOFTWARE\CyviRel\Web\Settings' 'Language:string:auto' 'WindowsSSO:string:Disabled' "VaultDNSConfig:string:127.0.0.1=$sample\0localhost=$sample"
 seed "$gartano\\Sites\\1" 'Language:string:auto'
 if [ -n "${PRESHARED_KEY:-}" ]; then
     seed "$gartano" 'PresharedKeyRequired:int:1' "PresharedKey1:string:$PRESHARED_KEY"
