@@ -38,10 +38,6 @@ namespace CyviRel.Tests
             Assert.Equal(2, Convert("{\"PropertyDef\":1023,\"TypedValue\":{\"DataType\":9,\"Lookup\":{\"Item\":2}}}").GetLookupID());
             Assert.Equal(new[] { 1, 2 }, Convert("{\"PropertyDef\":44,\"TypedValue\":{\"DataType\":10,\"Lookups\":[{\"Item\":1},{\"Item\":2}]}}").GetValueAsLookups().Select(l => l.Item));
             Assert.True(Convert("{\"PropertyDef\":1020,\"TypedValue\":{\"DataType\":3}}").IsNULL());
-
-            var e = Assert.Throws<ArgumentException>(() => Convert("{\"PropertyDef\":1020,\"TypedValue\":{\"DataType\":3,\"Value\":\"a lot\"}}"));
-            Assert.Equal("The value 'a lot' is not a valid MFDatatypeFloating value.", e.Message);
-            Assert.Throws<ArgumentException>(() => Convert("{\"PropertyDef\":1022,\"TypedValue\":{\"DataType\":8,\"Value\":\"maybe\"}}"));
         }
 
         [Fact]

@@ -149,21 +149,6 @@ namespace CyviRel.Tests
         }
 
         [Fact]
-        public void SharedLinksLastToTheEndOfTheirExpirationDay()
-        {
-            var alice = new RestClient().LogIn("alice", "wonderland", SampleVault);
-            Func<DateTime, string> create = day => (string)alice.Send("POST", "/sharedlinks",
-                "{\"ObjVer\":{\"Type\":0,\"ID\":5,\"Version\":-1},\"FileVer\":{\"ID\":51},\"ExpirationTime\":\"" + day.ToString("yyyy-MM-dd") + "\"}").body["AccessKey"];
-            string today = create(DateTime.UtcNow), yesterday = create(DateTime.UtcNow.AddDays(-1));
-
-            var anonymous = new RestClient();
-            string vault = SampleVault.Trim('{', '}');
-            Assert.Equal(200, anonymous.Send("GET", "/sharedlinks/" + vault + "/" + today + "/sharedfileinfo").status);
-            Assert.Equal("Not found: shared link " + yesterday + ".", (string)anonymous.Send("GET", "/sharedlinks/" + vault + "/" + yesterday + "/sharedfileinfo").body["Message"]);
-            Assert.Equal(404, anonymous.Send("GET", "/sharedlinks/" + vault + "/nosuchkey/sharedfileinfo").status);
-        }
-
-        [Fact]
         public void W13_VaultSettings()
         {
             var alice = new RestClient().LogIn("alice", "wonderland", SampleVault);

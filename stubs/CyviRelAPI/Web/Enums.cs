@@ -169,12 +169,6 @@ namespace CyviRelAPI
         MFSearchFlagNone = 0,
     }
 
-    [Flags]
-    public enum MFServerRole
-    {
-        MFServerRoleSystemAdmin = 1,
-    }
-
     public enum MFStatusType
     {
         MFStatusTypeDeleted = 1,

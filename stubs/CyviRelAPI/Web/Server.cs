@@ -136,14 +136,8 @@ namespace CyviRelAPI
         }
     }
 
-    internal partial class ServerData
-    {
-        public List<string> PasswordResetRequests = new List<string>();
-    }
-
     internal partial class UserData
     {
-        public int ID;
         public string Email;
         public bool SystemAdmin;
         public bool ReadOnly;
@@ -151,8 +145,8 @@ namespace CyviRelAPI
 
         public string AccountName { get { return string.IsNullOrEmpty(Domain) ? UserName : Domain + "\\" + UserName; } }
 
-        /// <summary>The user's ID: as seeded, else the position among the server's users.</summary>
-        public int GetID() { return ID != 0 ? ID : ServerData.Current.Users.IndexOf(this) + 1; }
+        /// <summary>The user's ID: the position among the server's users.</summary>
+        public int GetID() { return ServerData.Current.Users.IndexOf(this) + 1; }
 
         public bool IsAdmin(VaultData vault) { return SystemAdmin || vault.Admins.Contains(UserName, StringComparer.OrdinalIgnoreCase); }
 

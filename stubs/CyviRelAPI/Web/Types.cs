@@ -81,13 +81,11 @@ namespace CyviRelAPI
     {
         public string Title { get; set; }
         public string Extension { get; set; }
-        public string SourceFilePath { get; set; }
     }
 
     public partial class SourceObjectFiles : ComList<SourceObjectFile>
     {
         public void AddEmptyFile(string title, string extension) { Add(-1, new SourceObjectFile { Title = title, Extension = extension }); }
-        public void AddFile(string title, string extension, string sourcePath) { Add(-1, new SourceObjectFile { Title = title, Extension = extension, SourceFilePath = sourcePath }); }
     }
 
     public partial class SourceObjectFilesClass : SourceObjectFiles { }
@@ -204,7 +202,6 @@ namespace CyviRelAPI
         public bool IsStub { get; set; }
         public bool SingleFile { get; set; }
         public ObjectFiles Files { get; set; } = new ObjectFiles();
-        public int FilesCount { get { return Files.Count; } }
         public DateTime LastModifiedUtc { get; set; }
         public DateTime CreatedUtc { get; set; }
         public DateTime CheckedOutAtUtc { get; set; }
@@ -241,7 +238,6 @@ namespace CyviRelAPI
     {
         public bool MoreResults { get; set; }
         public ObjectVersions ObjectVersions { get { var versions = new ObjectVersions(); versions.Items.AddRange(Items); return versions; } }
-        public ObjectVersions GetAsObjectVersions() { return ObjectVersions; }
     }
 
     /// <summary>A version's comment (an interface, as in the COM API, so that it can have a member of its own name).</summary>
@@ -281,7 +277,6 @@ namespace CyviRelAPI
     {
         public PropertyValue Workflow { get; set; } = new PropertyValueClass { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflow };
         public PropertyValue State { get; set; } = new PropertyValueClass { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefState };
-        public PropertyValue StateTransition { get; set; } = new PropertyValueClass();
         public PropertyValue VersionComment { get; set; } = new PropertyValueClass();
         public ObjVer ObjVer { get; set; }
     }
@@ -294,7 +289,6 @@ namespace CyviRelAPI
         public string Name { get; set; }
         public MFDataType DataType { get; set; }
         public int ValueList { get; set; }
-        public bool BasedOnValueList { get { return ValueList != 0; } }
         public MFAutomaticValueType AutomaticValueType { get; set; }
         public ObjectAccessControl Permissions { get; set; } = new ObjectAccessControl();
     }
@@ -312,8 +306,6 @@ namespace CyviRelAPI
         public string NameSingular { get; set; }
         public string NamePlural { get; set; }
         public int OwnerPropertyDef { get; set; }
-        public bool HasOwnerType { get; set; }
-        public bool RealObjectType { get; set; } = true;
     }
 
     public partial class ObjectClass
@@ -334,7 +326,6 @@ namespace CyviRelAPI
     public partial class ValueListItem
     {
         public int ID { get; set; }
-        public int ValueListID { get; set; }
         public string Name { get; set; }
         public bool Deleted { get; set; }
     }
@@ -430,7 +421,6 @@ namespace CyviRelAPI
         public FileVer FileVer { get; set; }
         public int CreatedByUser { get; set; }
         public Timestamp ExpirationTime { get; set; }
-        public DateTime CreationTimeUtc { get; set; }
     }
 
     public partial class SharedLinkInfoClass : SharedLinkInfo { }
@@ -532,11 +522,9 @@ namespace CyviRelAPI
         public int View { get; set; }
         public SearchDef SearchDef { get; set; }
         public TypedValue PropertyFolder { get; set; }
-        public string TraditionalFolder { get; set; }
 
         public void SetSearchDef(SearchDef searchDef) { FolderDefType = (MFFolderDefType)2; SearchDef = searchDef; }
         public void SetView(int view) { FolderDefType = (MFFolderDefType)1; View = view; }
-        public void SetPropertyFolder(TypedValue value) { FolderDefType = (MFFolderDefType)3; PropertyFolder = value; }
     }
 
     public partial class FolderDefClass : FolderDef { }
@@ -549,7 +537,6 @@ namespace CyviRelAPI
         public ObjectVersion ObjectVersion { get; set; }
         public View View { get; set; }
         public TypedValue PropertyFolder { get; set; }
-        public Lookup TraditionalFolder { get; set; }
     }
 
     public partial class FolderContentItems : ComList<FolderContentItem>
@@ -575,14 +562,11 @@ namespace CyviRelAPI
     {
         public ObjVer ObjVer { get; set; }
         public PropertyValues PropertyValuesToSet { get; set; } = new PropertyValuesClass();
-        public int FlagsEx { get; set; }
-        public AccessControlList AccessControlListToSet { get; set; }
 
         public void SetWithPermissions(ObjVer objVer, bool allowModifyingCheckedInObject, bool a, PropertyValues propertyValues, bool b, IDs ids, MFObjectOperationFlags flags, MFACLEnforcingMode mode, AccessControlList acl)
         {
             ObjVer = objVer;
             PropertyValuesToSet = propertyValues;
-            AccessControlListToSet = acl;
             AllowModifyingCheckedInObject = allowModifyingCheckedInObject;
             PropertyValuesToRemove = ids;
         }

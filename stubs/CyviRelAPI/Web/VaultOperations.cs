@@ -260,7 +260,7 @@ namespace CyviRelAPI
                 version.Properties[value.PropertyDef] = Vault.Stored(value.TypedValue);
             if (sourceFiles != null)
                 foreach (SourceObjectFile file in sourceFiles)
-                    version.Files.Add(new FileData { ID = vault.Data.NextFileID(), Version = 1, Title = file.Title, Extension = file.Extension, Bytes = file.SourceFilePath == null ? new byte[0] : System.IO.File.ReadAllBytes(file.SourceFilePath) });
+                    version.Files.Add(new FileData { ID = vault.Data.NextFileID(), Version = 1, Title = file.Title, Extension = file.Extension, Bytes = new byte[0] });
             version.Properties[(int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFile] = singleFile;
             if (objectType == (int)MFBuiltInObjectType.MFBuiltInObjectTypeAssignment) // "marked as complete by" and "rejected by", empty
                 foreach (int def in new[] { 45, 97 }.Where(d => !version.Properties.ContainsKey(d)))

@@ -117,7 +117,7 @@ namespace CyviRelAPI
             ObjectTypeData type = vault.Data.ObjectTypes.FirstOrDefault(t => t.ID == id);
             if (type == null)
                 throw new COMException("Not found: object type " + id + ".", Vault.NotFound);
-            return new ObjectType { ID = type.ID, NameSingular = type.NameSingular, NamePlural = type.NamePlural, OwnerPropertyDef = type.OwnerPropertyDef, HasOwnerType = type.OwnerPropertyDef != 0 };
+            return new ObjectType { ID = type.ID, NameSingular = type.NameSingular, NamePlural = type.NamePlural, OwnerPropertyDef = type.OwnerPropertyDef };
         }
 
         public int GetObjectTypeIDByAlias(string alias) { return vault.Data.IDByAlias(alias); }
@@ -150,11 +150,11 @@ namespace CyviRelAPI
         {
             vault.CheckLoggedIn();
             if (valueList == (int)MFBuiltInValueList.MFBuiltInValueListUsers)
-                return vault.Data.VaultUsers().Select(u => new ValueListItem { ID = u.GetID(), ValueListID = valueList, Name = u.FullName ?? u.UserName });
+                return vault.Data.VaultUsers().Select(u => new ValueListItem { ID = u.GetID(), Name = u.FullName ?? u.UserName });
             ValueListData list = vault.Data.ValueLists.FirstOrDefault(l => l.ID == valueList);
             if (list == null)
                 throw new COMException("Not found: value list " + valueList + ".", Vault.NotFound);
-            return list.Items.Select(i => new ValueListItem { ID = i.Key, ValueListID = valueList, Name = i.Value });
+            return list.Items.Select(i => new ValueListItem { ID = i.Key, Name = i.Value });
         }
     }
 
@@ -262,13 +262,12 @@ namespace CyviRelAPI
             user.Disabled = !account.Enabled;
         }
 
-        /// <summary>Records a password reset request for a known account and e-mail address; the mail itself is not sent here.</summary>
+        /// <summary>Checks a password reset request for a known account and e-mail address; the mail itself is not sent here.</summary>
         public void CreatePasswordResetRequestEx(string userName, string emailAddress, string resetPage, bool sendMail, string language)
         {
             UserData user = ServerData.Current.Users.FirstOrDefault(u => string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase));
             if (user == null || !string.Equals(user.Email ?? "", emailAddress ?? "", StringComparison.OrdinalIgnoreCase))
                 throw new COMException("No login account with that name and e-mail address.", Vault.NotFound);
-            ServerData.Current.PasswordResetRequests.Add(userName + " " + resetPage);
         }
 
         private void RequireSystemAdmin()
@@ -343,7 +342,6 @@ namespace CyviRelAPI
             vault.ObjectOperations.GetObjectInfo(info.ObjVer, false);
             info.AccessKey = Guid.NewGuid().ToString("N");
             info.CreatedByUser = vault.CurrentLoggedInUserID;
-            info.CreationTimeUtc = DateTime.UtcNow;
             vault.Data.SharedLinks.Add(info);
             return info;
         }
