@@ -14,7 +14,7 @@ namespace CyviRel.FileMetadataSync
     [Guid("18D4BBD0-78AE-5530-9CB0-7210FD23676D")]
     public class FileMetadataUpdater : IFileMetadataUpdater
     {
-        private IDictionary<string, IFileUpdater> updaters = new Dictionary<string, IFileUpdater>();
+        private IDictionary<string, IFileUpdater> updaters = new Dictionary<string, IFileUpdater>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Constructor. Adds assembly resolver.
