@@ -21,7 +21,7 @@ namespace CyviRel.API.Authentication
 
 		public Assembly AssemblyResolve(object sender, ResolveEventArgs args)
 		{
-			var path = Path.Combine(installDir + "bin\\anycpu", args.Name);
+			var path = Path.Combine(installDir, "bin\\anycpu", new AssemblyName(args.Name).Name + ".dll");
 			if (File.Exists(path))
 			{
 				return Assembly.LoadFrom(path);
