@@ -168,7 +168,7 @@ namespace PRIVITOR.RestHandlers
 
                 foreach (var file in creationInfo.Files)
                 {
-                    AccessAPI.FileVer fileVer = objectVersionAndProperties.VersionData.Files[fileIndex].FileVer;
+                    AccessAPI.FileVer fileVer = objectVersionAndProperties.VersionData.Files[fileIndex++].FileVer;
 
                     // From resources
 
@@ -179,7 +179,6 @@ namespace PRIVITOR.RestHandlers
                         if (IsPathWithinFolder(templateFolder, path) && File.Exists(path))
                         {
                             LogicContext.Vault.ObjectFileOperations.UploadFileEx(objectVersionAndProperties.ObjVer.ObjID, fileVer, path);
-                            fileIndex++;
                         }
                     }
 
@@ -197,7 +196,6 @@ namespace PRIVITOR.RestHandlers
 
                         // commitSize should be the file size returned from the Upload web service call.
                         LogicContext.Vault.ObjectFileOperations.UploadFileCommitEx(file.UploadID.Value, objectVersionAndProperties.ObjVer.ObjID, fileVer, file.Size.Value);
-                        fileIndex++;
                     }
                 }
 
@@ -434,6 +432,7 @@ namespace PRIVITOR.RestHandlers
                     {
                         objVer = objectVersion.ObjVer;
                         version = "u" + System.Uri.EscapeDataString(objectVersion.ObjVer.VersionEx.ExternalRepositoryVersionID);
+                        if (updateInfo.Files != null)
                         foreach (Structs.ObjectFile updatedFile in updateInfo.Files)
                         {
                             // Match external IDs
@@ -450,6 +449,10 @@ namespace PRIVITOR.RestHandlers
             }
             catch (System.Exception e)
             {
+                if (checkedOut)
+                {
+                    LogicContext.Vault.ObjectOperations.UndoCheckout(objectVersion.ObjVer);
+                }
                 throw new WebAccessException("Checkout failed", e);
             }
 
