@@ -115,12 +115,19 @@ namespace PRIVITOR.RestHandlers
                 throw new Exception("Invalida accessKey");
 
             var vault = GetConnecttionWithAccessKey(VaultGUID, accessKey);
-            var res = getShareLinks(VaultGUID, accessKey, vault);
-            vault.LogOutSilent();
-
-            if (pluginConnection != null && pluginConnection.Application != null)
+            CyviRel.Web.Service.Structs.SharedLinkInfo res;
+            try
             {
-                app.Disconnect();
+                res = getShareLinks(VaultGUID, accessKey, vault);
+            }
+            finally
+            {
+                vault.LogOutSilent();
+
+                if (pluginConnection != null && pluginConnection.Application != null)
+                {
+                    app.Disconnect();
+                }
             }
 
             return res;
