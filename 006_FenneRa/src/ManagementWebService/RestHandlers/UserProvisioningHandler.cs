@@ -446,7 +446,7 @@ namespace PRIVITOR.RestHandlers
                             }
                             if (group2?.members != null)
                             {
-                                if (op.op == "replace")
+                                if (op.op.ToLower() == "replace")
                                     group.DeleteMembers();
                                 if (!group.AddMembers(group2.members, out errMsg))
                                 {
@@ -461,13 +461,15 @@ namespace PRIVITOR.RestHandlers
                                 HttpContext.Response.StatusCode = 400;
                                 return new ScimError("400 ", "Path empty for remove.", "noTarget");
                             }
+                            List<string> paths = new List<string> { path };
                             if (op.value != null)
                             {
                                 if (op.value.GetType() == typeof(JArray))
-                                    op.value = ((JArray)op.value)[0]["value"].ToString();
-                                path += "[value eq \"" + op.value + "\"]";
+                                    paths = ((JArray)op.value).Select(v => path + "[value eq \"" + v["value"].ToString() + "\"]").ToList();
+                                else
+                                    paths[0] = path + "[value eq \"" + op.value + "\"]";
                             }
-                            if (!group.RemoveField(path))
+                            if (!paths.All(p => group.RemoveField(p)))
                             {
                                 HttpContext.Response.StatusCode = 501;
                                 return new ScimError("501 ", "Path not supported.", "invalidPath");
