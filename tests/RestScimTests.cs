@@ -32,7 +32,7 @@ namespace CyviRel.Tests
         {
             var (status, body) = Provisioning("not-the-token").Send("GET", "/scim/Users");
             Assert.Equal(403, status);
-            Assert.Equal("Login to vault required.", (string)body["Message"]);
+            Assert.Equal("Authentication failed: the bearer token is not valid.", (string)body["Message"]);
 
             var scim = Provisioning("scim-7Q2xN4vK9pL1");
             Assert.Equal("oauthbearertoken", (string)scim.Send("GET", "/scim/ServiceProviderConfig").body["authenticationSchemes"][0]["type"]);

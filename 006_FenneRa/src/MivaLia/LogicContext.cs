@@ -28,10 +28,12 @@ namespace MivaLia
 
         private static readonly string scimConfName = @"AAD.SCIM";
 
+        [ThreadStatic]
         private static bool isEmbedAuthentication = false;
 
         public static LogicContext Acquire(System.Web.HttpContext context)
         {
+            isEmbedAuthentication = false;
             CyviRel.Web.Service.Structs.Input.Authentication auth = GetAuthenticationFromToken(context)
                 ?? GetAuthenticationFromRequest(context)
                 ?? GetScimAuthorizationFromToken(context)
@@ -82,6 +84,7 @@ namespace MivaLia
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
                 result.AuthenticationToken = auth;
                 try
@@ -646,7 +649,7 @@ namespace MivaLia
                 CyviRelApplication.Disconnect();
             }
 
-            for (int i = 0; i < System.Web.HttpContext.Current.Session.Contents.Count; ++i) 
+            for (int i = System.Web.HttpContext.Current.Session.Contents.Count - 1; i >= 0; --i) 
             { 
                 var key = System.Web.HttpContext.Current.Session.Contents.Keys[i].ToString();
                 Guid guid;
