@@ -199,7 +199,7 @@ namespace PRIVITOR.RestHandlers
                             CyviRelAPI.MFACLEnforcingMode.MFACLEnforcingModeNormal,
                             null);
 
-                    setParams.Add(i - 1, setPropertiesParam);
+                    setParams.Add(-1, setPropertiesParam);
                 }
             }
             return setParams;
