@@ -202,13 +202,13 @@ namespace PRIVITOR.RestHandlers
 			ObjectVersions objectVersions = SearchSubObjects(typeID, objectID, version);
 			var viewPath = "_subobjects";
 
-			ViewModeInfo.UnserializeViewMode(LogicContext, viewPath);
+			ViewModeInfo viewModeInfo = ViewModeInfo.UnserializeViewMode(LogicContext, viewPath);
 
 			return new FolderContentItems(ObjectVersion.ParseVersions(objectVersions),
 			                              viewPath,
 			                              false, 
 			                              viewPath,
-			                              new ViewModeInfo(),
+			                              viewModeInfo,
 			                              new FolderUIState(FolderUIStateProvider.GetUIState(new FolderInfo(MFFolderUIStateLocationType.MFFolderUIStateLocationTypeFull), false, LogicContext)),
 			                              null
 			                              );
@@ -468,7 +468,7 @@ namespace PRIVITOR.RestHandlers
 			foreach (ObjectVersionPropertiesInfo item in updatedObjsWithIDs)
 			{
 				int itemID = item.ObjVer.ID;
-				int errHandlIndex = objectsUpdateInfo.MultipleObjectInfo.FindIndex(x => x.ObjVer.ID == itemID);
+				int errHandlIndex = objectsUpdateInfo.MultipleObjectInfo.FindIndex(x => x.ObjVer.ID == itemID && x.ObjVer.Type == item.ObjVer.Type);
 				ObjVer itemObjVer = item.ObjVer.toMFType();
 				ObjectVersionAndProperties eovap = null;
 				if (errorHandlingResult.Count == updatedObjsWithIDs.Count)
