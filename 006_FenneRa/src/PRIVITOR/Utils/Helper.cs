@@ -590,7 +590,7 @@ namespace PRIVITOR.Utils
           string value = Request[parameter];
           if (!String.IsNullOrEmpty(value))
           {
-            value = Request.QueryString.GetValues(parameter)[0];
+            value = (Request.QueryString.GetValues(parameter) ?? new string[] { value })[0];
 
             if (!String.IsNullOrEmpty(propertySuffix))
               propertySuffix = "&";
@@ -1341,6 +1341,12 @@ namespace PRIVITOR.Utils
             encodedUri.Append("%");
             encodedUri.Append(ch.ToString("X"));
           }
+          else if (ch >= 256)
+          {
+            int count = char.IsSurrogatePair(unencodedUri, counter) ? 2 : 1;
+            encodedUri.Append(HttpUtility.UrlEncode(unencodedUri.Substring(counter, count)));
+            counter += count - 1;
+          }
         }
 
         return encodedUri.ToString();
@@ -1466,7 +1472,7 @@ namespace PRIVITOR.Utils
       //chain validation
       X509ChainPolicy chainPolicy = new X509ChainPolicy
       {
-        RevocationMode = X509RevocationMode.NoCheck,
+        RevocationMode = X509RevocationMode.Online,
         RevocationFlag = X509RevocationFlag.EntireChain
       };
 
