@@ -171,11 +171,13 @@ namespace CyviRel.Web.Service.Structs.Scim
         public ScimUser SaveUser(string host)
         {
             bool newLogin = false;
+            LoginAccount existingLogin = null;
 
             // Determine if login exists already
             try
             {
                 var login = vault.LoginAccountOperations.GetLoginAccount(this.login.AccountName);
+                existingLogin = login;
                 this.login.Enabled = login.Enabled;
             }
             catch (System.Runtime.InteropServices.COMException)
@@ -184,7 +186,7 @@ namespace CyviRel.Web.Service.Structs.Scim
                 newLogin = true;
             }
 
-            if (!newLogin && this.login.AccountType != MFLoginAccountType.MFLoginAccountTypeWindows)
+            if (!newLogin && existingLogin.AccountType != MFLoginAccountType.MFLoginAccountTypeWindows)
             {
                 throw new System.ArgumentException("Login " + this.login.AccountName + " exists already as another login type.");
             }
