@@ -77,7 +77,7 @@ namespace CommonRoutines
             bool found = false;
             WIN32_FIND_DATA findData = new WIN32_FIND_DATA();
             IntPtr res = new IntPtr(-1);
-            while (!found)
+            while (!found && firstExistingName.Length > 0)
             {
                 firstExistingName = firstExistingName.TrimEnd(new char[] { '\\' });
                 IntPtr hRes = FindFirstFileW(firstExistingName, out findData);
