@@ -177,6 +177,8 @@ namespace CyviRel.IntermediateReplication
                         while (!readyStream.EndOfStream)
                         {
                             string name = Decrypt(Convert.FromBase64String(readyStream.ReadLine()), key, iv);
+                            if (name.Contains(":") || Array.IndexOf(name.Split('\\', '/'), "..") >= 0)
+                                throw new Exception("Invalid file name " + name);
                             string lengthStr = Decrypt(Convert.FromBase64String(readyStream.ReadLine()), key, iv);
                             string md5Str = readyStream.ReadLine();
                             long length = Convert.ToInt64(lengthStr);
