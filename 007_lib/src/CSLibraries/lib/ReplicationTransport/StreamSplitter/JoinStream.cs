@@ -84,7 +84,7 @@ namespace StreamSplitter
                 }
                 catch (Exception)
                 {
-                    return read;//Stream is in bad state, wait for next call
+                    throw;//Stream is in bad state, let the caller see the error
                 }
                 if (read < count)
                 {
@@ -100,6 +100,7 @@ namespace StreamSplitter
                     }
                     catch (Exception)
                     {
+                        inputStream = null;//No more parts: the end of the stream
                         return read;
                     }
 
