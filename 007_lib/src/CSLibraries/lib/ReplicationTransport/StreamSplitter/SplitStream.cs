@@ -104,9 +104,9 @@ namespace StreamSplitter
                 if (fileHandle.IsInvalid)
                     throw new Exception("Unable to open file " + fileTemplate + index + ".ebin");
                 outputStream = new FileStream(fileHandle, FileAccess.Write);
-                outputStream.Write(buffer, offset + splitSize - bytesWritten, count - splitSize + bytesWritten);
-                outputStream.Flush();
-                bytesWritten = count - splitSize + bytesWritten;
+                int written = splitSize - bytesWritten;
+                bytesWritten = 0;
+                Write(buffer, offset + written, count - written);
             }
         }
     }
