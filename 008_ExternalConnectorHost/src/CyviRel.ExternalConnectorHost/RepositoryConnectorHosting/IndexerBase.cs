@@ -1149,6 +1149,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     // Get the results from the crawler.
                     crawlerResults = new CrawlerResponse();
                     failureTimestamp = null;
+                    hasMoreObjects = false;
 
                     lock (this.indexingLock)
                     {
@@ -1233,7 +1234,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                             () =>
                             {
                                 hostCapture.NotifyObjectsChangedInRepository(
-                                    results.Select(i => i.ObjectIdentity.ToObjID(this.mappedDeclaration, repositoryName)).ToList());
+                                    results2.Select(i => i.ObjectIdentity.ToObjID(this.mappedDeclaration, repositoryName)).ToList());
                             })
                             .ContinueWith(
                                 (resultingTask =>
@@ -1255,7 +1256,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     // and since the crawler has already moved on a step, we want
                     // to take note of the fact that the crawler has produced
                     // results for us.
-                    newLogicalTime = failureTimestamp;
+                    newLogicalTime = failureTimestamp ?? newLogicalTime;
                     errorCount = 0;
                 }
                 catch (OperationCanceledException)
