@@ -547,8 +547,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 					ObjectLevelInfo = new ObjectLevelInfo()
 					{
 						ExtIDStatus = ExtIdStatus.ExtIDStatusInvalid,
-						ObjID = externalObject.Identity.ToObjID(context),
-						OriginalObjID = externalObject.Identity.ToObjID(context),
+						ObjID = (externalObject?.Identity ?? response.RequestedIdentity).ToObjID(context),
+						OriginalObjID = (externalObject?.Identity ?? response.RequestedIdentity).ToObjID(context),
 						LatestCheckedInVersion = response.RequestedIdentity.ToObjVer(context).Version,
 						ObjectCapabilityFlags = new ObjectCapabilityFlags()
 						{
@@ -940,6 +940,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
 			var metadataSuggestionMapper = new MetadataSuggestionMapper(context.ServerAccess, CallContext.Background.CallInformation, propertyDefId, objectTypeDeclaration.ObjectTypeId);
 			var mapped = metadataSuggestionMapper.GetTypedValue(textValue);
+			if (mapped == null)
+				return true;
 
 			// Any data 100 units will be divided into the separate properties
 			var dataChunks = SplitStringIntoPropertyChunks(mapped.Value.Text);
