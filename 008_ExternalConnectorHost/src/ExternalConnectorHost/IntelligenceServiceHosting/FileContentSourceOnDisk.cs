@@ -15,6 +15,7 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
     {
         private string filePath;
         private string extractedText = null;
+        private int extractedTextMaxLength;
         private object extractedTextLock = new object();
         IServerAccess hostAccess;
 
@@ -45,9 +46,10 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
         {
             lock(extractedTextLock)
             {
-                if (this.extractedText == null)
+                if (this.extractedText == null || this.extractedTextMaxLength != maxLength)
                 {
                     this.extractedText = hostAccess.IntelligenceServices.GetTextContent(this.filePath, maxLength);
+                    this.extractedTextMaxLength = maxLength;
                 }
                 return this.extractedText;
             }
