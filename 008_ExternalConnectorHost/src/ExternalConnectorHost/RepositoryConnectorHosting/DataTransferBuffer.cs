@@ -326,8 +326,11 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 					this.spaceAvailable.Reset();
 				}
 
-				this.dataAvailable.Set();
-				this.bufferEmpty.Reset();
+				if (bytesWritten > 0)
+				{
+					this.dataAvailable.Set();
+					this.bufferEmpty.Reset();
+				}
 				position = this.BytesWritten;
 			}
 			catch (Exception ex)
