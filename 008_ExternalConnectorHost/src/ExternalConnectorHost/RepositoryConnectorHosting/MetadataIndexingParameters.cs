@@ -45,7 +45,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         {
             unchecked
             {
-                return base.GetHashCode() * 23 + (this.LastObjectID is object?this.LastObjectID.GetHashCode():0);
+                return this.RequestedObjects.GetHashCode() * 23 + (this.LastObjectID is object?this.LastObjectID.GetHashCode():0);
             }
         }
     }
