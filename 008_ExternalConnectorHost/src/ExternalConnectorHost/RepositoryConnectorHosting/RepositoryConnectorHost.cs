@@ -1610,7 +1610,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                                 string id = version.Id;
                                 string type = version.Type;
                                 var matchingVersions = visibleObjects
-                                    .Select(r => r.Result.ObjectVersionInfo.Identity)
+                                    .Select(r => r.Result.Identity)
                                     .Where(v => v.Type == type && v.Id == id);
                                 if (matchingVersions.Count() == 1)
                                 {
