@@ -298,11 +298,14 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         }
 
         /// <summary>
-        /// Disposes the session if it is disposable; use <see cref="Close"/> to return it to the cache.
+        /// Disposes the session if it is disposable and the context is not detached; use <see cref="Close"/> to return it to the cache.
         /// </summary>
         public void Dispose()
         {
-            (this.Session as IDisposable)?.Dispose();
+            if (!this.IsDetached)
+            {
+                (this.Session as IDisposable)?.Dispose();
+            }
         }
     }
 }
