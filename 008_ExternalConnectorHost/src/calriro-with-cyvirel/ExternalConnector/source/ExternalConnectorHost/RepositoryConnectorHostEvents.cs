@@ -168,7 +168,9 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                         {
                             newObjects.Add(gor);
                         }
-                        else if (!gor.OriginalObjectVersionIdentity.IsLatest
+                        else if (gor.CurrentObjectVersionIdentity != null
+                                && gor.OriginalObjectVersionIdentity != null
+                                && !gor.OriginalObjectVersionIdentity.IsLatest
                                 && gor.CurrentObjectVersionIdentity != gor.OriginalObjectVersionIdentity)
                         {
                             updatedObjects.Add(gor);
