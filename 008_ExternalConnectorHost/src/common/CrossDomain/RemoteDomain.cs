@@ -15,6 +15,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting.CrossDomain
         public RemoteDomain(AppDomain domain, AssemblyResolver assemblyResolver, RemoteHost host)
         {
             this.AppDomain = domain;
+            this.AssemblyResolver = assemblyResolver;
             this.Host = host;
             this.Sponsor.Register(assemblyResolver);
             this.Sponsor.Register(host);
