@@ -164,7 +164,13 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             {
                 if (disposing)
                 {
-				    UploadTask.Dispose();
+				    if (UploadTask != null && !UploadTask.IsCompleted)
+				    {
+				        // Disposed before Close: fail the transfer, so that the connector's read ends.
+				        TransferBuffer.ReportFailure(new OperationCanceledException());
+				        UploadCompletion.Wait();
+				    }
+				    UploadTask?.Dispose();
 				    TransferBuffer.Dispose();
                 }
                 this.disposedValue = true;
