@@ -188,6 +188,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
             {
                 foreach (var appInfo in applicationsToInitialize)
                 {
+                    AppDomain domain = null;
                     try
                     {
                         appInfo.PermanentVault = this.permanentVault;
@@ -198,7 +199,7 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
 
                         // Create a separate appdomain for the app, unless it's the unit-tests that want to 
                         // use Assert.Inconclusive etc.
-                        AppDomain domain = AppDomain.CurrentDomain;
+                        domain = AppDomain.CurrentDomain;
                         if (UnitTestStatus.NotTesting)
                         {
                             var setup = new AppDomainSetup()
@@ -249,6 +250,17 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                     catch (Exception ex)
                     {
                         ProviderErrorReporting.ReportError(appInfo.Name, ex, serverVaultDataAccess);
+                        if (null != domain && domain != AppDomain.CurrentDomain)
+                        {
+                            try
+                            {
+                                AppDomain.Unload(domain);
+                            }
+                            catch (Exception unloadEx)
+                            {
+                                ProviderErrorReporting.ReportError(appInfo.Name, unloadEx, serverVaultDataAccess);
+                            }
+                        }
                     }
                 }
             }
@@ -285,6 +297,13 @@ namespace CyviRel.ExternalConnectorHost.ApplicationHosting
                 }
 
                 StopIntelligentMetadataLayerServiceHostsNTS(this.permanentVault);
+                if (null != RepositoryConnectorHost)
+                {
+                    RepositoryConnectorHost.Dispose();
+                }
+
+                this.IntelligenceServiceHost = null;
+                this.RepositoryConnectorHost = null;
                 applicationInfos.Clear();
             }
         }
