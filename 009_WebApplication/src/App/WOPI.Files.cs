@@ -91,7 +91,8 @@ namespace GARTANO
 
             string lockHeader = context.Request.Headers["X-WOPI-Lock"];
             LockInfo lockInfo;
-            bool locked = Locks.TryGetValue(requestData.RawID, out lockInfo) && !lockInfo.Expired;
+            bool locked;
+            lock (Locks) { locked = Locks.TryGetValue(requestData.RawID, out lockInfo) && !lockInfo.Expired; }
             if (locked ? lockInfo.Lock != lockHeader : file.LogicalSize != 0)
             {
                 ReturnLockMismatch(context.Response, locked ? lockInfo.Lock : null);

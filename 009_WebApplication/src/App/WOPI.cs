@@ -100,16 +100,16 @@ namespace GARTANO
                     HandleCheckFileInfoRequest(context, requestData);
                     break;
                 case RequestType.Lock:
-                    HandleLockRequest(context, requestData);
+                    lock (Locks) { HandleLockRequest(context, requestData); }
                     break;
                 case RequestType.Unlock:
-                    HandleUnlockRequest(context, requestData);
+                    lock (Locks) { HandleUnlockRequest(context, requestData); }
                     break;
                 case RequestType.RefreshLock:
-                    HandleRefreshLockRequest(context, requestData);
+                    lock (Locks) { HandleRefreshLockRequest(context, requestData); }
                     break;
                 case RequestType.UnlockAndRelock:
-                    HandleUnlockAndRelockRequest(context, requestData);
+                    lock (Locks) { HandleUnlockAndRelockRequest(context, requestData); }
                     break;
                 case RequestType.GetFile:
                     HandleGetFileRequest(context, requestData);
