@@ -31,7 +31,7 @@ namespace GARTANO
             {
                 LogicContext.LogInToVault(this.Context.Request["vault"]);
 
-                if (!String.IsNullOrEmpty(Context.Request.QueryString["url"]))
+                if (!String.IsNullOrEmpty(Context.Request.QueryString["url"]) && IsLocalUrl(Context.Request.QueryString["url"]))
                     Context.Response.Redirect(Context.Request.QueryString["url"]);
                 else
                     Context.Response.Redirect("Default.aspx");
@@ -57,6 +57,15 @@ namespace GARTANO
                     vaultList.Controls.Add(link);
                 }
             }
+        }
+
+        private static bool IsLocalUrl(string url)
+        {
+            // A path of this site: no scheme before the query or anchor, no host.
+            return url.Split('?', '#')[0].IndexOf(':') < 0
+                && !url.StartsWith("//")
+                && !url.StartsWith("/\\")
+                && !url.StartsWith("\\");
         }
     }
 }
