@@ -75,7 +75,7 @@ namespace GARTANO
             }
             catch (ArgumentException ex)
             {
-                litError.Text = ex.Message;
+                litError.Text = HttpUtility.HtmlEncode(ex.Message);
                 litError.Visible = true;
             }
             catch
@@ -121,7 +121,7 @@ namespace GARTANO
             //Test given redirects.
             if (!String.IsNullOrEmpty(m_successUrl))
             {
-                if (allowed.Where(s => m_successUrl.StartsWith(s)).Count() == 0)
+                if (allowed.Where(s => IsAllowedRedirect(m_successUrl, s)).Count() == 0)
                     throw new ArgumentException("Redirect not allowed to " + m_successUrl);
             }
             else
@@ -131,7 +131,7 @@ namespace GARTANO
 
             if (!String.IsNullOrEmpty(m_errorUrl))
             {
-                if (allowed.Where(s => m_errorUrl.StartsWith(s)).Count() == 0)
+                if (allowed.Where(s => IsAllowedRedirect(m_errorUrl, s)).Count() == 0)
                     throw new ArgumentException("Redirect not allowed to " + m_errorUrl);
             }
             else
@@ -140,6 +140,17 @@ namespace GARTANO
             }
 
             registry?.Close();
+        }
+
+        private static bool IsAllowedRedirect(string url, string prefix)
+        {
+            if (!url.StartsWith(prefix))
+                return false;
+            Uri allowedUri, target;
+            if (!Uri.TryCreate(prefix, UriKind.Absolute, out allowedUri))
+                return true;
+            return Uri.TryCreate(url, UriKind.Absolute, out target)
+                && Uri.Compare(target, allowedUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
         /// <summary>
