@@ -24,8 +24,9 @@ namespace GARTANO
 {
     public partial class WindowsLogin : System.Web.UI.Page
     {
-        // We require the logic context to be acquired prior to javascript method calls (e.g. Logout)
-        // hence this is static.
+        // The logic context is acquired per request (in Page_Load and in javascript method calls such as Logout)
+        // and kept per thread so that concurrent requests do not share it.
+        [ThreadStatic]
         public static LogicContext LogicContext;
 
         private PRIVITOR.RestHandlers.SessionHandler sessionObj;
@@ -85,6 +86,10 @@ namespace GARTANO
                         this.LoginToVaultAndRedirect(vaultGuid);
                         return;
                     }
+                }
+                catch (System.Threading.ThreadAbortException)
+                {
+                    throw;
                 }
                 catch (Exception)
                 {
@@ -217,6 +222,7 @@ namespace GARTANO
         {
             try
             {
+                WindowsLogin.LogicContext = LogicContext.Acquire(HttpContext.Current);
                 if (WindowsLogin.LogicContext.IsLoggedOnToApplication)
                 {
                     WindowsLogin.LogicContext.CyviRelApplication.Disconnect();
