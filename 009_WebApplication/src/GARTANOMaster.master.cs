@@ -174,11 +174,13 @@ namespace GARTANO
 
                         foreach (var key in Request.QueryString)
                         {
+                            if (key == null)
+                                continue;
                             string val = "";
                             string k = key.ToString().ToLower();
 
                             val = Request.QueryString[k];
-                            originalurl = originalurl + "&" + k + "=" + val;
+                            originalurl = originalurl + "&" + HttpUtility.UrlEncode(k) + "=" + HttpUtility.UrlEncode(val);
                         }
                         Server.Transfer("RedirectLogin.aspx?url=" + Request.Url.Segments[lastIndex - 1] + originalurl);
                     }

@@ -157,7 +157,7 @@ namespace GARTANO
 
                             foreach (string key in Request.QueryString.AllKeys)
                             {
-                                if (!key.Equals("url")) // Disregard redirection address
+                                if (key != null && !key.Equals("url")) // Disregard redirection address
                                 {
                                     // Normally we don't want to treat the given v= value (i.e. specific object) at all, since TS component might freeze as 'unable to access Properties.TYPE in... e.g. Validation Security component due to fast and direct approach
                                     if (key.Equals("v") && !vValueParsedToTargetSited)
