@@ -1,7 +1,7 @@
 <%@ Page Language="C#" %>
 <%@ Import Namespace="System.Linq" %>
 <script runat="server">
-    // Opens (downloads) the file that the request names: V={vault}/object/{type}/{id}/{version}/{file}/{file version},
+    // Opens (downloads) the file that the request names: V={vault}/object/{type}/{id}/{file}/{version},
     // as the hyperlink handler sends it. Without a login: the login page, which comes back here.
     protected void Page_Load(object sender, EventArgs e)
     {
@@ -13,7 +13,7 @@
         }
 
         string[] parts = (Request["V"] ?? "").Split('/');
-        if (parts.Length != 7 || parts[1] != "object")
+        if (parts.Length != 6 || parts[1] != "object")
             throw new ArgumentException("The link names no file: " + Request["V"]);
         string vault = "{" + parts[0].Trim('{', '}') + "}";
         if (!logicContext.IsLoggedOnToVault || !string.Equals(logicContext.Vault.GetGUID(), vault, StringComparison.OrdinalIgnoreCase))
@@ -21,13 +21,12 @@
 
         var objVer = new CyviRelAPI.ObjVer();
         int number; // an empty, "latest" or -1 version is the latest one
-        objVer.SetIDs(int.Parse(parts[2]), int.Parse(parts[3]), int.TryParse(parts[4], out number) ? number : -1);
+        objVer.SetIDs(int.Parse(parts[2]), int.Parse(parts[3]), int.TryParse(parts[5], out number) ? number : -1);
         var version = logicContext.Vault.ObjectOperations.GetObjectInfo(objVer, objVer.Version == -1);
-        var file = version.Files.Cast<CyviRelAPI.ObjectFile>().First(f => f.ID == int.Parse(parts[5]));
+        var file = version.Files.Cast<CyviRelAPI.ObjectFile>().First(f => f.ID == int.Parse(parts[4]));
 
         var files = logicContext.Vault.ObjectFileOperations;
-        var fileVer = int.TryParse(parts[6], out number) && number != -1 ? new CyviRelAPI.FileVer { ID = file.ID, Version = number } : file.FileVer;
-        var download = files.DownloadFileInBlocks_BeginEx2(version.ObjVer.ObjID, fileVer);
+        var download = files.DownloadFileInBlocks_BeginEx2(version.ObjVer.ObjID, file.FileVer);
         Response.ContentType = "application/octet-stream";
         Response.AddHeader("Content-Disposition", "attachment; filename=\"" + file.Title + (string.IsNullOrEmpty(file.Extension) ? "" : "." + file.Extension) + "\"");
         for (long offset = 0; offset < download.FileSize; offset += 65536)

@@ -16,7 +16,7 @@ namespace GARTANO
         public static string ShowOpenDialog;
 
         public static string vaultFormat = "?V={0}";
-        public static string objectIDFormat = "/object/{0}/{1}/{2}";
+        public static string objectIDFormat = "/object/{0}/{1}";
         public static string objectGUIDFormat = "/object/{0}";
         public static string fileGuIDFormat = "/file/{0}";
 
