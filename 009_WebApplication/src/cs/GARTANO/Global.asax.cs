@@ -210,7 +210,8 @@ namespace GARTANO
 
                 var httpMethod = HttpContext.Current.Request.HttpMethod;
                 // PUT requests have the "_method" parameter to denote the action
-                if (!string.IsNullOrEmpty(HttpContext.Current.Request["_method"]))
+                if (!string.IsNullOrEmpty(HttpContext.Current.Request["_method"]) &&
+                    !string.Equals("GET", HttpContext.Current.Request["_method"], StringComparison.InvariantCultureIgnoreCase))
                 {
                     httpMethod = HttpContext.Current.Request["_method"];
                 }
@@ -287,7 +288,7 @@ namespace GARTANO
             error.Status = 403;
             if (Request.Headers.AllKeys.Contains("gartano-csrftoken", StringComparer.OrdinalIgnoreCase) && !String.IsNullOrEmpty(Request.Headers["gartano-csrftoken"]) || !string.IsNullOrEmpty(Request.Form["gartano-csrftoken"]))
             {
-                error.Stack = requestBody;
+                error.Stack = "Invalid CSRF token.";
             }
             else
             {
