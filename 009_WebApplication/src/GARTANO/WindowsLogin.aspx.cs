@@ -94,7 +94,7 @@ namespace GARTANO
                 catch (Exception)
                 {
                     string vaultName = LogicContext.OnlineVaultList.Where(x => x.GUID == vaultGuid).FirstOrDefault().Name;                    
-                    Application["lastError"] = String.Format(Helper.HtmlEncode(CyviRel.Web.Service.I18n.GetString("Login.NoLoginVault")), vaultName);
+                    Application["lastError"] = String.Format(Helper.HtmlEncode(CyviRel.Web.Service.I18n.GetString("Login.NoLoginVault")), Helper.HtmlEncode(vaultName));
                 }
 
                 // If no vault was given, get a list of the user's vaults.

@@ -39,6 +39,7 @@ namespace GARTANO
         public bool minified = false;
 
         protected bool IsAllCharactersEncodeEnabled;
+        [ThreadStatic]
         public static LogicContext LogicContext;
 
         public string IsRedirectToLoginPage;
@@ -313,10 +314,12 @@ namespace GARTANO
             {
                 // Disconnecting is sufficient since the whole page is reloaded in JS code anyway.
 
-                if (LogicContext.IsLoggedOnToApplication)
-					LogicContext.CyviRelApplication.Disconnect();
+                var logicContext = LogicContext.Acquire(HttpContext.Current);
 
-                LogicContext.LoadDefaultSessionSettings();
+                if (logicContext.IsLoggedOnToApplication)
+					logicContext.CyviRelApplication.Disconnect();
+
+                logicContext.LoadDefaultSessionSettings();
             }
             catch
             {
