@@ -20,7 +20,9 @@ static class Program
         var transport = new CallInterface();
         bool ok = Step("ProcessDirectory " + args[0], () => transport.ProcessDirectory(args[0], passkey, connection));
         ok &= Step("ProcessPackages " + args[1], () => transport.ProcessPackages(args[1], passkey, connection, Guid.NewGuid().ToString("B"), "Sample Vault"));
-        foreach (string package in Directory.GetDirectories(args[1]))
+        string[] packages = new string[0];
+        ok &= Step("ListPackages " + args[1], () => packages = Directory.GetDirectories(args[1]));
+        foreach (string package in packages)
             ok &= Step("ProcessPackagesFinalize " + package, () => transport.ProcessPackagesFinalize(package, connection));
         return ok ? 0 : 2;
     }
