@@ -84,10 +84,14 @@ namespace CyviRel.Tests
             byte[] data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
             using (var split = new SplitStream(1000, "Part", folder))
             {
-                for (int i = 0; i < data.Length; i += 700) // a write splits at most once
+                for (int i = 0; i < data.Length; i += 700)
                     split.Write(data, i, Math.Min(700, data.Length - i));
             }
             Assert.Equal(3, Directory.GetFiles(folder, "Part*.ebin").Length);
+            // One write larger than two parts fills whole parts too.
+            using (var split = new SplitStream(1000, "Whole", folder))
+                split.Write(data, 0, data.Length);
+            Assert.Equal(new long[] { 1000, 1000, 500 }, Enumerable.Range(0, 3).Select(i => new FileInfo(Path.Combine(folder, "Whole" + i + ".ebin")).Length));
             var joined = new MemoryStream();
             using (var join = new JoinStream("Part", folder))
                 join.CopyTo(joined);

@@ -79,7 +79,13 @@ namespace CyviRel.Tests
                 Assert.Equal("bravo!", Encoding.UTF8.GetString(bytes, 0, read));
 
                 var before = Current(f, "b.txt");
+                // An upload disposed before it is closed ends, and leaves the file to the next one.
+                var aborted = f.Host.UploadFile(f.User(), before, new ObjectFile("b.txt", FileVer.Unmanaged("b.txt"), 11, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow));
+                aborted.Write(Encoding.UTF8.GetBytes("bra"));
+                aborted.Dispose();
                 var upload = f.Host.UploadFile(f.User(), before, new ObjectFile("b.txt", FileVer.Unmanaged("b.txt"), 11, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow));
+                upload.Write(new byte[0]); // an empty write is no end of the data
+                Thread.Sleep(200);
                 upload.Write(Encoding.UTF8.GetBytes("bravo again"));
                 upload.Close();
                 var after = upload.GetUpdatedObjVer();
@@ -100,6 +106,9 @@ namespace CyviRel.Tests
                 Assert.Null(error);
                 Assert.False(deleted.Single().ObjectVisible);
                 Assert.Equal(new[] { ".deleted/a.txt", "b.txt", "sub/c.txt" }, Listing(f));
+                f.Host.DeleteObjects(ctx, Fixture.Files("missing.txt"), false, false, out var missing, out error);
+                Assert.NotNull(error);
+                Assert.False(missing.Single().ObjectVisible);
 
                 f.Host.UndeleteObjects(ctx, Fixture.Files("a.txt"), false, out var undeleted, out error);
                 Assert.True(undeleted.Single().ObjectVisible);

@@ -69,6 +69,11 @@ namespace CyviRel.Tests
             Assert.Equal("Erin Evans", (string)body["displayName"]);
             Assert.Equal(204, scim.Send("PATCH", "/scim/Groups/" + group, "{\"Operations\":[{\"op\":\"add\",\"path\":\"members\",\"value\":[{\"value\":\"" + ids[1] + "\"}]}]}").status);
             Assert.Equal(group, (string)scim.Send("GET", "/scim/Groups", null, Filter("members[value eq \"" + ids[1] + "\"]")).body["Resources"].Single()["id"]);
+            // A removal takes each member it lists; "Replace", in any case, replaces the members.
+            Assert.Equal(204, scim.Send("PATCH", "/scim/Groups/" + group, "{\"Operations\":[{\"op\":\"remove\",\"path\":\"members\",\"value\":[{\"value\":\"" + ids[0] + "\"},{\"value\":\"" + ids[1] + "\"}]}]}").status);
+            Assert.Empty(scim.Send("GET", "/scim/Groups/" + group).body["members"]);
+            Assert.Equal(204, scim.Send("PATCH", "/scim/Groups/" + group, "{\"Operations\":[{\"op\":\"add\",\"path\":\"members\",\"value\":[{\"value\":\"" + ids[0] + "\"}]},{\"op\":\"Replace\",\"path\":\"members\",\"value\":[{\"value\":\"" + ids[1] + "\"}]}]}").status);
+            Assert.Equal(new[] { ids[1].ToString() }, scim.Send("GET", "/scim/Groups/" + group).body["members"].Select(m => (string)m["value"]));
             body = scim.Send("PUT", "/scim/Groups/" + group, "{\"displayName\":\"Sales EMEA\",\"members\":[{\"value\":\"" + ids[1] + "\"}]}").body;
             Assert.Equal(new[] { ids[1].ToString() }, body["members"].Select(m => (string)m["value"]));
             Assert.Equal(204, scim.Send("PATCH", "/scim/Groups/" + group, "{\"Operations\":[{\"op\":\"remove\",\"path\":\"members\",\"value\":[{\"value\":\"" + ids[1] + "\"}]}]}").status);

@@ -105,6 +105,8 @@ namespace CyviRel.Tests
             Assert.Equal(200, browser.Send("DELETE", "REST/session", null, BrowserExtensions.CsrfToken(text)).status);
             Assert.Equal(403, browser.Send("GET", "REST/session").status);
             Assert.Equal("/login.aspx?url=listing.aspx", browser.GetAsync("listing.aspx").Result.Headers.Location.OriginalString);
+            // The page's parameters go along to the login page as they came, a name without a value left out.
+            Assert.Equal("/login.aspx?url=listing.aspx&q=a%26b", browser.GetAsync("listing.aspx?flag&q=a%26b").Result.Headers.Location.OriginalString);
         }
 
         [Fact]
