@@ -24,8 +24,9 @@ namespace GARTANO
 {
     public partial class WindowsLogin : System.Web.UI.Page
     {
-        // We require the logic context to be acquired prior to javascript method calls (e.g. Logout)
-        // hence this is static.
+        // The logic context is acquired per request (in Page_Load and in javascript method calls such as Logout)
+        // and kept per thread so that concurrent requests do not share it.
+        [ThreadStatic]
         public static LogicContext LogicContext;
 
         private PRIVITOR.RestHandlers.SessionHandler sessionObj;
@@ -86,10 +87,14 @@ namespace GARTANO
                         return;
                     }
                 }
+                catch (System.Threading.ThreadAbortException)
+                {
+                    throw;
+                }
                 catch (Exception)
                 {
                     string vaultName = LogicContext.OnlineVaultList.Where(x => x.GUID == vaultGuid).FirstOrDefault().Name;                    
-                    Application["lastError"] = String.Format(Helper.HtmlEncode(CyviRel.Web.Service.I18n.GetString("Login.NoLoginVault")), vaultName);
+                    Application["lastError"] = String.Format(Helper.HtmlEncode(CyviRel.Web.Service.I18n.GetString("Login.NoLoginVault")), Helper.HtmlEncode(vaultName));
                 }
 
                 // If no vault was given, get a list of the user's vaults.
@@ -217,6 +222,7 @@ namespace GARTANO
         {
             try
             {
+                WindowsLogin.LogicContext = LogicContext.Acquire(HttpContext.Current);
                 if (WindowsLogin.LogicContext.IsLoggedOnToApplication)
                 {
                     WindowsLogin.LogicContext.CyviRelApplication.Disconnect();

@@ -39,6 +39,7 @@ namespace GARTANO
         public bool minified = false;
 
         protected bool IsAllCharactersEncodeEnabled;
+        [ThreadStatic]
         public static LogicContext LogicContext;
 
         public string IsRedirectToLoginPage;
@@ -157,7 +158,7 @@ namespace GARTANO
 
                             foreach (string key in Request.QueryString.AllKeys)
                             {
-                                if (!key.Equals("url")) // Disregard redirection address
+                                if (key != null && !key.Equals("url")) // Disregard redirection address
                                 {
                                     // Normally we don't want to treat the given v= value (i.e. specific object) at all, since TS component might freeze as 'unable to access Properties.TYPE in... e.g. Validation Security component due to fast and direct approach
                                     if (key.Equals("v") && !vValueParsedToTargetSited)
@@ -313,10 +314,12 @@ namespace GARTANO
             {
                 // Disconnecting is sufficient since the whole page is reloaded in JS code anyway.
 
-                if (LogicContext.IsLoggedOnToApplication)
-					LogicContext.CyviRelApplication.Disconnect();
+                var logicContext = LogicContext.Acquire(HttpContext.Current);
 
-                LogicContext.LoadDefaultSessionSettings();
+                if (logicContext.IsLoggedOnToApplication)
+					logicContext.CyviRelApplication.Disconnect();
+
+                logicContext.LoadDefaultSessionSettings();
             }
             catch
             {
