@@ -81,7 +81,7 @@ namespace PRIVITOR.Utils
             return GetObjVer(typeID, objectID, version, false);
         }
 
-        /// <summary>An object version; with allowLatest false, "latest" is refused.</summary>
+        /// <summary>An object version: "latest" or nothing is the latest; with allowLatest false, the number -1 is refused.</summary>
         public static CyviRelAPI.ObjVer GetObjVer(string typeID, string objectID, string version, bool allowLatest)
         {
             int number = ParseVersion(version);
