@@ -35,12 +35,12 @@ namespace GARTANO
                 MFVersion = ConfigurationManager.AppSettings["MFVersion"];
                 Title = MivaLia.Options.Default.PageTitleWithVersion;
                 
-                string acessKey = Request.QueryString.Get("accesskey");
+                string accessKey = Request.QueryString.Get("accesskey");
                 string vaultGUID = Request.QueryString.Get("VaultGUID");
 
-                if (acessKey != HttpUtility.HtmlEncode(acessKey))
+                if (accessKey != HttpUtility.HtmlEncode(accessKey))
                 {
-                    throw new Exception("Invalid access key: " + acessKey);
+                    throw new Exception("Invalid access key: " + accessKey);
                 }
 
                 Guid gData;
@@ -62,12 +62,12 @@ namespace GARTANO
                 SharedLinksPublicHandlers obj = PRIVITOR.RestHandler.Acquire<SharedLinksPublicHandlers>(Context);
                 ObjectHandler objObject = PRIVITOR.RestHandler.Acquire<ObjectHandler>(Context);
 
-                if (!String.IsNullOrWhiteSpace(acessKey) && !String.IsNullOrWhiteSpace(vaultGUID))
+                if (!String.IsNullOrWhiteSpace(accessKey) && !String.IsNullOrWhiteSpace(vaultGUID))
                 {
-                    SharedFileInfo fileInfo = obj.GetSharedFileInfo(vaultGUID, acessKey);
+                    SharedFileInfo fileInfo = obj.GetSharedFileInfo(vaultGUID, accessKey);
 
-                    fileDowloadUrl = currentUrl + "sharedlinks/" + Helper.UrlEncode(vaultGUID) + "/" + Helper.UrlEncode(acessKey) + "/content";
-                    fileInfoUrl = currentUrl + "sharedlinks/" + Helper.UrlEncode(vaultGUID) + "/" + Helper.UrlEncode(acessKey) + "/sharedfileinfo";
+                    fileDowloadUrl = currentUrl + "sharedlinks/" + Helper.UrlEncode(vaultGUID) + "/" + Helper.UrlEncode(accessKey) + "/content";
+                    fileInfoUrl = currentUrl + "sharedlinks/" + Helper.UrlEncode(vaultGUID) + "/" + Helper.UrlEncode(accessKey) + "/sharedfileinfo";
                     Extension = fileInfo.Extension;
                     ShareTitle = fileInfo.Title;
                     if (!String.IsNullOrEmpty(fileInfo.Extension))
@@ -78,7 +78,7 @@ namespace GARTANO
                 }
                 else
                 {
-                    throw new Exception(String.Format("Invalid link access key {0} or vault GUID {1}.", acessKey, vaultGUID));
+                    throw new Exception(String.Format("Invalid link access key {0} or vault GUID {1}.", accessKey, vaultGUID));
                 }
             }
             catch (Exception ee)

@@ -480,7 +480,7 @@ namespace CyviRel.Web.Service.Structs
             return new CyviRelAPI.SharedLinkInfoClass
             {
                 AccessKey = AccessKey, ObjVer = ObjVer.toMFType(), FileVer = FileVer == null ? null : FileVer.toMFType(),
-                ExpirationTime = PRIVITOR.Utils.Helper.Datetime2Timetamp(ExpirationTime)
+                ExpirationTime = PRIVITOR.Utils.Helper.DateTimeToTimestamp(ExpirationTime)
             };
         }
     }

@@ -26,7 +26,7 @@ namespace PRIVITOR.RestHandlers
         /// <param name="VaultGUID"></param>
         /// <param name="accessKey"></param>
         /// <returns></returns>
-        private CyviRelAPI.Vault GetConnecttionWithAccessKey(string VaultGUID, string accessKey)
+        private CyviRelAPI.Vault GetConnectionWithAccessKey(string VaultGUID, string accessKey)
         {
             if (!VaultGUID.StartsWith("{"))
                 VaultGUID = "{" + VaultGUID;
@@ -114,7 +114,7 @@ namespace PRIVITOR.RestHandlers
             if (string.IsNullOrEmpty(accessKey) || string.IsNullOrWhiteSpace(accessKey))
                 throw new Exception("Invalida accessKey");
 
-            var vault = GetConnecttionWithAccessKey(VaultGUID, accessKey);
+            var vault = GetConnectionWithAccessKey(VaultGUID, accessKey);
             CyviRel.Web.Service.Structs.SharedLinkInfo res;
             try
             {

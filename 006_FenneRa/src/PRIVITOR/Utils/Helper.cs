@@ -56,7 +56,7 @@ namespace PRIVITOR.Utils
     /// <param name="propertyDef">The property definition.</param>
     /// <param name="itemID">The item ID.</param>
     /// <returns>The generated automatic permissions, or null if the data type is unsupported.</returns>
-    public static CyviRelAPI.AccessControlList GenerateAutomaticPermissons(
+    public static CyviRelAPI.AccessControlList GenerateAutomaticPermissions(
         CyviRelAPI.Vault currentVault,
         CyviRelAPI.PropertyDef propertyDef,
         CyviRelAPI.ObjID itemID)
@@ -647,7 +647,7 @@ namespace PRIVITOR.Utils
       return szInstallDir;
     }
 
-    public static string PathAppendBacklash(string szSource)
+    public static string PathAppendBackslash(string szSource)
     {
       if (szSource == null)
         throw new System.SystemException();
@@ -768,7 +768,7 @@ namespace PRIVITOR.Utils
           (int)value.Second);
     }
 
-    public static CyviRelAPI.Timestamp Datetime2Timetamp(DateTime? value)
+    public static CyviRelAPI.Timestamp DateTimeToTimestamp(DateTime? value)
     {
       if (!value.HasValue)
         return null;
@@ -1209,10 +1209,10 @@ namespace PRIVITOR.Utils
       {
         HttpContext CurrentContext = HttpContext.Current;
 
-        string AntiForgerGUID, cookieContent;
+        string AntiForgeryGUID, cookieContent;
 
         CurrentContext.Application[CurrentContext.Session.SessionID + AntiForgeToken_KEY]
-          = AntiForgerGUID = Guid.NewGuid().ToString("N");
+          = AntiForgeryGUID = Guid.NewGuid().ToString("N");
 
         CurrentContext.Application[CurrentContext.Session.SessionID + AntiForgeToken_Value]
           = cookieContent = Guid.NewGuid().ToString("N");
@@ -1224,7 +1224,7 @@ namespace PRIVITOR.Utils
         DateTime cookieExpiration = DateTime.Now.AddYears(1);
 
         if (IsSecureURL(CurrentContext.Request))
-          CurrentContext.Response.SetCookie(new System.Web.HttpCookie(AntiForgerGUID, cookieContent)
+          CurrentContext.Response.SetCookie(new System.Web.HttpCookie(AntiForgeryGUID, cookieContent)
           {
             Path = "/",
             Expires = cookieExpiration,
@@ -1232,7 +1232,7 @@ namespace PRIVITOR.Utils
             Secure = true
           });
         else
-          CurrentContext.Response.SetCookie(new System.Web.HttpCookie(AntiForgerGUID, cookieContent)
+          CurrentContext.Response.SetCookie(new System.Web.HttpCookie(AntiForgeryGUID, cookieContent)
           {
             Path = "/",
             Expires = cookieExpiration,
@@ -1362,14 +1362,14 @@ namespace PRIVITOR.Utils
     /// <returns></returns>
     public static CyviRelAPI.CyviRelVersion CreateCyviRelVersionFromString(string version)
     {
-      string[] gartanoVersison = version.Split('.');
+      string[] versionParts = version.Split('.');
 
       CyviRelAPI.CyviRelVersion mfversion = new CyviRelAPI.CyviRelVersion();
 
-      mfversion.Major = Int32.Parse(gartanoVersison[0]);
-      mfversion.Minor = Int32.Parse(gartanoVersison[1]);
-      mfversion.Build = Int32.Parse(gartanoVersison[2]);
-      mfversion.Patch = Int32.Parse(gartanoVersison[3]);
+      mfversion.Major = Int32.Parse(versionParts[0]);
+      mfversion.Minor = Int32.Parse(versionParts[1]);
+      mfversion.Build = Int32.Parse(versionParts[2]);
+      mfversion.Patch = Int32.Parse(versionParts[3]);
 
       return mfversion;
     }

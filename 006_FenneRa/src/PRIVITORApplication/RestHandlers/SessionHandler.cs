@@ -87,16 +87,16 @@ namespace PRIVITOR.RestHandlers
 
             var allVaults = Vault.parseCollection(list, LogicContext);
 
-            var accessableVaults = FilterAccessableVaults(allVaults);
+            var accessibleVaults = FilterAccessibleVaults(allVaults);
 
-            if (accessableVaults.Count == 0)
+            if (accessibleVaults.Count == 0)
             {
                 throw new AuthenticationFailedException();
             }
             saveLoginCookies();
             Helper.SetApplicationSessionTokens();
             
-            return accessableVaults.ToArray();
+            return accessibleVaults.ToArray();
         }
 
         /// <summary>
@@ -109,10 +109,10 @@ namespace PRIVITOR.RestHandlers
         {
             var allVaults = Vault.parseCollection(LogicContext.CyviRelApplication.GetOnlineVaults());
 
-            var accessableVaults = FilterAccessableVaults(allVaults);
+            var accessibleVaults = FilterAccessibleVaults(allVaults);
 
 
-            return accessableVaults.ToArray();
+            return accessibleVaults.ToArray();
         }   
 
         /// <summary>
@@ -283,7 +283,7 @@ namespace PRIVITOR.RestHandlers
             return vaults;
         }
 
-        private List<Vault> FilterAccessableVaults(List<Vault> vaults)
+        private List<Vault> FilterAccessibleVaults(List<Vault> vaults)
         {
             var filtered = new List<Vault>();
             var settings = new MivaLia.Settings();
@@ -345,9 +345,9 @@ namespace PRIVITOR.RestHandlers
         {
             var allVaults = Vault.parseCollection(LogicContext.CyviRelApplication.GetOnlineVaults());
 
-            var accessableVaults = FilterAccessableVaults(allVaults);
+            var accessibleVaults = FilterAccessibleVaults(allVaults);
 
-            return accessableVaults;
+            return accessibleVaults;
         }
 
 

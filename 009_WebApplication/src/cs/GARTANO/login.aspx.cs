@@ -147,7 +147,7 @@ namespace GARTANO
                         }
                         if (!String.IsNullOrEmpty(Request["v"]))
                         {
-                            bool vValueParsedToTargetSited = false;
+                            bool vValueAddedToTargetSite = false;
                             bool isFirstQueryStringPair = true;
 
                             // If we have a reverse proxy webadress (first [i.e. index: 0] returned segment through [.Segments]) we want to use it, otherwise we are handling a permalink which doesn't have by default this segment (as opposed to QueryString [["url"]]) based on permalink logic
@@ -161,7 +161,7 @@ namespace GARTANO
                                 if (key != null && !key.Equals("url")) // Disregard redirection address
                                 {
                                     // Normally we don't want to treat the given v= value (i.e. specific object) at all, since TS component might freeze as 'unable to access Properties.TYPE in... e.g. Validation Security component due to fast and direct approach
-                                    if (key.Equals("v") && !vValueParsedToTargetSited)
+                                    if (key.Equals("v") && !vValueAddedToTargetSite)
                                     {
                                         string[] vs = Request.Params.GetValues("v");
                                         if (vs != null)
@@ -177,7 +177,7 @@ namespace GARTANO
                                                     if (targetVault == null || targetVault.Length == 0)
                                                         targetVault = Helper.GetVaultGUID(LogicContext, Request);
 
-                                                    vValueParsedToTargetSited = true;
+                                                    vValueAddedToTargetSite = true;
                                                     break;
                                                 }
                                             }
