@@ -77,12 +77,12 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     throw new InvalidOperationException(ErrorStrings.FailedToCreateSession);
                 }
 
-                var sesssionHandle = RemoteHandle.Wrap(sessionResult.Result, connectionLocal.RemoteDomain);
+                var sessionHandle = RemoteHandle.Wrap(sessionResult.Result, connectionLocal.RemoteDomain);
 
                 var userDataRequest = new HostUserDataRequest()
                                         .SetUserInfo(RequestPartUsage.Desired)
                                         .SetGroupMemberships(RequestPartUsage.Desired);
-                var userData = sesssionHandle.Value.GetCurrentUserData(userDataRequest);
+                var userData = sessionHandle.Value.GetCurrentUserData(userDataRequest);
 
                 string userName = userData.UserInfo.UserName;
                 if (effectiveUser.UserType == ExtensionAuthenticationSpecialUserType.None && sessionResult.UpdateAuthenticationDataToCache)
@@ -90,7 +90,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                     ctx.AddOrUpdateExtensionAuthentication(effectiveUser.UserId, effectiveUser.UserType, connectionId, userName, sessionResult.UpdatedResponse);
                 }
 
-                session = new CacheableSession(cache.Generation, sesssionHandle);
+                session = new CacheableSession(cache.Generation, sessionHandle);
 
                 var declarationHandle = new RemoteHandle<RepositoryConnectorDeclaration>(connectionLocal.Value.Declaration, connectionLocal.RemoteDomain);
                 if (declarationHandle.Value.AssociationOptions.LoginUserAssociation && declarationHandle.Value.AuthenticationMode == ExtensionAuthenticationMode.UserNameAndPassword && effectiveUser.UserType == ExtensionAuthenticationSpecialUserType.None)
@@ -106,7 +106,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
                     bool extensionAuthenticationAllUsersIsSet = host.ServerVaultDataAccess.IsExtensionAuthenticationSet(CallContext.Background.CallInformation, ExtensionAuthenticationSpecialUserType.AllVaultUsers, connectionId);
                     var loginGroupAssociation = declarationHandle.Value.AssociationOptions.LoginGroupAssociation;
-                    bool ignoreGroupAssociation = (sesssionHandle.Value is IUserDataSource) && declarationHandle.Value.AssociationOptions.GroupReplication && extensionAuthenticationAllUsersIsSet;
+                    bool ignoreGroupAssociation = (sessionHandle.Value is IUserDataSource) && declarationHandle.Value.AssociationOptions.GroupReplication && extensionAuthenticationAllUsersIsSet;
                     bool useGroupAssociation = loginGroupAssociation == LoginGroupAssociation.Yes || (loginGroupAssociation == LoginGroupAssociation.IfNotAvailableFromOtherSources && !ignoreGroupAssociation);
                     List<RepositoryAclSubject> groupAclSubjects = null;
                     if (userData.Memberships != null && useGroupAssociation)

@@ -863,8 +863,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		private static PropertyValue MapPropertyValue(RepositoryConnectorContext context, MappedObjectTypeDeclaration objectTypeDeclaration, ExternalPropertyValue propertyValue)
 		{
 			PropertyValue mappedProperty = null;
-			var succesful = objectTypeDeclaration.ExtPropertyNameToPropertyDefId.TryGetValue(propertyValue.PropertyName, out int propertyDefId);
-			if (succesful)
+			var successful = objectTypeDeclaration.ExtPropertyNameToPropertyDefId.TryGetValue(propertyValue.PropertyName, out int propertyDefId);
+			if (successful)
 			{
 				var metadataSuggestionMapper = new MetadataSuggestionMapper(context.ServerAccess, CallContext.Background.CallInformation, propertyDefId, objectTypeDeclaration.ObjectTypeId);
 				TypedValue mappedValue = null;

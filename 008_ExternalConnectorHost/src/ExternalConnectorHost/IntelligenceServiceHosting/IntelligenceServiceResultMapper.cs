@@ -256,13 +256,13 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
                         }
 
                         // should we check text-based matching?
-                        bool checkTextBasedMathingAlways =
+                        bool checkTextBasedMatchingAlways =
                             (declaration.ValueTermMap == null && declaration.AdvancedSettings.Value.AllowNewValuesByTextBasedMatchingWithoutPremappedValues);
-                        bool checkTextbasedMathingAsFallback =
+                        bool checkTextBasedMatchingAsFallback =
                             (declaration.ValueTermMap != null && !termExists && declaration.AdvancedSettings.Value.AllowTextBasedMatchingAsFallback);
                         bool checkTextBasedMatchingForNewValueCreationAsFallback =
-                            (checkTextbasedMathingAsFallback && declaration.AdvancedSettings.Value.AllowNewValuesByTextBasedMatchingAsFallback);
-                        if (declaration.ValueTermMap == null || checkTextbasedMathingAsFallback)
+                            (checkTextBasedMatchingAsFallback && declaration.AdvancedSettings.Value.AllowNewValuesByTextBasedMatchingAsFallback);
+                        if (declaration.ValueTermMap == null || checkTextBasedMatchingAsFallback)
                         {
                             // Text-based matching
 
@@ -315,7 +315,7 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
                                 }
                             }
                             // Add new item suggestion only if we are allowed to add this term.
-                            if ((checkTextBasedMathingAlways || (checkTextBasedMatchingForNewValueCreationAsFallback && !foundExistingItems)) && 
+                            if ((checkTextBasedMatchingAlways || (checkTextBasedMatchingForNewValueCreationAsFallback && !foundExistingItems)) && 
                                     !exactMatchFound && 
                                     mapper.CanSuggestNewValue.Value && 
                                     ShouldCreateNewItemBasedOnValue(namedValueSuggestion, newValueThreshold))

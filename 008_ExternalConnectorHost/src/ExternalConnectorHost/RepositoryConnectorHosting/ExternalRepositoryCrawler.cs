@@ -33,14 +33,14 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		{
 			get
 			{
-				int refresHPeriodInHours = 23;
+				int refreshPeriodInHours = 23;
 				if (optionsHandle != null)
-					refresHPeriodInHours = optionsHandle.Value.RefreshPeriodInHours;
+					refreshPeriodInHours = optionsHandle.Value.RefreshPeriodInHours;
 
 				if (FastRefresh)
-					return refresHPeriodInHours;
+					return refreshPeriodInHours;
 				else
-					return refresHPeriodInHours*60;
+					return refreshPeriodInHours*60;
 			}
 		}
 
@@ -269,13 +269,13 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			return false;
 		}
 
-		private void RestartCrawling(DateTime previousCrawlingStated)
+		private void RestartCrawling(DateTime previousCrawlingStarted)
 		{
 			var rootFolder = Host.GetRootFolder(CallContext.Background, ExternalRepositoryName);
 			if (!rootFolder.IsValid())
 				throw new ConnectorException(ErrorType.Server, string.Format(ErrorStrings.InvalidRootFolder, ExternalRepositoryName));
 
-			this.PreviousCrawlingStartedUtc = previousCrawlingStated;
+			this.PreviousCrawlingStartedUtc = previousCrawlingStarted;
 			this.CrawlingStartedUtc = DateTime.UtcNow;
 			this.CrawlingCompletedUtc = null;
 			this.Folders = new Stack<FolderIdentity>();

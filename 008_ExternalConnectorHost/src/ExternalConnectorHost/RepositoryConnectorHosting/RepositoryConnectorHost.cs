@@ -2018,18 +2018,18 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                 throw new InvalidOperationException(ErrorStrings.NoLoginWithoutUserSpecificAuthentication);
             }
 
-            var calleeSuserType = callContext.CallInformation.SpecialUserType;
-            if (calleeSuserType == ExtensionAuthenticationSpecialUserType.CommonUser)
+            var calleeSpecialUserType = callContext.CallInformation.SpecialUserType;
+            if (calleeSpecialUserType == ExtensionAuthenticationSpecialUserType.CommonUser)
             {
                 throw new InvalidOperationException(ErrorStrings.NoLogoutAsCommonUser);
             }
 
-            if (calleeSuserType == ExtensionAuthenticationSpecialUserType.IndexingUser)
+            if (calleeSpecialUserType == ExtensionAuthenticationSpecialUserType.IndexingUser)
             {
                 throw new InvalidOperationException(ErrorStrings.NoLogoutAsIndexerUser);
             }
 
-            if (calleeSuserType == ExtensionAuthenticationSpecialUserType.PermissionsUser)
+            if (calleeSpecialUserType == ExtensionAuthenticationSpecialUserType.PermissionsUser)
             {
                 throw new InvalidOperationException(ErrorStrings.NoLogoutAsPermissionsUser);
             }

@@ -108,7 +108,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			this.ObjectTracker = objectTracker;
 			this.Content = file;
 
-			this.Closed += (sended, e) => { this.Context.Close(); };
+			this.Closed += (sender, e) => { this.Context.Close(); };
 		}
 
 		private bool disposedValue = false; // To detect redundant calls

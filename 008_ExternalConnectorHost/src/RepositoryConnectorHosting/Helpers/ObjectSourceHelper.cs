@@ -16,7 +16,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		/// <summary>
 		/// Is visible verification required for the results?
 		/// </summary>
-		private enum VerifyVisiblityBehaviour
+		private enum VerifyVisibilityBehaviour
 		{
 			DoNotVerify = 0,
 			Verify,
@@ -35,7 +35,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 				return GetObjectDataAndPermissionsSeparately(itemIds, request, context);
 			}
 
-			return GetObjectData(itemIds, request, VerifyVisiblityBehaviour.DoNotVerify, context.Session);
+			return GetObjectData(itemIds, request, VerifyVisibilityBehaviour.DoNotVerify, context.Session);
 		}
 
 		/// <summary>
@@ -57,8 +57,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 				var itemIdsList = itemIds.ToReadOnlyList();
 
 				// Start tasks for fetching object and permission data.
-				objectData = Task.Run(() => GetObjectData(itemIds, objectRequest, VerifyVisiblityBehaviour.Verify, context.Session).ToList());
-				permissionsByIdentity = Task.Run(() => GetObjectData(itemIds, permissionsRequest, VerifyVisiblityBehaviour.DoNotVerify, permissionsContext.Session).ToDictionary(key => key.RequestedIdentity, value => value))
+				objectData = Task.Run(() => GetObjectData(itemIds, objectRequest, VerifyVisibilityBehaviour.Verify, context.Session).ToList());
+				permissionsByIdentity = Task.Run(() => GetObjectData(itemIds, permissionsRequest, VerifyVisibilityBehaviour.DoNotVerify, permissionsContext.Session).ToDictionary(key => key.RequestedIdentity, value => value))
 					.ConvertAuthenticationFailureToAccessDenied(ErrorStrings.AuthenticatingPermissionsContextFailed);
 
 				// Wait for the tasks to finish.
@@ -104,7 +104,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		private static IEnumerable<ObjectVersionDataResponse> GetObjectData(
 			IEnumerable<ObjectVersionIdentity> itemIds,
 			HostObjectVersionDataRequest request,
-			VerifyVisiblityBehaviour visibilityRequirement,
+			VerifyVisibilityBehaviour visibilityRequirement,
 			IRepositorySession session)
 		{
 			if (request.HasRequestedData)
@@ -114,7 +114,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 					yield return objectResult;
 				}
 			}
-			else if (visibilityRequirement == VerifyVisiblityBehaviour.Verify)
+			else if (visibilityRequirement == VerifyVisibilityBehaviour.Verify)
 			{
 				foreach (var result in session.GetVersionVisibilityToUser(itemIds.ToReadOnlyList()))
 				{

@@ -99,7 +99,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
                 return GetFolderDataAndPermissionsSeparately(itemIds, request, context);
             }
 
-            return GetFolderData(itemIds, request, VerifyVisiblityBehaviour.DoNotVerify, context.AcquireFolderSource());
+            return GetFolderData(itemIds, request, VerifyVisibilityBehaviour.DoNotVerify, context.AcquireFolderSource());
         }
 
         private static FolderContents GetFolderContentsAndPermissionsSeparately(FolderIdentity folderIdentity, HostFolderContentsRequest folderContentsRequest, HostObjectVersionDataRequest objectDataRequest, HostFolderDataRequest folderDataRequest, RepositoryConnectorContext context)
@@ -203,8 +203,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             using (var permissionsContext = context.CreateContextForFetchingPermissions())
             {
                 var itemIdsList = itemIds.ToReadOnlyList();
-                var dataTask = Task.Run(() => GetFolderData(itemIds, folderRequest, VerifyVisiblityBehaviour.Verify, context.AcquireFolderSource()).ToList());
-                var permissionsTask = Task.Run(() => GetFolderData(itemIds, permissionsRequest, VerifyVisiblityBehaviour.DoNotVerify, permissionsContext.AcquireFolderSource()).ToDictionary(key => key.RequestedIdentity, value => value)).ConvertAuthenticationFailureToAccessDenied(ErrorStrings.AuthenticatingPermissionsContextFailed);
+                var dataTask = Task.Run(() => GetFolderData(itemIds, folderRequest, VerifyVisibilityBehaviour.Verify, context.AcquireFolderSource()).ToList());
+                var permissionsTask = Task.Run(() => GetFolderData(itemIds, permissionsRequest, VerifyVisibilityBehaviour.DoNotVerify, permissionsContext.AcquireFolderSource()).ToDictionary(key => key.RequestedIdentity, value => value)).ConvertAuthenticationFailureToAccessDenied(ErrorStrings.AuthenticatingPermissionsContextFailed);
                 try
                 {
                     Task.WaitAll(dataTask, permissionsTask);
@@ -251,14 +251,14 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             return session.GetFolderContents(folderIdentity, folderContentsRequest, objectDataRequest, folderDataRequest);
         }
 
-        private static IEnumerable<FolderDataResponse> GetFolderData(IEnumerable<FolderIdentity> itemIds, HostFolderDataRequest request, VerifyVisiblityBehaviour visibilityRequirement, IFolderSource session)
+        private static IEnumerable<FolderDataResponse> GetFolderData(IEnumerable<FolderIdentity> itemIds, HostFolderDataRequest request, VerifyVisibilityBehaviour visibilityRequirement, IFolderSource session)
         {
             if(request.HasRequestedData)
             {
                 foreach (var data in session.GetFolderData(itemIds.ToReadOnlyList(), request))
                     yield return data;
             }
-            else if (visibilityRequirement == VerifyVisiblityBehaviour.Verify)
+            else if (visibilityRequirement == VerifyVisibilityBehaviour.Verify)
             {
                 // The request was empty. We need to request at least something or we
                 // may end up returning 'no error' even if the folder is not visible.
@@ -287,7 +287,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             }
         }
 
-        private enum VerifyVisiblityBehaviour
+        private enum VerifyVisibilityBehaviour
         {
             DoNotVerify,
             Verify

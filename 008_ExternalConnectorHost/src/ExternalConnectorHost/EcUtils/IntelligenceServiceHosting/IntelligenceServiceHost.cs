@@ -313,9 +313,9 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 
                 using (this.intelligenceProvidersRWLock.Read())
                 {
-                    foreach (var providerInstace in this.intelligenceProviders)
+                    foreach (var providerInstance in this.intelligenceProviders)
                     {
-                        if (providerInstace.Provider.Value.Declaration.Enabled)
+                        if (providerInstance.Provider.Value.Declaration.Enabled)
                         {
                             hasActiveServices = true;
                             return;
