@@ -80,8 +80,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			var pis = AuthenticationHelper.ConvertPluginInfos(plugins);
 
 			// Request the vault.
-			bool dataChanged = false;
-			var authData = this.ServerAccess.GetExtensionAuthenticationFromCache(ExtensionUser.UserId, ExtensionUser.UserType, ExtensionName, pis, true, out dataChanged);
+			bool denyUserInteraction = false;
+			var authData = this.ServerAccess.GetExtensionAuthenticationFromCache(ExtensionUser.UserId, ExtensionUser.UserType, ExtensionName, pis, true, out denyUserInteraction);
 
 			// Construct a response.
 			Extensibility.Authentication.AuthenticationData result = null;

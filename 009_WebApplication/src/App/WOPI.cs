@@ -302,11 +302,11 @@ namespace GARTANO
         private void HandleUnlockAndRelockRequest(HttpContext context, WopiRequest requestData)
         {
             var lockHeader = requestData.headers["X-WOPI-Lock"];
-            var newLockHeader = requestData.headers["X-WOPI-OldLock"];
+            var oldLockHeader = requestData.headers["X-WOPI-OldLock"];
             LockInfo lockInfo;
             if (Locks.TryGetValue(requestData.RawID, out lockInfo))
             {
-                if (lockInfo.Lock == newLockHeader)
+                if (lockInfo.Lock == oldLockHeader)
                 {
                     Locks.Remove(requestData.RawID);
                     Locks[requestData.RawID] = new LockInfo { Lock = lockHeader, DateCreated = DateTime.UtcNow };

@@ -74,15 +74,15 @@ namespace PRIVITOR.RestHandlers
         {
             List<CyviRel.Web.Service.Structs.SharedLinkInfo> sharedLinkList = new List<CyviRel.Web.Service.Structs.SharedLinkInfo>();
 
-            SharedLinkInfos accesLinks = LogicContext.Vault.SharedLinkOperations.GetSharedLinks(-1);
-            for (int i = 1, n = accesLinks.Count + 1; i < n; i++)
+            SharedLinkInfos sharedLinks = LogicContext.Vault.SharedLinkOperations.GetSharedLinks(-1);
+            for (int i = 1, n = sharedLinks.Count + 1; i < n; i++)
             {
-                CyviRelAPI.SharedLinkInfo accesLink = accesLinks[i]; 
+                CyviRelAPI.SharedLinkInfo sharedLink = sharedLinks[i]; 
                
                 //Find user which created the link 
-                ValueListItem valueListItem = LogicContext.Vault.ValueListItemOperations.GetValueListItemByID( (int)MFBuiltInValueList.MFBuiltInValueListUsers, accesLink.CreatedByUser);
+                ValueListItem valueListItem = LogicContext.Vault.ValueListItemOperations.GetValueListItemByID( (int)MFBuiltInValueList.MFBuiltInValueListUsers, sharedLink.CreatedByUser);
                 
-                CyviRel.Web.Service.Structs.SharedLinkInfo result = new CyviRel.Web.Service.Structs.SharedLinkInfo(accesLink);
+                CyviRel.Web.Service.Structs.SharedLinkInfo result = new CyviRel.Web.Service.Structs.SharedLinkInfo(sharedLink);
                 result.CreatedByUserName = valueListItem.Name; 
                 sharedLinkList.Add(result); 
             }

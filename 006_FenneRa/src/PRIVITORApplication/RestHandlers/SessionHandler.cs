@@ -614,9 +614,9 @@ namespace PRIVITOR.RestHandlers
 
             string vaultGuid = GetParameter("vault", "").ToLower();
             var instances = PluginCollection.Acquire(LogicContext, vaultGuid);
-            foreach (var kvp in instances.Values)
+            foreach (var instance in instances.Values)
             {
-                var info = kvp.PluginInfo;
+                var info = instance.PluginInfo;
 
                 var protocol = new CyviRel.Web.Service.Structs.PluginInfoConfiguration(info);
 

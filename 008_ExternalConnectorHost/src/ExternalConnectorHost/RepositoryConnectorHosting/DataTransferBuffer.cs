@@ -285,8 +285,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 			try
 			{
 				int writeStart = (int)(this.BytesWritten % this.internalBuffer.Length);
-				int bytesInBuffer = (int)(this.internalBuffer.Length - (this.BytesWritten - this.BytesRead));
-				int writeEnd = Math.Min(writeStart + bytesInBuffer, (int)this.internalBuffer.Length);
+				int freeSpace = (int)(this.internalBuffer.Length - (this.BytesWritten - this.BytesRead));
+				int writeEnd = Math.Min(writeStart + freeSpace, (int)this.internalBuffer.Length);
 
 				if (writeEnd - writeStart > count) // Cannot write all data.
 				{
