@@ -16,9 +16,9 @@ namespace GARTANO.ReportAuthentication
             {
                 WindowsIdentity identity = null;
 
-                var _LC = MivaLia.LogicContext.Acquire(System.Web.HttpContext.Current);
+                var logicContext = MivaLia.LogicContext.Acquire(System.Web.HttpContext.Current);
 
-                var ra = _LC.Vault.DataSetOperations.GetReportAccessCredentials();
+                var ra = logicContext.Vault.DataSetOperations.GetReportAccessCredentials();
 
                 if (ra.ExtAccount)
                     return null;
@@ -26,9 +26,9 @@ namespace GARTANO.ReportAuthentication
                     return null;
 
                 //RSA to MF-SERVER is using Kerberos pass-thru
-                if (_LC.CurrentAuthenticationToken.GetMFAuthType() == CyviRelAPI.MFAuthType.MFAuthTypeLoggedOnWindowsUser)
+                if (logicContext.CurrentAuthenticationToken.GetMFAuthType() == CyviRelAPI.MFAuthType.MFAuthTypeLoggedOnWindowsUser)
                 {
-                    _LC.WithImpersonation(() =>
+                    logicContext.WithImpersonation(() =>
                     {
                         identity = WindowsIdentity.GetCurrent();
 
@@ -44,11 +44,9 @@ namespace GARTANO.ReportAuthentication
         {
             get
             {
-                var _LC = (MivaLia.LogicContext)null;
+                var logicContext = MivaLia.LogicContext.Acquire(System.Web.HttpContext.Current);
 
-                _LC = MivaLia.LogicContext.Acquire(System.Web.HttpContext.Current);
-
-                var ra = _LC.Vault.DataSetOperations.GetReportAccessCredentials();
+                var ra = logicContext.Vault.DataSetOperations.GetReportAccessCredentials();
 
                 if (ra.ExtAccount)
                 {
@@ -61,21 +59,21 @@ namespace GARTANO.ReportAuthentication
 
                 //Credentials not saved in CyviRel so we will use current CyviRel username.
                 //This should work in Azure/ Internal / NT and AD Sync Scenarios
-                if (ra.UserName.Trim().Length == 0 && _LC.CurrentAuthenticationToken.GetMFAuthType() == CyviRelAPI.MFAuthType.MFAuthTypeSpecificWindowsUser)
+                if (ra.UserName.Trim().Length == 0 && logicContext.CurrentAuthenticationToken.GetMFAuthType() == CyviRelAPI.MFAuthType.MFAuthTypeSpecificWindowsUser)
                 {
-                    var un = _LC.CurrentAuthenticationToken.GetUsername(_LC.CurrentAuthenticationToken.GetMFAuthType());
-                    var pw = _LC.CurrentAuthenticationToken.Password;
-                    var dom = _LC.CurrentAuthenticationToken.Domain;
+                    var un = logicContext.CurrentAuthenticationToken.GetUsername(logicContext.CurrentAuthenticationToken.GetMFAuthType());
+                    var pw = logicContext.CurrentAuthenticationToken.Password;
+                    var dom = logicContext.CurrentAuthenticationToken.Domain;
                     return (new NetworkCredential(un,pw, dom));
                 }
                 else
                 {
-                    _LC.CurrentAuthenticationToken.GetMFAuthType();
+                    logicContext.CurrentAuthenticationToken.GetMFAuthType();
 
                     //if vaultauth is ntauth: ntauth, => no need to do anything, because we are using kerberos
                     //else if vaultauth is sqlvaultauth   => shouldnt be here...
                     //else if vaultauth is mixed auth, anonymous is allowed - write login to application user and run as that user
-                    _LC.CurrentAuthenticationToken.GetMFAuthType();
+                    logicContext.CurrentAuthenticationToken.GetMFAuthType();
                 }
                 
                 return null;
@@ -119,13 +117,11 @@ namespace GARTANO.ReportAuthentication
         {
             get
             {
-                var _LC = (MivaLia.LogicContext)null;
+                var logicContext = MivaLia.LogicContext.Acquire(System.Web.HttpContext.Current);
 
-                _LC = MivaLia.LogicContext.Acquire(System.Web.HttpContext.Current);
-
-                var un = _LC.AuthenticationToken.GetUsername(_LC.AuthenticationToken.GetMFAuthType());
-                var pw = _LC.AuthenticationToken.Password;
-                var dom = _LC.AuthenticationToken.Domain;
+                var un = logicContext.AuthenticationToken.GetUsername(logicContext.AuthenticationToken.GetMFAuthType());
+                var pw = logicContext.AuthenticationToken.Password;
+                var dom = logicContext.AuthenticationToken.Domain;
                 
                 return (new NetworkCredential(un,pw, dom));
             }

@@ -211,16 +211,14 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
 
                 if (textValueSuggestion != null)
                 {
-                    var namedValueSuggestion = (TextValueMetadataSuggestion)suggestion;
-
-                    if (!string.IsNullOrWhiteSpace(namedValueSuggestion.DisplayValue))
+                    if (!string.IsNullOrWhiteSpace(textValueSuggestion.DisplayValue))
                     {
                         bool termExists = false;
 
                         if (declaration.ValueTermMap != null)
                         {
                             List<TypedValue> values = null;
-                            declaration.ValueTermMap.TryGetValue(namedValueSuggestion.DisplayValue.ToLower(), out values);
+                            declaration.ValueTermMap.TryGetValue(textValueSuggestion.DisplayValue.ToLower(), out values);
                             if (values != null)
                             {
                                 termExists = true;
@@ -248,8 +246,8 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
                                             valueSuggestions.Add(new PropertyValueSuggestion(
                                                                     typedValue.GetDisplayValue(),
                                                                     new PropertyValue(property, typedValue),
-                                                                    (float)namedValueSuggestion.Confidence,
-                                                                    namedValueSuggestion.IsTrustedByDefault));
+                                                                    (float)textValueSuggestion.Confidence,
+                                                                    textValueSuggestion.IsTrustedByDefault));
                                     }
                                 }
                             }
@@ -266,7 +264,7 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
                         {
                             // Text-based matching
 
-                            var typedValueSuggestionName = namedValueSuggestion.DisplayValue;
+                            var typedValueSuggestionName = textValueSuggestion.DisplayValue;
 
                             // Strip the value back.
                             if (typedValueSuggestionName.Length > 100)
@@ -289,11 +287,11 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
                             {
                                 if (useFilters)
                                 {
-                                    var filtered = FilterTypedValueResults(results, namedValueSuggestion, property, declaration, out exactMatchFound);
+                                    var filtered = FilterTypedValueResults(results, textValueSuggestion, property, declaration, out exactMatchFound);
                                     // If there are a lot of partial matches, ignore them and add suggestion for exact match only (fixes iterationissue 597)
                                     if (filtered.Count() > declaration.AdvancedSettings.Value.PartialMatchIgnoreThreshold)
                                     {
-                                        filtered = filtered.Where(y => y.DisplayValue.Equals(namedValueSuggestion.DisplayValue, StringComparison.InvariantCultureIgnoreCase));
+                                        filtered = filtered.Where(y => y.DisplayValue.Equals(textValueSuggestion.DisplayValue, StringComparison.InvariantCultureIgnoreCase));
                                     }
                                     if (filtered.Any())
                                     {
@@ -308,8 +306,8 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
                                         valueSuggestions.Add(new PropertyValueSuggestion(
                                                     value.GetDisplayValue(),
                                                     new PropertyValue(property, value),
-                                                    (float)namedValueSuggestion.Confidence,
-                                                    namedValueSuggestion.IsTrustedByDefault));
+                                                    (float)textValueSuggestion.Confidence,
+                                                    textValueSuggestion.IsTrustedByDefault));
                                         foundExistingItems = true;
                                     }
                                 }
@@ -318,9 +316,9 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
                             if ((checkTextBasedMatchingAlways || (checkTextBasedMatchingForNewValueCreationAsFallback && !foundExistingItems)) && 
                                     !exactMatchFound && 
                                     mapper.CanSuggestNewValue.Value && 
-                                    ShouldCreateNewItemBasedOnValue(namedValueSuggestion, newValueThreshold))
+                                    ShouldCreateNewItemBasedOnValue(textValueSuggestion, newValueThreshold))
                             {
-                                valueSuggestions.Add(new PropertyValueSuggestion(property, typedValueSuggestionName, (float)namedValueSuggestion.Confidence, namedValueSuggestion.IsTrustedByDefault, true));
+                                valueSuggestions.Add(new PropertyValueSuggestion(property, typedValueSuggestionName, (float)textValueSuggestion.Confidence, textValueSuggestion.IsTrustedByDefault, true));
                             }
                         }
                     }

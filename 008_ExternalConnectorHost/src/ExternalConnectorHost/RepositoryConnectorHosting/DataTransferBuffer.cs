@@ -28,9 +28,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 
 			Reader = new DataTransferBufferReader(this);
 			var writer = new DataTransferBufferWriter(this);
-            var thisBuffer = this;
-			writer.Closed += (sender, e) => { thisBuffer.WriteStreamClosed(); };
-			writer.Disposed += (sender, e) => { thisBuffer.WriteStreamDisposed(); };
+			writer.Closed += (sender, e) => { this.WriteStreamClosed(); };
+			writer.Disposed += (sender, e) => { this.WriteStreamDisposed(); };
 			this.Writer = writer;
 		}
 

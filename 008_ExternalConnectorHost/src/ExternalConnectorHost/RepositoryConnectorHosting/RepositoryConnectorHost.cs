@@ -2255,9 +2255,8 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
         /// </summary>
         private void HandleObjectsChanged(object source, ObjectEventArgs args)
         {
-            var objectEventArgs = args;
             this.ServerVaultDataAccess.RemoveObjects(CallContext.Background.CallInformation, 
-                objectEventArgs.RemovedObjects.Select(ro => ro.OriginalObjVer));
+                args.RemovedObjects.Select(ro => ro.OriginalObjVer));
         }
 
         private void ReportConnectionConfigurationValidity(string connectionId, RemoteHandle<IRepositoryConnection> connection)

@@ -263,7 +263,7 @@ namespace CyviRel.API.Authentication
 					try
 					{
 						IncludeWindowsLogin = false;
-						return Connect((CyviRelAPI.CyviRelServerApplication)app, winPlugins[1], credentials, hostname, additionalInfoAsJSON, returnUnmanagedContent);
+						return Connect(app, winPlugins[1], credentials, hostname, additionalInfoAsJSON, returnUnmanagedContent);
 					}
 					catch (Exception e)
 					{
@@ -271,7 +271,7 @@ namespace CyviRel.API.Authentication
 						{
 							// Try CyviRel authentication if Windows authentication fails
 							IncludeCyviRelLogin = false;
-							return Connect((CyviRelAPI.CyviRelServerApplication)app, mfPlugins[1], credentials, hostname, additionalInfoAsJSON, returnUnmanagedContent);
+							return Connect(app, mfPlugins[1], credentials, hostname, additionalInfoAsJSON, returnUnmanagedContent);
 						}
 						else
 						{
@@ -283,7 +283,7 @@ namespace CyviRel.API.Authentication
 				{
 					// If only CyviRel authentication works, just try it
 					IncludeCyviRelLogin = false;
-					return Connect((CyviRelAPI.CyviRelServerApplication)app, mfPlugins[1], credentials, hostname, additionalInfoAsJSON, returnUnmanagedContent);
+					return Connect(app, mfPlugins[1], credentials, hostname, additionalInfoAsJSON, returnUnmanagedContent);
 				}
 			}
 			else
