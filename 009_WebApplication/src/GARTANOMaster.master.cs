@@ -204,7 +204,7 @@ namespace GARTANO
             try
             {
                 int id = LogicContext.Vault.SessionInfo.UserID;
-                var valueItem = LogicContext.Vault.ValueListItemOperations.GetValueListItemByID(6, id);
+                var valueItem = LogicContext.Vault.ValueListItemOperations.GetValueListItemByID((int)CyviRelAPI.MFBuiltInValueList.MFBuiltInValueListUsers, id);
                 UserNameForDisplay = valueItem.Name;
             }
             catch (Exception exp)

@@ -138,7 +138,7 @@ namespace PRIVITOR.RestHandlers
                         }
                         catch { }
                     }
-                    if (cyvirelProperty.PropertyDef == 39 && propertyDefsInJSON.Contains(39) && cyvirelProperty.TypedValue.Value == System.DBNull.Value)
+                    if (cyvirelProperty.PropertyDef == (int)CyviRelAPI.MFBuiltInPropertyDef.MFBuiltInPropertyDefState && propertyDefsInJSON.Contains((int)CyviRelAPI.MFBuiltInPropertyDef.MFBuiltInPropertyDefState) && cyvirelProperty.TypedValue.Value == System.DBNull.Value)
                     {
                         nativePropertyCount++;
                     }
@@ -515,7 +515,7 @@ namespace PRIVITOR.RestHandlers
             }
 
             //Get predefined property for Assignment
-            var initialApprovalPropVal = objAndProps.Properties.SearchForProperty(44);
+            var initialApprovalPropVal = objAndProps.Properties.SearchForProperty((int)CyviRelAPI.MFBuiltInPropertyDef.MFBuiltInPropertyDefAssignedTo);
             var approvedLookupsInitial = initialApprovalPropVal.TypedValue.GetValueAsLookups();
 
             //Users that are ELIGIBLE to approve or reject the assignment.
@@ -595,7 +595,7 @@ namespace PRIVITOR.RestHandlers
             if (!string.IsNullOrEmpty(assignmentState.Comment))
             {
                 comment = new CyviRelAPI.PropertyValueClass();
-                comment.PropertyDef = 33;
+                comment.PropertyDef = (int)CyviRelAPI.MFBuiltInPropertyDef.MFBuiltInPropertyDefVersionComment;
                 comment.TypedValue.SetValue(CyviRelAPI.MFDataType.MFDatatypeMultiLineText, assignmentState.Comment);
             }
 

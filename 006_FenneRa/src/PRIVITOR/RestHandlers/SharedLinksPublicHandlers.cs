@@ -155,7 +155,7 @@ namespace PRIVITOR.RestHandlers
 
                     long bytesToRead = downloadSession.FileSize - numReadBytes;
                     int _readBytes = 1024 * 500;
-                    if (bytesToRead < 2147483647 && bytesToRead > 0)
+                    if (bytesToRead < int.MaxValue && bytesToRead > 0)
                         _readBytes = Math.Min(1024 * 500, (int)bytesToRead);
 
                     byte[] data = (byte[])sharedLinkPublicOperations.DownloadSharedFileInBlocks_ReadBlock(

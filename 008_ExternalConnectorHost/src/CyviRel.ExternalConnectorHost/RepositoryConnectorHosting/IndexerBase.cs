@@ -1345,7 +1345,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             string indexingState
                 = JsonUtilities.ToJSON(new IndexingState()
                 {
-                    Version = 2,
+                    Version = IndexingState.CurrentVersion,
                     CrawlerPosition = position
                 });
 
@@ -1434,7 +1434,7 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
             }
 
             // Incompatible revision.
-            if (indexingState.Version != 2)
+            if (indexingState.Version != IndexingState.CurrentVersion)
             {
                 return false;
             }

@@ -618,7 +618,7 @@ namespace PRIVITOR.RestHandlers
             {
 
                 AccessAPI.PropertyValue commentVal = new AccessAPI.PropertyValue();
-                commentVal.PropertyDef = 33;
+                commentVal.PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefVersionComment;
                 commentVal.TypedValue.SetValue(AccessAPI.MFDataType.MFDatatypeMultiLineText, updateInfo.Comment);
                 view = LogicContext.Vault.ObjectPropertyOperations.SetVersionComment(objVer, commentVal);
             }
