@@ -1,6 +1,6 @@
 // Stand-in for the CyviRelAPI COM client (not shipped with these files): typed values as the COM API converts
 // them, the object versions' property values with their lookups and display values, and search conditions
-// copied when added (the COM collections hold copies), as the web service's object jobs call them.
+// copied when added (the COM collections hold copies), as the web service's object handlers call them.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for the CyviRelAPI COM client (not shipped with these files): the logins that the web service's
-// credential jobs use beyond a user name and password: the SCIM provisioning login (a bearer token that the
+// credential handlers use beyond a user name and password: the SCIM provisioning login (a bearer token that the
 // vault's SCIM configuration names) and the access-key login of a shared link; and the expiry of shared links.
 using System;
 using System.Linq;

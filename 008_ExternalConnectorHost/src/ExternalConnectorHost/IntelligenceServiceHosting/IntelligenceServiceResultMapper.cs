@@ -288,7 +288,7 @@ namespace CyviRel.ExternalConnectorHost.IntelligenceServiceHosting
                                 if (useFilters)
                                 {
                                     var filtered = FilterTypedValueResults(results, textValueSuggestion, property, declaration, out exactMatchFound);
-                                    // If there are a lot of partial matches, ignore them and add suggestion for exact match only (fixes iterationissue 597)
+                                    // If there are a lot of partial matches, ignore them and add suggestion for exact match only
                                     if (filtered.Count() > declaration.AdvancedSettings.Value.PartialMatchIgnoreThreshold)
                                     {
                                         filtered = filtered.Where(y => y.DisplayValue.Equals(textValueSuggestion.DisplayValue, StringComparison.InvariantCultureIgnoreCase));

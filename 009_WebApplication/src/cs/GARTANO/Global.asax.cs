@@ -95,7 +95,6 @@ namespace GARTANO
                 CyviRel.Web.Service.I18n.SetCurrentUICulture(ctx.Request.UserLanguages);
             }
 
-            //Fix for the WA-321
             //.NET chooses TaiwanCalendar for traditional Chinese (zh-hant), and other non-Gregorian calendars for some cultures.
             //Default back to the Gregorian calendar whenever the culture offers it.
             var cultureInfo = System.Globalization.CultureInfo.CurrentCulture;

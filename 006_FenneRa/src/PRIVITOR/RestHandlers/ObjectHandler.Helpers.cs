@@ -7,7 +7,7 @@ using Structs = CyviRel.Web.Service.Structs;
 namespace PRIVITOR.RestHandlers
 {
     /// <summary>
-    /// The members of ObjectHandler that its other parts call but that none of them holds.
+    /// ObjectHandler's private helpers: an object version and its permissions, its named ACL, and the vault of a signing login.
     /// </summary>
     public partial class ObjectHandler : RestHandler
     {
