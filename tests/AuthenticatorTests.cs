@@ -30,7 +30,7 @@ namespace CyviRel.Tests
             var error = Assert.Throws<CombinedAuthenticationException>(() => authenticator.Connect("alice", "wonderland", false, false));
             Assert.Equal(3, error.Exceptions.Count());
             if (Type.GetType("Mono.Runtime") != null)
-                Assert.All(error.Exceptions, e => Assert.IsType<DllNotFoundException>(e.InnerException));
+                Assert.All(error.Exceptions, e => Assert.IsType<DllNotFoundException>(e));
         }
 
         [Fact]
@@ -65,7 +65,7 @@ namespace CyviRel.Tests
             // An unknown GUID asks the resource manager, created by CLSID, for the message.
             Exception unknown = Record.Exception(() => combined.LogIn(Guid.NewGuid().ToString("B")));
             if (Type.GetType("Mono.Runtime") != null)
-                Assert.IsType<DllNotFoundException>(unknown.InnerException);
+                Assert.IsType<DllNotFoundException>(unknown);
             else
                 Assert.IsType<CombinedAuthenticationException>(unknown);
         }

@@ -234,7 +234,7 @@ namespace CyviRel.API.Authentication
 			bool returnUnmanagedContent,
 			bool anonymousLogin)
 		{
-			var app = (CyviRelAPI.CyviRelServerApplication)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("B4B2403D-0C03-58A3-BA1B-CDE61D4BCA91")));
+			var app = (CyviRelAPI.CyviRelServerApplication)ComClass.Create(new Guid("B4B2403D-0C03-58A3-BA1B-CDE61D4BCA91"));
 			additionalInfoAsJSON = additionalInfoAsJSON != null ? additionalInfoAsJSON.Trim() : string.Empty;
 			var connType = app.ConnectEx6(TimeZoneInformation, authType, username, password, domain, null, ProtocolSequence, ServerAddress, Endpoint, false, ComputerName, anonymousLogin, AllowPluginAuth, hostname, CultureInfo.CurrentUICulture.Name, additionalInfoAsJSON, returnUnmanagedContent);
 			var authResult =new AuthenticationResult(app, connType);
@@ -244,7 +244,7 @@ namespace CyviRel.API.Authentication
 
 		protected AuthenticationResult TryPluginConnect(string username, string password, string domain, string hostname, string additionalInfoAsJSON, bool returnUnmanagedContent)
 		{
-			var app = (CyviRelAPI.CyviRelServerApplication)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("B4B2403D-0C03-58A3-BA1B-CDE61D4BCA91")));
+			var app = (CyviRelAPI.CyviRelServerApplication)ComClass.Create(new Guid("B4B2403D-0C03-58A3-BA1B-CDE61D4BCA91"));
 
 			var winPlugins = app.GetAuthenticationPluginInformation(null, domain, null, hostname, CyviRelAPI.MFLoginAccountType.MFLoginAccountTypeWindows, null, ProtocolSequence, ServerAddress, Endpoint);
 			var mfPlugins = app.GetAuthenticationPluginInformation(null, domain, null, hostname, CyviRelAPI.MFLoginAccountType.MFLoginAccountTypeCyviRel, null, ProtocolSequence, ServerAddress, Endpoint);
@@ -395,7 +395,7 @@ namespace CyviRel.API.Authentication
 
 		private CyviRelAPI.NamedValues GetValues(CyviRel.AuthenticationProviders.IStringDictionary dictionary)
 		{
-			var values = (CyviRelAPI.NamedValues)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("C37D7149-C6BC-5D92-9924-7C7CBF27319B")));
+			var values = (CyviRelAPI.NamedValues)ComClass.Create(new Guid("C37D7149-C6BC-5D92-9924-7C7CBF27319B"));
 
 			for (int i = 0; i < dictionary.Keys.Count; i++)
 			{

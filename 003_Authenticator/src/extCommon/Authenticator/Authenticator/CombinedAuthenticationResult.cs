@@ -104,7 +104,7 @@ namespace CyviRel.API.Authentication
 			}
 			else
 			{
-				var rm = (CyviRelAPI.MFResourceManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("BC385A01-2C55-57AE-88F3-77DDB82F1E6D")));
+				var rm = (CyviRelAPI.MFResourceManager)ComClass.Create(new Guid("BC385A01-2C55-57AE-88F3-77DDB82F1E6D"));
 				var resource = rm.LoadResourceString(CyviRelAPI.__MIDL___MIDL_itf_CyviRelServer_0234_0020.MFBuiltInDomains.MFBuiltInDomainVault, CyviRelAPI.MFBuiltInStringResources.MFBuiltInStringResourceConnectionsTxtVaultNotFound);
 
 				exceptions.Add(new Exception(resource));
