@@ -140,6 +140,14 @@ namespace CyviRel.Tests
             }
         }
 
+        [Fact]
+        public void CallResultsThrowTheirErrorUnlessAMissingItemIsAccepted()
+        {
+            var missing = new ConnectorCallResult(null, null, null, null, new ErrorInfo(ErrorType.ItemNotFound, "gone"));
+            missing.ThrowIfFailed(true);
+            Assert.Equal("gone", Assert.Throws<Exception>(() => missing.ThrowIfFailed(false)).Message);
+        }
+
         static (Easut, int, AuthenticationReason) Of(EffectiveUser user) => (user.UserType, user.UserId, user.AuthenticationReason);
     }
 }

@@ -101,6 +101,9 @@ namespace CyviRel.ExternalConnectorHost.RepositoryConnectorHosting
 		{
 			if (this.Error != null)
 			{
+				if (canAcceptMissingItems && this.Error.Type == ErrorType.ItemNotFound)
+					return;
+
 				var exception =
 					this.Error.Exception != null && this.Error.Exception is ConnectorException
 						? this.Error.Exception // already in correct form
