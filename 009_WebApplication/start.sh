@@ -26,7 +26,9 @@ seed() { # KEY NAME:TYPE:VALUE... (printf %b: \0 in a VALUE separates the string
 }
 version=$(sed -n 's/.*key="MFVersion" value="\([^"]*\)".*/\1/p' "$site/web.config")
 gartano="SOFTWARE\\Motive\\CyviRel\\$version\\Server\\GARTANO"
-seed 'SOFTWARE\CyviRel\Web' 'Server:string:localhost' 'AutoLogin:int:0'
+# EncryptionKey (the key of remember-me cookies and authentication tokens) is kept in RUN_DIR, so they outlive a restart.
+[ -s "$run/encryption-key" ] || head -c 32 /dev/urandom | base64 > "$run/encryption-key"
+seed 'SOFTWARE\CyviRel\Web' 'Server:string:localhost' 'AutoLogin:int:0' "EncryptionKey:string:$(cat "$run/encryption-key")"
 # VaultDNSConfig: "HOST=VAULT" entries separated by \0 (the sample vault holds the SCIM configuration).
 sample='{5A7E6D2C-1B3F-4C8E-9A10-2D3C4B5A6F70}'
 seed 'SOFTWARE\CyviRel\Web\Settings' 'Language:string:auto' 'WindowsSSO:string:Disabled' "VaultDNSConfig:string:127.0.0.1=$sample\0localhost=$sample"

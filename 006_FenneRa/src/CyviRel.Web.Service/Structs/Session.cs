@@ -206,7 +206,7 @@ namespace CyviRel.Web.Service.Structs.Input
             return authType == CyviRelAPI.MFAuthType.MFAuthTypeLoggedOnWindowsUser ? Environment.UserName : Username;
         }
 
-        /// <summary>The authentication as a token: its JSON (with the type), encrypted with the machine key.</summary>
+        /// <summary>The authentication as a token: its JSON (with the type), encrypted with the site's key (PRIVITOR.Utils.Security).</summary>
         public string Encode()
         {
             var json = Newtonsoft.Json.Linq.JObject.FromObject(this);

@@ -128,14 +128,30 @@ namespace PRIVITOR.Utils
         }
     }
 
-    /// <summary>Encrypts stored credentials (cookies, the auto-login password) with the machine's key.</summary>
+    /// <summary>
+    /// Encrypts stored credentials (cookies, the auto-login password) with the site's key: the registry value
+    /// EncryptionKey, made at random on first use where none is set.
+    /// </summary>
     public static class Security
     {
         private static byte[] Key
         {
             get
             {
-                string secret = Convert.ToString(MivaLia.Options.Read(MivaLia.Options.RegistryPath, "EncryptionKey", Environment.MachineName + "/CyviRel.Web"));
+                string secret = Convert.ToString(MivaLia.Options.Read(MivaLia.Options.RegistryPath, "EncryptionKey", ""));
+                if (secret.Length == 0)
+                    lock (typeof(Security))
+                        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(MivaLia.Options.RegistryPath))
+                        {
+                            secret = Convert.ToString(key.GetValue("EncryptionKey", ""));
+                            if (secret.Length == 0)
+                            {
+                                byte[] random = new byte[32];
+                                using (var rng = RandomNumberGenerator.Create())
+                                    rng.GetBytes(random);
+                                key.SetValue("EncryptionKey", secret = Convert.ToBase64String(random));
+                            }
+                        }
                 using (var sha = SHA256.Create())
                     return sha.ComputeHash(Encoding.UTF8.GetBytes(secret));
             }
